@@ -1,4 +1,3 @@
-using CompactaHorario;
 using System;
 using System.Data;
 using System.Linq;

@@ -1,7 +1,6 @@
 using System;
 using System.Windows.Forms;
 using System.Data.SqlClient;
-using CompactaHorario;
 using System.Security.AccessControl;
 using System.Security.Principal;
 using System.Data;

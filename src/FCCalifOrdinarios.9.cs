@@ -3,7 +3,6 @@ using System.Data;
 using System.Windows.Forms;
 using System.Data.SqlClient;
 using System.Drawing;
-using Microsoft.Reporting.WinForms;
 
 namespace BuscaGrupos
 {

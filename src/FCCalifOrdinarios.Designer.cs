@@ -950,7 +950,11 @@ namespace BuscaGrupos
             }
 
             if(txtBClases.Text=="")
-            txtBClases.Text = numeroClases;
+            {
+                using (FCNumeroClases dlgClases = new FCNumeroClases())
+                    if (dlgClases.ShowDialog(this) == DialogResult.OK) numeroClases = dlgClases.numeroClases;
+                txtBClases.Text = numeroClases;
+            }
 
             /* ========================================================================
    CUANDO LOS PROMEDIOS SON CAPTURADOS MANUALMENTE

@@ -966,4 +966,12 @@ namespace BuscaGrupos
             return false;
         }
     }
+
+    // Datos del alumno en AlumnosCarreras que usa el cálculo de la calificación final
+    public class DatosAlumnoCarrera
+    {
+        public decimal ClavePlanEstudios { get; set; }
+        public string ClaveCarrera { get; set; }
+        public int Generacion { get; set; }
+    }
 }

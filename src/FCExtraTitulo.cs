@@ -1,4 +1,3 @@
-using CompactaHorario;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -1033,21 +1032,6 @@ namespace BuscaGrupos
             }
         }
 
-        // Clase auxiliar para guardar los datos de AlumnosInscripciones
-        public class DatosInscripcion
-        {
-            /// <summary>
-            /// Holds the enrollment fields copied into the Kardex write. ClaveMateriaRevalidacion
-            /// and CveCarrera stay null when their columns are NULL.
-            /// </summary>
-            public decimal CvePlanEstudios { get; set; }
-            public string CveCarrera { get; set; }
-            public int NumeroOportunidad { get; set; }
-            public int IdTipoModalidad { get; set; }
-            public bool Activo { get; set; }
-            public int Generacion { get; set; }
-            public string ClaveMateriaRevalidacion { get; set; }
-        }
 
         /// <summary>
         /// Returns null when the student has no enrollment row for this form's group, period, cycle
@@ -2400,5 +2384,21 @@ namespace BuscaGrupos
             this.PerformLayout();
 
         }
+    }
+
+    // Clase auxiliar para guardar los datos de AlumnosInscripciones
+    public class DatosInscripcion
+    {
+        /// <summary>
+        /// Holds the enrollment fields copied into the Kardex write. ClaveMateriaRevalidacion
+        /// and CveCarrera stay null when their columns are NULL.
+        /// </summary>
+        public decimal CvePlanEstudios { get; set; }
+        public string CveCarrera { get; set; }
+        public int NumeroOportunidad { get; set; }
+        public int IdTipoModalidad { get; set; }
+        public bool Activo { get; set; }
+        public int Generacion { get; set; }
+        public string ClaveMateriaRevalidacion { get; set; }
     }
 }

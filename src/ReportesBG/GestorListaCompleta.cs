@@ -232,9 +232,7 @@ namespace BuscaGrupos.ReportesBG
         //--------------------------------------------------------
         private void LlenarDetalle(DataTable dtDet, DataTable dtFuente)
         {
-            // The first two source rows are skipped; detail starts at index 2, so a grid with two
-            // or fewer rows yields a report with no students.
-            for (int i = 2; i < dtFuente.Rows.Count; i++)
+            for (int i = 0; i < dtFuente.Rows.Count; i++)
             {
                 DataRow src = dtFuente.Rows[i];
                 DataRow dest = dtDet.NewRow();

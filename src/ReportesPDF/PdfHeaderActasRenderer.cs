@@ -18,10 +18,10 @@ namespace BuscaGrupos.ReportesPDF
         private static double Cm(double cm) => cm / 2.54 * 72.0;
         private static double LogoPx => Cm(LOGO_WH);
 
-        private readonly XFont F14b = new XFont("Arial", 14, XFontStyle.Bold);
-        private readonly XFont F12b = new XFont("Arial", 12, XFontStyle.Bold);
+        private readonly XFont F14b = new XFont("Arial", 14, XFontStyleEx.Bold);
+        private readonly XFont F12b = new XFont("Arial", 12, XFontStyleEx.Bold);
         private readonly XFont F10 = new XFont("Arial", 10);
-        private readonly XFont F11b = new XFont("Arial", 11, XFontStyle.Bold);
+        private readonly XFont F11b = new XFont("Arial", 11, XFontStyleEx.Bold);
         private readonly XFont F11 = new XFont("Arial", 11);
         private readonly XFont F12 = new XFont("Arial", 12);
         private readonly XPen PenLinea = new XPen(XColors.Black, 0.35);
@@ -44,7 +44,7 @@ namespace BuscaGrupos.ReportesPDF
 
             // --- Textos INSTITUCIONALES (Centrados) ---
             var fontInsti = F10;
-            var fontTitulo = new XFont("Arial", 11, XFontStyle.Bold); // Usamos 11 para los títulos de la facultad/examen
+            var fontTitulo = new XFont("Arial", 11, XFontStyleEx.Bold); // Usamos 11 para los títulos de la facultad/examen
 
             // 1. Facultad - CENTRADO
             string facultad = Convert.ToString(drEnc["NombreFacultad"]);

@@ -89,7 +89,7 @@ namespace BuscaGrupos.ReportesPDF
 
             // Dibujar etiquetas centradas usando el helper que centra horizontal y verticalmente
             double curX = X;
-            XFont headFont = new XFont("Arial", 8, XFontStyle.Bold);
+            XFont headFont = new XFont("Arial", 8, XFontStyleEx.Bold);
 
             // 'Núm.' single-line -> usar CenterMiddle
             PdfTools.DrawTextCenter(G, "Núm.", headFont, curX, Y, ColNum, AltoEncabezado);

@@ -18,7 +18,7 @@ namespace BuscaGrupos.ReportesPDF
 
         private double AltoEnc = PdfTools.Cm(0.75);
         private double AltoFilaBase = PdfTools.Cm(0.6);
-        private XFont fontHeader = new XFont("Arial", 8, XFontStyle.Bold);
+        private XFont fontHeader = new XFont("Arial", 8, XFontStyleEx.Bold);
         private XFont fontBody = new XFont("Arial", 8);
 
         public PdfRendererListaCompleta()
@@ -111,7 +111,7 @@ namespace BuscaGrupos.ReportesPDF
 
         private void DibujarEncabezadoVertical()
         {
-            XFont fontHeaderLocal = new XFont("Arial", 8.5, XFontStyle.Bold);
+            XFont fontHeaderLocal = new XFont("Arial", 8.5, XFontStyleEx.Bold);
             XBrush headerBrush = new XSolidBrush(XColor.FromArgb(235, 235, 235));
             G.DrawRectangle(headerBrush, X, Y, AnchoUtil, AltoEnc);
 

@@ -45,7 +45,7 @@ namespace BuscaGrupos.ReportesPDF
             ColNombre = anchoUtil - (ColNum + ColClave + ColOrd + ColCalifL + ColRegAdm + Suma(ColEsp));
 
             // USAR FUENTES DEL RENDERER BASE
-            XFont fontHeader = new XFont(FontBold.FontFamily.Name, 9, XFontStyle.Bold);
+            XFont fontHeader = new XFont(FontBold.FontFamily.Name, 9, XFontStyleEx.Bold);
             AltoEnc = PdfTools.Cm(0.8);
             AltoFila = PdfTools.Cm(0.65);
             XBrush grayBrush = new XSolidBrush(XColor.FromArgb(230, 230, 230));

@@ -95,7 +95,7 @@ namespace BuscaGrupos.ReportesPDF
             // Despite its name, this variable holds the regular base font; the header text is not
             // bold.
             XFont fontBold = FontNormal;
-            XFont fontRotated = new XFont("Arial", 6, XFontStyle.Regular);
+            XFont fontRotated = new XFont("Arial", 6, XFontStyleEx.Regular);
 
             // Dibujar "Núm.", "Clave Única", "Nombre del Alumno"
             PdfTools.DrawTextCenter(G, "Núm.", fontBold, currX, Y, ColNum, AltoEncabezado);
@@ -114,7 +114,7 @@ namespace BuscaGrupos.ReportesPDF
             {
                 string headerVarias = (i + 1).ToString();
 
-                double textHeight = fontRotated.GetHeight(G);
+                double textHeight = fontRotated.GetHeight();
                 double lineSpacing = PdfTools.Cm(0.01);
 
                 // Altura total del bloque de texto (2 líneas + espaciado)

@@ -27,7 +27,7 @@ namespace BuscaGrupos.ReportesPDF.Renderers
                 if (_logoJalvivio == null)
                 {
                     var img = Properties.Resources.jalvivio ;
-                    _logoJalvivio = XImage.FromGdiPlusImage(img);
+                    _logoJalvivio = FromGdiPlusImage(img);
                 }
                 return _logoJalvivio;
             }
@@ -51,8 +51,17 @@ namespace BuscaGrupos.ReportesPDF.Renderers
             if (data == null || data.Length == 0) return null;
 
             var img = ByteArrayToImage(data);
-            _logoFacultad = XImage.FromGdiPlusImage(img);
+            _logoFacultad = FromGdiPlusImage(img);
             return _logoFacultad;
+        }
+
+        // PDFsharp 6 no convierte imágenes de GDI+: se pasan como PNG.
+        private static XImage FromGdiPlusImage(Image img)
+        {
+            var ms = new MemoryStream();
+            img.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
+            ms.Position = 0;
+            return XImage.FromStream(ms);
         }
 
         private static Image ByteArrayToImage(byte[] bytes)

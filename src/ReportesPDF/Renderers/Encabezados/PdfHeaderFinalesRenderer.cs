@@ -19,8 +19,8 @@ namespace BuscaGrupos.ReportesPDF.Renderers.Encabezados
         private static double Cm(double cm) => (cm / 2.54) * 72.0;
         private static double LogoPx => Cm(LOGO_WH);
 
-        private readonly XFont F14b = new XFont("Arial", 14, XFontStyle.Bold);
-        private readonly XFont F12b = new XFont("Arial", 12, XFontStyle.Bold);
+        private readonly XFont F14b = new XFont("Arial", 14, XFontStyleEx.Bold);
+        private readonly XFont F12b = new XFont("Arial", 12, XFontStyleEx.Bold);
         private readonly XFont F12 = new XFont("Arial", 12);
 
         private readonly XPen PenLinea = new XPen(XColors.Black, 0.35);

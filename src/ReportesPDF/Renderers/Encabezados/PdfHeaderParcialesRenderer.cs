@@ -398,7 +398,7 @@ namespace BuscaGrupos.ReportesPDF.Renderers.Encabezados
             }
 
             // altura real del texto
-            double altoLinea = f.GetHeight(g);
+            double altoLinea = f.GetHeight();
             double altoTexto = altoLinea * lineas.Count;
 
             // centrado vertical simulado (como Word)
@@ -447,7 +447,7 @@ namespace BuscaGrupos.ReportesPDF.Renderers.Encabezados
             }
 
             // 4) Altura real del texto según los renglones reales
-            double altoLinea = f.GetHeight(g);
+            double altoLinea = f.GetHeight();
             // Every wrapped line of every paragraph counts here, so several paragraphs can give
             // more than the 4 lines that the row height allowed for.
             double altoTexto = altoLinea * lineas.Count;
@@ -477,10 +477,10 @@ namespace BuscaGrupos.ReportesPDF.Renderers.Encabezados
         /// <summary>
         /// F11b is not used by the code shown.
         /// </summary>
-        private readonly XFont F14b = new XFont("Arial", 14, XFontStyle.Bold);
-        private readonly XFont F12b = new XFont("Arial", 12, XFontStyle.Bold);
-        private readonly XFont F11b = new XFont("Arial", 11, XFontStyle.Bold);
-        private readonly XFont F11 = new XFont("Arial", 11, XFontStyle.Regular);
+        private readonly XFont F14b = new XFont("Arial", 14, XFontStyleEx.Bold);
+        private readonly XFont F12b = new XFont("Arial", 12, XFontStyleEx.Bold);
+        private readonly XFont F11b = new XFont("Arial", 11, XFontStyleEx.Bold);
+        private readonly XFont F11 = new XFont("Arial", 11, XFontStyleEx.Regular);
         /// <summary>
         /// Cell borders are 0.35 points wide.
         /// </summary>

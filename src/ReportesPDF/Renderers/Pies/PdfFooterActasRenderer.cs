@@ -23,7 +23,7 @@ namespace BuscaGrupos.ReportesPDF.Renderers.Pies
 
         private readonly XFont F10 = new XFont("Arial", 10);
         private readonly XFont F11 = new XFont("Arial", 11);
-        private readonly XFont F11b = new XFont("Arial", 11, XFontStyle.Bold);
+        private readonly XFont F11b = new XFont("Arial", 11, XFontStyleEx.Bold);
         private readonly XPen PenLinea = new XPen(XColors.Black, 0.35);
         private readonly XStringFormat TopCenter = new XStringFormat { Alignment = XStringAlignment.Center, LineAlignment = XLineAlignment.Near };
 

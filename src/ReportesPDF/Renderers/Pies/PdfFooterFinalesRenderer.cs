@@ -12,7 +12,7 @@ namespace BuscaGrupos.ReportesPDF.Renderers.Pies
     {
         private const double ALTURA_TOTAL_CM = 3.0;
         private readonly XFont F11 = new XFont("Arial", 11);
-        private readonly XFont F11b = new XFont("Arial", 11, XFontStyle.Bold);
+        private readonly XFont F11b = new XFont("Arial", 11, XFontStyleEx.Bold);
         private readonly XStringFormat TopLeft = XStringFormats.TopLeft;
         private readonly XStringFormat RightFormat = new XStringFormat { Alignment = XStringAlignment.Far, LineAlignment = XLineAlignment.Near };
 

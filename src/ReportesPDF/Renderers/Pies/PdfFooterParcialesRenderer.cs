@@ -11,7 +11,7 @@ namespace BuscaGrupos.ReportesPDF.Renderers.Pies
     {
         private const double ALTURA_TOTAL_CM = 2.0;
         private readonly XFont F11 = new XFont("Arial", 11);
-        private readonly XFont F11b = new XFont("Arial", 11, XFontStyle.Bold);
+        private readonly XFont F11b = new XFont("Arial", 11, XFontStyleEx.Bold);
         private readonly XPen PenLinea = new XPen(XColors.Black, 0.35);
         private readonly XStringFormat TopLeft = XStringFormats.TopLeft;
 
