@@ -197,7 +197,7 @@ namespace BuscaGrupos
 
         private void PreparaColumnasGridView(DataGridView dgv_datos, short parcialesxMateria)
         {
-            dgv_datos = Configura_Columna(dgv_datos, "Numero", "Num", true, true, true, DataGridViewContentAlignment.NotSet, DataGridViewContentAlignment.MiddleCenter, System.Drawing.Color.White, 0);
+            dgv_datos = Configura_Columna(dgv_datos, "numero", "Num", true, true, true, DataGridViewContentAlignment.NotSet, DataGridViewContentAlignment.MiddleCenter, System.Drawing.Color.White, 0);
             dgv_datos = Configura_Columna(dgv_datos, "clave_unica", "Clave Única", true, true, false, DataGridViewContentAlignment.MiddleCenter, DataGridViewContentAlignment.MiddleCenter, System.Drawing.Color.LightGray, 1);
             dgv_datos = Configura_Columna(dgv_datos, "nombre_alumno", "Nombre", true, true, false, DataGridViewContentAlignment.MiddleCenter, DataGridViewContentAlignment.MiddleLeft, System.Drawing.Color.White, 4);
 

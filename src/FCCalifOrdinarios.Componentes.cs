@@ -9,8 +9,8 @@ namespace BuscaGrupos
         {
             this.gBPeriodoCaptura = new System.Windows.Forms.GroupBox();
             this.lblGuion = new System.Windows.Forms.Label();
-            this.dtFechaFinCalendarioP = new System.Windows.Forms.DateTimePicker();
-            this.dtFechaInicioCalendarioP = new System.Windows.Forms.DateTimePicker();
+            this.dtFechaFinCalendarioP = new SelectorFecha();
+            this.dtFechaInicioCalendarioP = new SelectorFecha();
             this.lblEncabezado = new System.Windows.Forms.Label();
             this.gBInfoMateria = new System.Windows.Forms.GroupBox();
             this.btnCapturar = new System.Windows.Forms.Button();
@@ -21,8 +21,8 @@ namespace BuscaGrupos
             this.gBFechas = new System.Windows.Forms.GroupBox();
             this.label1 = new System.Windows.Forms.Label();
             this.lblFechaAplic = new System.Windows.Forms.Label();
-            this.dtPFechaEntrega = new System.Windows.Forms.DateTimePicker();
-            this.dtFechaAplicacion = new System.Windows.Forms.DateTimePicker();
+            this.dtPFechaEntrega = new SelectorFecha();
+            this.dtFechaAplicacion = new SelectorFecha();
             this.lblNombreProfesor = new System.Windows.Forms.Label();
             this.lblNombreMateria = new System.Windows.Forms.Label();
             this.GridViewAlumnos = new System.Windows.Forms.DataGridView();
@@ -278,7 +278,6 @@ namespace BuscaGrupos
             // 
             // GridViewPonderaciones
             // 
-            this.GridViewPonderaciones.AllowUserToAddRows = false;
             this.GridViewPonderaciones.BackgroundColor = System.Drawing.Color.AliceBlue;
             this.GridViewPonderaciones.ColumnHeadersHeightSizeMode = System.Windows.Forms.DataGridViewColumnHeadersHeightSizeMode.AutoSize;
             this.GridViewPonderaciones.Location = new System.Drawing.Point(1025, 92);
@@ -290,6 +289,7 @@ namespace BuscaGrupos
             // 
             // GridViewPorcentajes
             // 
+            this.GridViewPorcentajes.AllowUserToAddRows = false;
             this.GridViewPorcentajes.BackgroundColor = System.Drawing.Color.AliceBlue;
             this.GridViewPorcentajes.AutoSizeColumnsMode = System.Windows.Forms.DataGridViewAutoSizeColumnsMode.Fill;
             this.GridViewPorcentajes.ColumnHeadersHeightSizeMode = System.Windows.Forms.DataGridViewColumnHeadersHeightSizeMode.AutoSize;

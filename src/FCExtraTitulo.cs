@@ -1447,7 +1447,7 @@ namespace BuscaGrupos
             // Every column is created read-only. pintaRenglon later reopens only the grade column
             // of the current exam type.
             dgv_datos = Configura_Columna
-                (dgv_datos, "Numero", "Num.", true, true, true,
+                (dgv_datos, "numero", "Num.", true, true, true,
                     DataGridViewContentAlignment.NotSet, DataGridViewContentAlignment.MiddleCenter, Color.White, 0);
 
             dgv_datos = Configura_Columna
@@ -2105,8 +2105,8 @@ namespace BuscaGrupos
         {
             this.gBPeriodoCaptura = new System.Windows.Forms.GroupBox();
             this.lblGuion = new System.Windows.Forms.Label();
-            this.dtFechaFinCalendarioP = new System.Windows.Forms.DateTimePicker();
-            this.dtFechaInicioCalendarioP = new System.Windows.Forms.DateTimePicker();
+            this.dtFechaFinCalendarioP = new SelectorFecha();
+            this.dtFechaInicioCalendarioP = new SelectorFecha();
             this.lblEncabezado = new System.Windows.Forms.Label();
             this.gBInfoMateria = new System.Windows.Forms.GroupBox();
             this.btnCapturar = new System.Windows.Forms.Button();
@@ -2115,8 +2115,8 @@ namespace BuscaGrupos
             this.gBFechas = new System.Windows.Forms.GroupBox();
             this.label1 = new System.Windows.Forms.Label();
             this.lblFechaAplic = new System.Windows.Forms.Label();
-            this.dtPFechaEntrega = new System.Windows.Forms.DateTimePicker();
-            this.dtFechaAplicacion = new System.Windows.Forms.DateTimePicker();
+            this.dtPFechaEntrega = new SelectorFecha();
+            this.dtFechaAplicacion = new SelectorFecha();
             this.lblNombreProfesor = new System.Windows.Forms.Label();
             this.lblNombreMateria = new System.Windows.Forms.Label();
             this.GridViewAlumnos = new System.Windows.Forms.DataGridView();

@@ -45,6 +45,7 @@ public sealed class Session
             }
         }
         catch (IOException) { }
+        catch (Exception e) { Console.WriteLine(e); }
         finally
         {
             _pg?.Dispose();
@@ -235,21 +236,9 @@ public sealed class Session
 
     private void Run(TdsWriter w, string sql, Dictionary<string, object> args, Dictionary<string, string> spell, byte done)
     {
-        bool typed = false;
+        NpgsqlCommand cmd = Command(sql, args, false);
         for (int attempt = 0; ; attempt++)
         {
-            var cmd = new NpgsqlCommand { Connection = _pg };
-            var sb = new StringBuilder();
-            foreach (var t in TSql.Lex(sql))
-            {
-                if (t.Kind == Tk.Var && args.TryGetValue(t.Text, out object v))
-                {
-                    cmd.Parameters.Add(Param(v, typed));
-                    sb.Append('$').Append(cmd.Parameters.Count);
-                }
-                else sb.Append(t.Text);
-            }
-            cmd.CommandText = sb.ToString();
             try
             {
                 using var reader = cmd.ExecuteReader();
@@ -261,53 +250,83 @@ public sealed class Session
                 WriteResult(w, reader, spell, done);
                 return;
             }
-            catch (PostgresException e) when (attempt < 10 && e.SqlState == "42P18" && !typed)
+            catch (PostgresException e) when (attempt < 20 && e.SqlState == "42P18")
             {
-                typed = true;   // a parameter the context can't type is sent as text
+                // A parameter that its context can't type is sent as text.
+                string text = cmd.CommandText;
+                cmd = Command(sql, args, true);
+                cmd.CommandText = text;
             }
-            catch (PostgresException e) when (attempt < 10 && e.SqlState == "42804" && e.Position > 0
-                                             && Regex.IsMatch(e.MessageText, @"^CASE types (text|citext|character varying) and numeric"))
+            catch (PostgresException e) when (attempt < 20 && e.SqlState == "42804" && e.Position > 0
+                                             && Regex.IsMatch(e.MessageText, @"^CASE types (numeric|text|citext|character varying) and (numeric|text|citext|character varying) "))
             {
-                // SQL Server gives a CASE the type of highest precedence: the string results
-                // before the numeric one are converted to numeric.
-                sql = CastCaseBranches(sql, e.Position - 1);
+                // SQL Server gives a CASE the type of highest precedence: its string results
+                // are converted to numeric.
+                cmd.CommandText = CastCaseBranches(cmd.CommandText, e.Position - 1, e.MessageText.StartsWith("CASE types numeric"));
             }
         }
     }
 
-    private static string CastCaseBranches(string sql, int position)
+    /// <summary>The statement with each use of a parameter bound to a positional one.</summary>
+    private NpgsqlCommand Command(string sql, Dictionary<string, object> args, bool typed)
+    {
+        var cmd = new NpgsqlCommand { Connection = _pg };
+        var sb = new StringBuilder();
+        foreach (var t in TSql.Lex(sql))
+        {
+            if (t.Kind == Tk.Var && args.TryGetValue(t.Text, out object v))
+            {
+                cmd.Parameters.Add(Param(v, typed));
+                sb.Append('$').Append(cmd.Parameters.Count);
+            }
+            else sb.Append(t.Text);
+        }
+        cmd.CommandText = sb.ToString();
+        return cmd;
+    }
+
+    /// <summary>
+    /// Converts to numeric the string results of the CASE whose branch at <paramref name="position"/>
+    /// failed: that branch when the CASE's other results are numeric, else the other results.
+    /// </summary>
+    private static string CastCaseBranches(string sql, int position, bool failingIsString)
     {
         var t = TSql.Lex(sql);
         int pos = 0, at = 0;
         for (; at < t.Count && pos + t[at].Text.Length <= position; at++) pos += t[at].Text.Length;
-        // The CASE that holds the failing branch: walk back to its CASE keyword at the same level.
         int depth = 0, caseAt = -1;
-        for (int i = at - 1; i >= 0; i--)
+        for (int i = at - 1; i >= 0 && caseAt < 0; i--)
         {
             if (t[i].Is(")") || t[i].Is("END")) depth++;
             else if (t[i].Is("(")) depth--;
-            else if (t[i].Is("CASE")) { if (depth == 0) { caseAt = i; break; } depth--; }
+            else if (t[i].Is("CASE") && depth-- == 0) caseAt = i;
         }
+        // Result branches of that CASE: (first token, end) after each THEN and ELSE.
+        var branches = new List<(int from, int to)>();
         depth = 0;
-        for (int i = caseAt + 1; i < at; i++)
+        for (int i = caseAt + 1; i < t.Count; i++)
         {
             if (t[i].Is("(") || t[i].Is("CASE")) depth++;
-            else if (t[i].Is(")") || t[i].Is("END")) depth--;
+            else if (t[i].Is(")") || t[i].Is("END")) { if (depth-- == 0) break; }
             else if (depth == 0 && (t[i].Is("THEN") || t[i].Is("ELSE")))
             {
                 int end = i + 1, d = 0;
                 for (; end < t.Count; end++)
                 {
                     if (t[end].Is("(") || t[end].Is("CASE")) d++;
-                    else if (t[end].Is(")") || t[end].Is("END")) { if (d == 0) break; d--; }
+                    else if (t[end].Is(")") || t[end].Is("END")) { if (d-- == 0) break; }
                     else if (d == 0 && (t[end].Is("WHEN") || t[end].Is("ELSE"))) break;
                 }
-                if (end > at) break;
-                t.Insert(end, new Token(Tk.Word, ") AS numeric)"));
-                t.Insert(i + 1, new Token(Tk.Word, " CAST(("));
-                at += 2;
-                i = end + 1;
+                branches.Add((i + 1, end));
+                i = end - 1;
             }
+        }
+        foreach (var (from, to) in branches.OrderByDescending(b => b.from))
+        {
+            bool failing = from <= at && at < to;
+            if (failing != failingIsString) continue;
+            t.Insert(to, new Token(Tk.Word, ") AS numeric)"));
+            t.Insert(from, new Token(Tk.Word, " CAST(("));
         }
         return TSql.Join(t);
     }

@@ -218,6 +218,11 @@ public static class TSql
                 int part = Next(t, nx);
                 t[part] = new Token(Tk.Str, "'" + t[part].Text.ToLowerInvariant() + "'");
             }
+            else if (call && tk.Is("COALESCE") && FirstTopLevel(t, FirstTopLevel(t, nx + 1, Close(t, nx), ",") + 1, Close(t, nx), ",") < 0)
+            {
+                // Two-argument COALESCE types its result as ISNULL does (bit with 0 or 1).
+                t[i] = new Token(Tk.Word, "isnull");
+            }
             else if ((tk.Is("OUTER") || tk.Is("CROSS")) && nx < t.Count && t[nx].Is("APPLY"))
             {
                 // OUTER APPLY (q) a -> LEFT JOIN LATERAL (q) a ON TRUE

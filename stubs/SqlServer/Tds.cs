@@ -243,10 +243,9 @@ public sealed class TdsType
             }
             case 0x23: case 0x63: case 0x22:
             {
-                int tp = r.Byte();
-                if (tp == 0) return null;
-                r.Bytes(tp); r.Bytes(8);
-                byte[] b = r.Bytes(r.Int());
+                int n = r.Int();
+                if (n == -1) return null;
+                byte[] b = r.Bytes(n);
                 return Id == 0x22 ? b : Id == 0x63 ? Encoding.Unicode.GetString(b) : Encoding.Latin1.GetString(b);
             }
             case 0xF1:
