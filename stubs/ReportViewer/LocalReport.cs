@@ -1,7 +1,7 @@
 // Stand-in for ReportViewer's LocalReport (Microsoft.Reporting.WinForms): no report engine.
 // Render loads the embedded RDLC layout named by ReportEmbeddedResource from the calling
 // program, takes the data source the layout names, and writes a plain PDF with PDFsharp that
-// lists each row's declared fields; byte[] fields are drawn as pictures.
+// lists each row's fields that the layout's body shows; byte[] fields are drawn as pictures.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -10,6 +10,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
+using System.Text.RegularExpressions;
 using System.Xml.Linq;
 using PdfSharp;
 using PdfSharp.Drawing;
@@ -36,6 +37,10 @@ namespace Microsoft.Reporting.WinForms
             string nombre = (string)dataSet.Attribute("Name");
             List<string> campos = dataSet.Element(ns + "Fields").Elements(ns + "Field")
                 .Select(f => (string)f.Element(ns + "DataField")).ToList();
+            // The fields the body shows, in its order; all declared ones when it names none.
+            var enCuerpo = Regex.Matches(layout.Root.Element(ns + "Body")?.ToString() ?? "", @"Fields!(\w+)\.Value")
+                .Cast<Match>().Select(m => m.Groups[1].Value).Where(campos.Contains).Distinct().ToList();
+            if (enCuerpo.Count > 0) campos = enCuerpo;
             ReportDataSource origen = DataSources.FirstOrDefault(d => d.Name == nombre)
                 ?? throw new InvalidOperationException("A data source instance has not been supplied for the data source '" + nombre + "'.");
 

@@ -183,7 +183,10 @@ END $$",
             string name = t[i++].Text;
             var type = new StringBuilder();
             while (!(t[i].Is(",") || t[i].Is("=") || t[i].Is("AS") || t[i].Is("READONLY") || t[i].Is(")") || t[i].Is("OUTPUT")))
-                type.Append(t[i++].Text);
+            {
+                if (t[i].Is("(")) while (!t[i - 1].Is(")")) type.Append(t[i++].Text);
+                else type.Append(t[i++].Text);
+            }
             List<Token> def = null;
             if (t[i].Is("=")) { def = new List<Token> { t[i + 1] }; i += 2; }
             while (t[i].Is("READONLY") || t[i].Is("OUTPUT")) i++;

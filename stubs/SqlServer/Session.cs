@@ -226,6 +226,7 @@ public sealed class Session
             catch (Exception e) when (e is NpgsqlException || e is InvalidCastException || e is OverflowException || e is FormatException)
             {
                 w.Error(e is PostgresException pe ? pe.MessageText : e.Message);
+                Console.WriteLine("-- " + e.Message + "\n" + sql);
                 if (!inProc) w.Done(0xFD, 0x02, 0);
                 return false;
             }

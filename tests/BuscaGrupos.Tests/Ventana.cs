@@ -1,0 +1,59 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+
+namespace BuscaGrupos.Tests
+{
+    /// <summary>La ventana principal con los grupos del escenario buscados, y los PDF que deja.</summary>
+    public static class Ventana
+    {
+        public static FrmBuscaGrupos Abrir(Dialogos d)
+        {
+            var frm = new FrmBuscaGrupos(Bd.Cadena);
+            frm.Show();
+            Application.DoEvents();
+            Control("txtCiclo", frm).Text = Escenario.Ciclo;
+            ((ComboBox)Control("cmbPeriodo", frm)).SelectedItem = Escenario.Periodo;
+            Boton(frm, "Buscar grupos");
+            return frm;
+        }
+
+        public static Control Control(string nombre, Form frm) => frm.Controls.Find(nombre, true)[0];
+
+        public static DataGridView Grupos(Form frm) => (DataGridView)Control("dgvGrupos", frm);
+
+        /// <summary>Selecciona las filas dadas de la lista de grupos (ninguna si no se dan).</summary>
+        public static void Seleccionar(Form frm, params int[] filas)
+        {
+            var g = Grupos(frm);
+            g.ClearSelection();
+            foreach (int f in filas) g.Rows[f].Selected = true;
+        }
+
+        public static void Boton(Form frm, string texto)
+        {
+            frm.Controls.OfType<Button>().First(b => b.Text == texto).PerformClick();
+            Application.DoEvents();
+        }
+
+        /// <summary>Borra los PDF que dejaron pruebas anteriores.</summary>
+        public static void BorrarPdfs()
+        {
+            foreach (string d in Directory.GetDirectories(Path.GetTempPath(), "BuscaGrupos_*")) Directory.Delete(d, true);
+        }
+
+        /// <summary>Texto del PDF final que dejó la impresión (pdftotext), o null si no hay.</summary>
+        public static string TextoPdf()
+        {
+            string pdf = Directory.GetDirectories(Path.GetTempPath(), "BuscaGrupos_*")
+                .SelectMany(d => Directory.GetFiles(d, "Reporte_*.pdf")).OrderBy(File.GetLastWriteTime).LastOrDefault();
+            if (pdf == null) return null;
+            var p = Process.Start(new ProcessStartInfo("pdftotext", "-layout \"" + pdf + "\" -") { UseShellExecute = false, RedirectStandardOutput = true });
+            string texto = p.StandardOutput.ReadToEnd();
+            p.WaitForExit();
+            return texto;
+        }
+    }
+}
