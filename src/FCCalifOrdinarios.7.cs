@@ -269,10 +269,8 @@ namespace BuscaGrupos
                     // COUNT(*) comes back from SQL Server as int, so the direct cast holds.
                     int numeroRegistros = (int)verificarCmd.ExecuteScalar();
                     // This holds the negation of the pending-payment check. The
-                    // UpsertAlumnosParciales calls pass !bAlumnoPagoPendienteFlag, which is true
-                    // for a student with pending payments. The DeleteAlumnosParciales calls pass
-                    // the flag itself, which is false for that same student. Changing the flag's
-                    // polarity flips both kinds of call.
+                    // UpsertAlumnosParciales and DeleteAlumnosParciales calls pass
+                    // !bAlumnoPagoPendienteFlag, which is true for a student with pending payments.
                     bool bAlumnoPagoPendienteFlag = !VerificarPagoPendiente(claveUnica, claveCicloEscolar);
 
                     if (numeroRegistros > 0)
@@ -397,13 +395,13 @@ namespace BuscaGrupos
                                         // 10) take their modality from IdModalidadDesdePromedio.
                                         // The partial-average (type 9) uses CalcularIdModalidadSd,
                                         // and the final project, final work and laboratory (types
-                                        // 13, 14, 15) always store 0.
+                                        // 16, 14, 15) always store 0.
                                         int idModalidadCurrent = IdModalidadDesdePromedio(fila, claveTipoExamen: 1);
                                         UpsertAlumnosParciales(conexion, claveUnica, val, 1, !bAlumnoPagoPendienteFlag, dtFechaAplicacion.Value, idModalidadCurrent);
                                     }
                                     else
                                     {
-                                        DeleteAlumnosParciales(conexion, claveUnica, 1, bAlumnoPagoPendienteFlag);
+                                        DeleteAlumnosParciales(conexion, claveUnica, 1, !bAlumnoPagoPendienteFlag);
                                     }
                                 }
                             }
@@ -426,7 +424,7 @@ namespace BuscaGrupos
                                 }
                                 else
                                 {
-                                    DeleteAlumnosParciales(conexion, claveUnica, 9, bAlumnoPagoPendienteFlag);
+                                    DeleteAlumnosParciales(conexion, claveUnica, 9, !bAlumnoPagoPendienteFlag);
                                 }
                             }
 
@@ -445,7 +443,7 @@ namespace BuscaGrupos
                                     }
                                     else
                                     {
-                                        DeleteAlumnosParciales(conexion, claveUnica, 10, bAlumnoPagoPendienteFlag);
+                                        DeleteAlumnosParciales(conexion, claveUnica, 10, !bAlumnoPagoPendienteFlag);
                                     }
                                 }
                             }
@@ -458,11 +456,11 @@ namespace BuscaGrupos
                                     val != "PROMEDIO INCOMPLETO" &&
                                     val != "NO CALCULABLE")
                                 {
-                                    UpsertAlumnosParciales(conexion, claveUnica, val, 13, !bAlumnoPagoPendienteFlag, dtFechaAplicacion.Value, 0);
+                                    UpsertAlumnosParciales(conexion, claveUnica, val, 16, !bAlumnoPagoPendienteFlag, dtFechaAplicacion.Value, 0);
                                 }
                                 else
                                 {
-                                    DeleteAlumnosParciales(conexion, claveUnica, 13, bAlumnoPagoPendienteFlag);
+                                    DeleteAlumnosParciales(conexion, claveUnica, 16, !bAlumnoPagoPendienteFlag);
                                 }
                             }
 
@@ -478,7 +476,7 @@ namespace BuscaGrupos
                                 }
                                 else
                                 {
-                                    DeleteAlumnosParciales(conexion, claveUnica, 14, bAlumnoPagoPendienteFlag);
+                                    DeleteAlumnosParciales(conexion, claveUnica, 14, !bAlumnoPagoPendienteFlag);
                                 }
                             }
 
@@ -497,7 +495,7 @@ namespace BuscaGrupos
                                     }
                                     else
                                     {
-                                        DeleteAlumnosParciales(conexion, claveUnica, 15, bAlumnoPagoPendienteFlag);
+                                        DeleteAlumnosParciales(conexion, claveUnica, 15, !bAlumnoPagoPendienteFlag);
                                     }
                                 }
                             }
@@ -593,7 +591,7 @@ namespace BuscaGrupos
                                 }
                                 else
                                 {
-                                    DeleteAlumnosParciales(conexion, claveUnica, 1, bAlumnoPagoPendienteFlag);
+                                    DeleteAlumnosParciales(conexion, claveUnica, 1, !bAlumnoPagoPendienteFlag);
                                 }
                             }
                         }
@@ -611,7 +609,7 @@ namespace BuscaGrupos
                             }
                             else
                             {
-                                DeleteAlumnosParciales(conexion, claveUnica, 9, bAlumnoPagoPendienteFlag);
+                                DeleteAlumnosParciales(conexion, claveUnica, 9, !bAlumnoPagoPendienteFlag);
                             }
                         }
 
@@ -630,7 +628,7 @@ namespace BuscaGrupos
                                 }
                                 else
                                 {
-                                    DeleteAlumnosParciales(conexion, claveUnica, 10, bAlumnoPagoPendienteFlag);
+                                    DeleteAlumnosParciales(conexion, claveUnica, 10, !bAlumnoPagoPendienteFlag);
                                 }
                             }
                         }
@@ -643,11 +641,11 @@ namespace BuscaGrupos
                                     val != "PROMEDIO INCOMPLETO" &&
                                     val != "NO CALCULABLE")
                             {
-                                UpsertAlumnosParciales(conexion, claveUnica, val, 13, !bAlumnoPagoPendienteFlag, dtFechaAplicacion.Value, 0);
+                                UpsertAlumnosParciales(conexion, claveUnica, val, 16, !bAlumnoPagoPendienteFlag, dtFechaAplicacion.Value, 0);
                             }
                             else
                             {
-                                DeleteAlumnosParciales(conexion, claveUnica, 13, bAlumnoPagoPendienteFlag);
+                                DeleteAlumnosParciales(conexion, claveUnica, 16, !bAlumnoPagoPendienteFlag);
                             }
                         }
 
@@ -663,7 +661,7 @@ namespace BuscaGrupos
                             }
                             else
                             {
-                                DeleteAlumnosParciales(conexion, claveUnica, 14, bAlumnoPagoPendienteFlag);
+                                DeleteAlumnosParciales(conexion, claveUnica, 14, !bAlumnoPagoPendienteFlag);
                             }
                         }
 
@@ -682,7 +680,7 @@ namespace BuscaGrupos
                                 }
                                 else
                                 {
-                                    DeleteAlumnosParciales(conexion, claveUnica, 15, bAlumnoPagoPendienteFlag);
+                                    DeleteAlumnosParciales(conexion, claveUnica, 15, !bAlumnoPagoPendienteFlag);
                                 }
                             }
 

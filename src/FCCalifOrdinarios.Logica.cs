@@ -533,7 +533,7 @@ namespace BuscaGrupos
                                 }
                             }
                             else if (!calificacionExistente.Equals(calPrac, StringComparison.OrdinalIgnoreCase) ||
-                                (!califOrdiActual.Equals(califOrdi, StringComparison.OrdinalIgnoreCase)))
+                                !string.Equals(califOrdiActual, califOrdi, StringComparison.OrdinalIgnoreCase))
                             {
                                 // Hacemos un UPDATE (SI PASARIA OTRA VEZ O VENIA DE PASO)
                                 string sqlUpdLab = $@"

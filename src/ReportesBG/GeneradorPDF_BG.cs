@@ -584,18 +584,19 @@ namespace BuscaGrupos.ReportesBG
                                 // and group.
                                 var rActa = rowsActas[0];
 
-                                // Número de acta
-                                numeroActa = rActa["numero_acta_ordinario"] == DBNull.Value
-                                             ? "" : rActa["numero_acta_ordinario"].ToString();
+                                // Número y fecha del acta del tipo de examen
+                                string acta = claveTipoExamen == 2 ? "extra" : claveTipoExamen == 3 ? "titulo" : "ordinario";
+                                numeroActa = rActa["numero_acta_" + acta] == DBNull.Value
+                                             ? "" : rActa["numero_acta_" + acta].ToString();
 
                                 // Fecha de acta
-                                if (rActa["fecha_acta_ordinario"] != DBNull.Value)
+                                if (rActa["fecha_acta_" + acta] != DBNull.Value)
                                 {
                                     // Unparseable dates are shown as stored rather than dropped.
-                                    if (DateTime.TryParse(rActa["fecha_acta_ordinario"].ToString(), out DateTime fa))
+                                    if (DateTime.TryParse(rActa["fecha_acta_" + acta].ToString(), out DateTime fa))
                                         fechaParaEncabezado = FormatearFechaDeActa(fa);
                                     else
-                                        fechaParaEncabezado = rActa["fecha_acta_ordinario"].ToString();
+                                        fechaParaEncabezado = rActa["fecha_acta_" + acta].ToString();
                                 }
                             }
                         }

@@ -28,7 +28,7 @@ namespace BuscaGrupos.Tests
         }
 
         /// <summary>Crea el grupo con sus alumnos y las calificaciones de los tres parciales.</summary>
-        public static void Crear(int numeroParciales = 3, decimal pp = 40, decimal eo = 60, decimal lp = 0, bool tp = false)
+        public static void Crear(int numeroParciales = 3, decimal pp = 40, decimal eo = 60, decimal lp = 0, bool tp = false, bool literales = true)
         {
             Bd.Limpiar();
             Bd.Insertar("Facultad", new { clave_facultad = 1, nombre_facultad = "FACULTAD DE INGENIERÍA", Logotipo = Png(Color.SteelBlue) });
@@ -44,7 +44,7 @@ namespace BuscaGrupos.Tests
             Bd.Insertar("MateriasxPlanEstudio", new
             {
                 clave_materia = Materia, clave_plan_estudios = Plan, clave_carrera = Carrera, clave_tipo = 1, modular = false,
-                numero_parciales = numeroParciales, acepta_literales = true, numero_examenes = 3,
+                numero_parciales = numeroParciales, acepta_literales = literales, numero_examenes = 3,
             });
             for (int p = 1; p <= numeroParciales; p++)
                 Bd.Insertar("MateriasPonderaciones", new { clave_materia = Materia, clave_carrera = Carrera, clave_plan_estudios = Plan, numero_parcial = p, ponderacion = 0m, automatica = true });
