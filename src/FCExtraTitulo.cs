@@ -2326,6 +2326,7 @@ namespace BuscaGrupos
             // 
             // GridViewAlumnos
             // 
+            this.GridViewAlumnos.AllowUserToAddRows = false;
             this.GridViewAlumnos.BackgroundColor = System.Drawing.Color.AliceBlue;
             this.GridViewAlumnos.ColumnHeadersHeightSizeMode = System.Windows.Forms.DataGridViewColumnHeadersHeightSizeMode.AutoSize;
             this.GridViewAlumnos.Location = new System.Drawing.Point(23, 103);

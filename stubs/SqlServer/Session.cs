@@ -273,14 +273,19 @@ public sealed class Session
     {
         var cmd = new NpgsqlCommand { Connection = _pg };
         var sb = new StringBuilder();
+        Token previous = null;
         foreach (var t in TSql.Lex(sql))
         {
             if (t.Kind == Tk.Var && args.TryGetValue(t.Text, out object v))
             {
-                cmd.Parameters.Add(Param(v, typed));
+                var p = Param(v, typed);
+                // PostgreSQL reads an untyped CASE operand as text; T-SQL compares it as its own type.
+                if (previous != null && previous.Is("CASE") && v is int or short or long or decimal) { p.NpgsqlDbType = NpgsqlDbType.Numeric; p.Value = Convert.ToDecimal(v); }
+                cmd.Parameters.Add(p);
                 sb.Append('$').Append(cmd.Parameters.Count);
             }
             else sb.Append(t.Text);
+            if (!t.Blank) previous = t;
         }
         cmd.CommandText = sb.ToString();
         return cmd;
