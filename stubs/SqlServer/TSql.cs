@@ -344,6 +344,14 @@ public static class TSql
             }
             string type = MapType(string.Concat(t.Skip(i + 1).Take((eq < 0 ? j : eq) - i - 1).Select(x => x.Text)));
             var value = eq < 0 ? new List<Token> { new Token(Tk.Word, "NULL") } : Substitute(t.GetRange(eq + 1, j - eq - 1), vars);
+            if (type == "citext" && value.Count(x => !x.Blank) == 1 && value.First(x => !x.Blank).Kind == Tk.Var)
+            {
+                // A string variable set from a parameter stays untyped, so that it compares with
+                // numeric columns as SQL Server converts varchar.
+                vars[name.ToLowerInvariant()] = value;
+                i = j + 1;
+                continue;
+            }
             var lexed = new List<Token> { new Token(Tk.Word, "CAST(") };
             foreach (var v in value) { lexed.Add(v); lexed.Add(new Token(Tk.Space, " ")); }
             lexed.Add(new Token(Tk.Word, " AS " + type + ")"));

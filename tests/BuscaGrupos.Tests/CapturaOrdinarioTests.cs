@@ -1,74 +1,197 @@
 using System;
 using System.Data;
+using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
 using Xunit;
 
 namespace BuscaGrupos.Tests
 {
+    /// <summary>Captura de calificaciones ordinarias (FCCalifOrdinarios) del grupo del escenario.</summary>
     public class CapturaOrdinarioTests
     {
-        private static DataGridView Alumnos(Form frm) => Escenario.Campo<DataGridView>(frm, "GridViewAlumnos");
+        internal static DataGridView Alumnos(Form frm) => Escenario.Campo<DataGridView>(frm, "GridViewAlumnos");
+
+        internal static string Celda(Form frm, int fila, string columna) => Convert.ToString(Alumnos(frm).Rows[fila].Cells[columna].Value);
 
         /// <summary>Escribe en una celda y termina la edición, como al teclear la calificación.</summary>
-        private static void Teclear(Form frm, int fila, string columna, string valor)
+        internal static void Teclear(Form frm, int fila, string columna, string valor)
         {
             var g = Alumnos(frm);
             g.Rows[fila].Cells[columna].Value = valor;
             Escenario.Llamar(frm, "GridViewAlumnos_CellEndEdit", g, new DataGridViewCellEventArgs(g.Columns[columna].Index, fila));
         }
 
-        private static void Fechas(Form frm, DateTime aplicacion, DateTime entrega)
+        internal static void Publicar(Form frm, DateTime aplicacion, DateTime entrega)
         {
             Escenario.Campo<DateTimePicker>(frm, "dtFechaAplicacion").Value = aplicacion;
             Escenario.Campo<DateTimePicker>(frm, "dtPFechaEntrega").Value = entrega;
+            Escenario.Llamar(frm, "btnCapturar_Click", null, EventArgs.Empty);
         }
 
         private static FCCalifOrdinarios Abrir()
         {
             var frm = Escenario.FormOrdinario();
-            Application.ThreadException += (s, e) => Console.WriteLine("EXC " + e.Exception);
             frm.Show();
             Application.DoEvents();
             return frm;
         }
 
         [Fact]
-        public void AbrirGrupo_MuestraAlumnosParcialesYPonderaciones()
+        public void AbrirGrupo_CargaAlumnosPromediosPonderacionesYAdeudos()
         {
             Escenario.Crear(literales: false);
+            // El segundo alumno ya pagó: sus parciales retenidos se liberan al abrir.
+            Bd.Insertar("AlumnosParciales_PagosPendientes", new { clave_unica = 100002, clave_ciclo_escolar = Escenario.Ciclo, periodo = Escenario.Periodo, clave_grupo = Escenario.Grupo, clave_materia = Escenario.Materia, cve_plan_estudios = Escenario.Plan, clave_tipo_examen = 14, calificacion = "06.0" });
             using (var d = new Dialogos())
             using (var frm = Abrir())
             {
                 var g = Alumnos(frm);
-                Dump(g);
-                Console.WriteLine("MSG: " + string.Join("\n", d.Mensajes));
-                foreach (DataGridViewRow r in Escenario.Campo<DataGridView>(frm, "GridViewPorcentajes").Rows) Console.WriteLine(r.Cells[0].Value + " = " + r.Cells[1].Value);
-                foreach (DataGridViewRow r in Escenario.Campo<DataGridView>(frm, "GridViewPonderaciones").Rows) Console.WriteLine(r.Cells[0].Value + " = " + r.Cells[1].Value);
-                Assert.Equal(3, g.Rows.Count);
+                Assert.Equal(new[] { "100001", "100002", "100003" }, g.Rows.Cast<DataGridViewRow>().Select(r => r.Cells["clave_unica"].Value.ToString()));
+                Assert.Equal("09.0", Celda(frm, 0, "promedio_parciales"));
+                Assert.Equal("EO", Celda(frm, 0, "reg_adm_par"));
+                Assert.Equal("EE", Celda(frm, 2, "reg_adm_par"));
+                Assert.Equal("10", Escenario.Campo<TextBox>(frm, "txtBClases").Text);
+                // Al dar formato a la lista, el nombre del alumno con adeudo va en rojo y se muestra el aviso.
+                Assert.Equal("CRUZ DIAZ CARLOS", g.Rows[2].Cells["nombre_alumno"].FormattedValue);
+                Assert.True(Escenario.Campo<Label>(frm, "lblDEUDOR").Visible);
+                var porcentajes = Escenario.Campo<DataGridView>(frm, "GridViewPorcentajes").Rows.Cast<DataGridViewRow>()
+                    .ToDictionary(r => r.Cells[0].Value.ToString(), r => r.Cells[1].Value.ToString());
+                Assert.Equal("40%", porcentajes["Prom. Parciales"]);
+                Assert.Equal("100%", porcentajes["Total"]);
+                Assert.Equal("1/3", Escenario.Campo<DataGridView>(frm, "GridViewPonderaciones").Rows[0].Cells["ponderacion"].Value);
+                Assert.Equal(0, Convert.ToInt32(Bd.Escalar("SELECT COUNT(*) FROM dbo.AlumnosParciales_PagosPendientes WHERE clave_unica = 100002")));
+                Assert.Equal("06.0", Bd.Escalar("SELECT calificacion FROM dbo.AlumnosParciales WHERE clave_unica = 100002 AND clave_tipo_examen = 14"));
             }
         }
 
         [Fact]
-        public void TeclearYPublicar()
+        public void TeclearCalificacion_LaNormalizaYRecalculaElFinal()
         {
             Escenario.Crear(literales: false);
             using (var d = new Dialogos())
             using (var frm = Abrir())
             {
                 Teclear(frm, 0, "examen_ordinario", "8");
+                Assert.Equal("08.0", Celda(frm, 0, "examen_ordinario"));
+                Assert.Equal("08.4", Celda(frm, 0, "ordinario"));
                 Teclear(frm, 1, "examen_ordinario", "6.55");
-                Teclear(frm, 1, "examen_ordinario", "11");
-                Dump(Alumnos(frm));
-                Fechas(frm, DateTime.Today, DateTime.Today);
-                Escenario.Llamar(frm, "btnCapturar_Click", null, EventArgs.Empty);
-                Console.WriteLine("MSG: " + string.Join("\n", d.Mensajes));
-                foreach (var t in new[] { "Kardex", "Kardex_PagosPendientes", "AlumnosParciales", "AlumnosParciales_PagosPendientes" })
+                Assert.Equal("06.5", Celda(frm, 1, "examen_ordinario"));
+                Assert.Equal("06.7", Celda(frm, 1, "ordinario"));
+                Assert.Equal("EO", Celda(frm, 1, "reg_adm_ord"));
+
+                Teclear(frm, 0, "examen_ordinario", "11");
+                Assert.Equal("", Celda(frm, 0, "examen_ordinario"));
+                Assert.Contains(d.Mensajes, m => m.StartsWith("Por favor, ingrese una calificacion valida"));
+            }
+        }
+
+        [Fact]
+        public void Publicar_GuardaKardexYParcialesEnLaTablaDeSuPago()
+        {
+            Escenario.Crear(literales: false);
+            Escenario.Kardex(100001, 2, "07.0", 2, "A");
+            using (var d = new Dialogos())
+            using (var frm = Abrir())
+            {
+                Teclear(frm, 0, "examen_ordinario", "8");
+                Publicar(frm, DateTime.Today, DateTime.Today);
+                Assert.Contains(d.Mensajes, m => m.StartsWith("Las calificaciones se han guardado correctamente"));
+
+                DataTable k = Bd.Consultar("SELECT clave_unica, calificacion, estado_materia FROM dbo.Kardex WHERE clave_tipo_examen = 1");
+                Assert.Single(k.Rows);
+                Assert.Equal("08.4", k.Rows[0]["calificacion"]);
+                Assert.Equal("A", k.Rows[0]["estado_materia"]);
+                // Quien ahora aprueba el ordinario deja de tener extraordinario.
+                Assert.Equal(0, Convert.ToInt32(Bd.Escalar("SELECT COUNT(*) FROM dbo.Kardex WHERE clave_tipo_examen = 2")));
+                Assert.Equal("08.0", Bd.Escalar("SELECT calificacion FROM dbo.AlumnosParciales WHERE clave_unica = 100001 AND clave_tipo_examen = 10"));
+                // El alumno con adeudo queda en las tablas de pagos pendientes.
+                Assert.Equal("SD", Bd.Escalar("SELECT calificacion FROM dbo.Kardex_PagosPendientes WHERE clave_unica = 100003 AND clave_tipo_examen = 1"));
+                Assert.Equal("05.0", Bd.Escalar("SELECT calificacion FROM dbo.AlumnosParciales_PagosPendientes WHERE clave_unica = 100003 AND clave_tipo_examen = 9"));
+            }
+        }
+
+        [Fact]
+        public void BorrarCalificacionDeAlumnoConAdeudo_LaQuitaDePagosPendientes()
+        {
+            Escenario.Crear(literales: false, pf: 20, eo: 40);
+            // BERTA deja de estar al corriente.
+            Bd.Ejecutar("UPDATE dbo.AlumnosPagos SET pagos_al_corriente = @no WHERE clave_unica = 100002", ("@no", false));
+            using (var d = new Dialogos())
+            {
+                using (var frm = Abrir())
                 {
-                    Console.WriteLine("== " + t);
-                    foreach (DataRow r in Bd.Consultar("SELECT * FROM dbo." + t + " WHERE clave_tipo_examen <> 8").Rows)
-                        Console.WriteLine(string.Join(" | ", r.ItemArray));
+                    Teclear(frm, 1, "proyecto_final", "9");
+                    Teclear(frm, 1, "examen_ordinario", "8");
+                    Publicar(frm, DateTime.Today, DateTime.Today);
                 }
+                Assert.Equal("09.0", Bd.Escalar("SELECT calificacion FROM dbo.AlumnosParciales_PagosPendientes WHERE clave_unica = 100002 AND clave_tipo_examen = 16"));
+                using (var frm = Abrir())
+                {
+                    // El proyecto final se lee de vuelta del tipo con que se guardó.
+                    Assert.Equal("09.0", Celda(frm, 1, "proyecto_final"));
+                    Alumnos(frm).Rows[1].Cells["proyecto_final"].Value = "";
+                    Publicar(frm, DateTime.Today, DateTime.Today);
+                }
+                Assert.Equal(0, Convert.ToInt32(Bd.Escalar("SELECT COUNT(*) FROM dbo.AlumnosParciales_PagosPendientes WHERE clave_unica = 100002 AND clave_tipo_examen = 16")));
+            }
+        }
+
+        [Fact]
+        public void Publicar_SinFechaOConFechaFueraDelCalendario_AvisaYNoGuarda()
+        {
+            Escenario.Crear(literales: false);
+            using (var d = new Dialogos())
+            using (var frm = Abrir())
+            {
+                Teclear(frm, 0, "examen_ordinario", "8");
+                Escenario.Llamar(frm, "btnCapturar_Click", null, EventArgs.Empty);
+                Assert.StartsWith("Debe ingresar una fecha válida en el campo Fecha de Aplicación", d.Mensajes.Last());
+                Publicar(frm, DateTime.Today.AddDays(30), DateTime.Today.AddDays(30));
+                Assert.StartsWith("La fecha de aplicación del examen, debe estar dentro del rango", d.Mensajes.Last());
+                Publicar(frm, DateTime.Today, DateTime.Today.AddDays(-1));
+                Assert.StartsWith("La fecha de entrega de calificaciones del examen, debe ser igual o mayor", d.Mensajes.Last());
+                Assert.Equal(0, Convert.ToInt32(Bd.Escalar("SELECT COUNT(*) FROM dbo.Kardex")));
+            }
+        }
+
+        [Fact]
+        public void MostrarParciales_AlternaLasColumnasDeLosParcialesDeLaMateria()
+        {
+            Escenario.Crear();
+            using (var d = new Dialogos())
+            using (var frm = Abrir())
+            {
+                var g = Alumnos(frm);
+                Assert.False(g.Columns["parcial_1"].Visible);
+                Escenario.Llamar(frm, "BtnMParciales_Click", null, EventArgs.Empty);
+                Assert.True(g.Columns["parcial_3"].Visible);
+                Assert.False(g.Columns["parcial_4"].Visible);
+                Assert.Equal("07.0", Celda(frm, 1, "parcial_2"));
+                Escenario.Llamar(frm, "BtnMParciales_Click", null, EventArgs.Empty);
+                Assert.False(g.Columns["parcial_1"].Visible);
+            }
+        }
+
+        [Fact]
+        public void PasarSobreElLaboratorio_MuestraElDetalleDeSusPracticas()
+        {
+            Escenario.Crear(pp: 40, eo: 40, lp: 20, tp: true);
+            Bd.Insertar("MateriasxPlanEstudio", new { clave_materia = 1235, clave_plan_estudios = Escenario.Plan, clave_carrera = Escenario.Carrera, clave_tipo = 2, modular = false, numero_parciales = 1, acepta_literales = false, numero_examenes = 1 });
+            Bd.Insertar("MateriasDetalleLaboratorio", new { clave_materia = Escenario.Materia, clave_carrera = Escenario.Carrera, clave_plan_estudios = Escenario.Plan, clave_laboratorio = 1235 });
+            Bd.Insertar("AlumnosInscripciones", new { clave_unica = 100001, clave_ciclo_escolar = Escenario.Ciclo, periodo = Escenario.Periodo, clave_materia = 1235, clave_grupo = "101", cve_plan_estudios = Escenario.Plan, cve_carrera = Escenario.Carrera, num_oportunidad = 1, id_tipo_modalidad = 1, activo = 1, generacion = 2024 });
+            Bd.Insertar("AlumnosParciales", new { clave_unica = 100001, clave_ciclo_escolar = Escenario.Ciclo, periodo = Escenario.Periodo, clave_grupo = "101", clave_materia = 1235, cve_plan_estudios = Escenario.Plan, clave_tipo_examen = 8, numero_parcial = 1, calificacion = "08.0", numero_clases = 10, numero_faltas = 2, id_modalidad_sd = 1 });
+            using (var d = new Dialogos())
+            using (var frm = Abrir())
+            {
+                var g = Alumnos(frm);
+                var detalle = Escenario.Campo<TextBox>(frm, "txtDetalles");
+                Assert.False(detalle.Visible);
+                Escenario.Llamar(frm, "GridViewAlumnos_CellMouseEnter", g, new DataGridViewCellEventArgs(g.Columns["laboratorio_practica"].Index, 0));
+                Assert.True(detalle.Visible);
+                Assert.StartsWith("Lab:1235 - 08.0 - Cl: 10 - (A: 8 F: 2)", detalle.Text);
+                Escenario.Llamar(frm, "GridViewAlumnos_MouseLeave", g, EventArgs.Empty);
+                Assert.False(detalle.Visible);
             }
         }
 
@@ -77,6 +200,22 @@ namespace BuscaGrupos.Tests
             Console.WriteLine(string.Join(",", g.Columns.Cast<DataGridViewColumn>().Where(c => c.Visible).Select(c => c.Name)));
             foreach (DataGridViewRow r in g.Rows)
                 Console.WriteLine(string.Join(" | ", g.Columns.Cast<DataGridViewColumn>().Where(c => c.Visible).Select(c => r.Cells[c.Index].Value)));
+        }
+
+        [Fact]
+        public void Salir_PideConfirmacion()
+        {
+            Escenario.Crear();
+            using (var d = new Dialogos(DialogResult.No))
+            using (var frm = Abrir())
+            {
+                Escenario.Llamar(frm, "btnRegresar_Click", null, EventArgs.Empty);
+                Assert.False(frm.IsDisposed);
+                d.Respuesta = DialogResult.Yes;
+                Escenario.Llamar(frm, "btnRegresar_Click", null, EventArgs.Empty);
+                Assert.Equal("¿Está seguro que desea SALIR? | AVISO", d.Mensajes.Last());
+                Assert.True(frm.IsDisposed);
+            }
         }
     }
 }

@@ -16,11 +16,15 @@ namespace BuscaGrupos.Tests
         private readonly Timer _timer = new Timer { Interval = 50 };
         private readonly Func<Form, bool> _contestar;
 
+        /// <summary>Respuesta a las preguntas Sí/No.</summary>
+        public DialogResult Respuesta { get; set; }
+
         /// <param name="respuesta">Respuesta a las preguntas Sí/No.</param>
         /// <param name="contestar">Atiende otros diálogos; true si lo cerró.</param>
         public Dialogos(DialogResult respuesta = DialogResult.Yes, Func<Form, bool> contestar = null)
         {
             _contestar = contestar;
+            Respuesta = respuesta;
             _timer.Tick += (s, e) =>
             {
                 foreach (Form f in Application.OpenForms.Cast<Form>().ToList())
@@ -28,8 +32,9 @@ namespace BuscaGrupos.Tests
                     if (f.GetType().Name == "MessageBoxForm")
                     {
                         Mensajes.Add(TextoDe(f));
-                        bool pregunta = f.Controls.OfType<Button>().Any(b => b.DialogResult == DialogResult.Yes);
-                        f.DialogResult = pregunta ? respuesta : DialogResult.OK;
+                        var botones = f.GetType().GetField("msgbox_buttons", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(f);
+                        bool pregunta = botones != null && botones.ToString().StartsWith("YesNo");
+                        f.DialogResult = pregunta ? Respuesta : DialogResult.OK;
                         f.Close();
                     }
                     else if (f.Modal && _contestar != null && _contestar(f)) { }

@@ -28,7 +28,7 @@ namespace BuscaGrupos.Tests
         }
 
         /// <summary>Crea el grupo con sus alumnos y las calificaciones de los tres parciales.</summary>
-        public static void Crear(int numeroParciales = 3, decimal pp = 40, decimal eo = 60, decimal lp = 0, bool tp = false, bool literales = true)
+        public static void Crear(int numeroParciales = 3, decimal pp = 40, decimal eo = 60, decimal lp = 0, bool tp = false, bool literales = true, decimal pf = 0)
         {
             Bd.Limpiar();
             Bd.Insertar("Facultad", new { clave_facultad = 1, nombre_facultad = "FACULTAD DE INGENIERÍA", Logotipo = Png(Color.SteelBlue) });
@@ -54,6 +54,7 @@ namespace BuscaGrupos.Tests
                 Porcentaje_examenordinario_en_calificacion_final_ordinaria = eo,
                 Porcentaje_promedioparciales_en_calificacion_final_ordinaria = pp,
                 Porcentaje_Laboratorio_practica_en_calificacion_final_ordinaria = lp,
+                Porcentaje_proyecto_final_en_calificacion_final_ordinaria = pf,
                 utiliza_promedio_parcial = true, clave_maestra = 0, requiere_laboratorio = lp > 0,
                 captura_manual_promedio_parcial = false, requiere_eo_aprobado = false, requiere_promedio_tp = tp,
             });
