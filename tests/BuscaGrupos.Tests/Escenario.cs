@@ -83,12 +83,12 @@ namespace BuscaGrupos.Tests
         }
 
         /// <summary>Un registro de kárdex del alumno en la materia del escenario.</summary>
-        public static void Kardex(int cu, int tipo, string calificacion, int modalidad, string estado, string acta = null, string tabla = "Kardex")
+        public static void Kardex(int cu, int tipo, string calificacion, int modalidad, string estado, string acta = null, string tabla = "Kardex", DateTime? fecha = null)
         {
             Bd.Insertar(tabla, new
             {
                 clave_unica = cu, clave_materia = Materia, clave_grupo = Grupo, cve_plan_estudios = Plan, cve_carrera = Carrera,
-                periodo = Periodo, clave_ciclo_escolar = Ciclo, numero_acta = acta, fecha_acta = new DateTime(2024, 12, 9),
+                periodo = Periodo, clave_ciclo_escolar = Ciclo, numero_acta = acta, fecha_acta = fecha ?? new DateTime(2024, 12, 9),
                 estado_materia = estado, numero_oportunidad = 1, id_modalidad_sd = modalidad, clave_tipo_examen = tipo,
                 calificacion = calificacion, rpe_profesor = Rpe,
             });
