@@ -45,12 +45,17 @@ namespace BuscaGrupos.Tests
         }
 
         /// <summary>Texto del PDF final que dejó la impresión (pdftotext), o null si no hay.</summary>
-        public static string TextoPdf()
+        public static string TextoPdf() => Poppler("pdftotext", "-layout", " -");
+
+        /// <summary>Cuántas imágenes tiene el PDF final (pdfimages -list).</summary>
+        public static int ImagenesPdf() => Poppler("pdfimages", "-list", "").Split('\n').Count(l => l.Contains(" image "));
+
+        private static string Poppler(string programa, string opcion, string salida)
         {
             string pdf = Directory.GetDirectories(Path.GetTempPath(), "BuscaGrupos_*")
                 .SelectMany(d => Directory.GetFiles(d, "Reporte_*.pdf")).OrderBy(File.GetLastWriteTime).LastOrDefault();
             if (pdf == null) return null;
-            var p = Process.Start(new ProcessStartInfo("pdftotext", "-layout \"" + pdf + "\" -") { UseShellExecute = false, RedirectStandardOutput = true });
+            var p = Process.Start(new ProcessStartInfo(programa, opcion + " \"" + pdf + "\"" + salida) { UseShellExecute = false, RedirectStandardOutput = true });
             string texto = p.StandardOutput.ReadToEnd();
             p.WaitForExit();
             return texto;

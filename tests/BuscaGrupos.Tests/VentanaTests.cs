@@ -1,0 +1,132 @@
+using System;
+using System.Linq;
+using System.Windows.Forms;
+using Xunit;
+
+namespace BuscaGrupos.Tests
+{
+    /// <summary>La ventana principal: búsqueda de grupos, capacidad, número de acta, fotos y correos.</summary>
+    public class VentanaTests
+    {
+        [Fact]
+        public void BuscarGrupos_LlenaLaListaConLosDatosQueUsanLasAcciones()
+        {
+            Escenario.Crear();
+            using (var d = new Dialogos())
+            using (var frm = Ventana.Abrir(d))
+            {
+                var fila = Ventana.Grupos(frm).Rows.Cast<DataGridViewRow>().Single();
+                Assert.Equal("CÁLCULO I", fila.Cells["colMateria"].Value);
+                Assert.Equal("ING - 001", fila.Cells["colGrupo"].Value);
+                Assert.Equal("JUAN PÉREZ LÓPEZ (5001)", fila.Cells["colProfesor"].Value);
+                Assert.Equal("001", fila.Cells["hid_clave_grupo"].Value);
+                Assert.Equal(40m, fila.Cells["hid_PP"].Value);
+                Assert.Equal(3, fila.Cells["colParciales"].Value);
+                Assert.False(Ventana.Grupos(frm).Columns["hid_clave_materia"].Visible);
+
+                ((ComboBox)Ventana.Control("cmbPeriodo", frm)).SelectedItem = "S2";
+                Ventana.Boton(frm, "Buscar grupos");
+                Assert.Equal(0, Ventana.Grupos(frm).Rows.Count);
+                Assert.Equal("No hay grupos en el ciclo 2024-2025 periodo S2. | BuscaGrupos", d.Mensajes.Last());
+                Ventana.Boton(frm, "Capturar ordinario");
+                Assert.Equal("Seleccione un grupo. | BuscaGrupos", d.Mensajes.Last());
+            }
+        }
+
+        [Fact]
+        public void CapacidadDelGrupo_GuardaYMuestraLaNueva()
+        {
+            Escenario.Crear();
+            Func<Form, bool> capturar = f =>
+            {
+                if (!(f is FrmAsignacionCapacidad)) return false;
+                foreach (var (caja, digito) in new[] { ("txtI1", "2"), ("txtI2", "5"), ("txtT1", "3"), ("txtT2", "8") })
+                    Escenario.Campo<TextBox>(f, caja).Text = digito;
+                Escenario.Llamar(f, "GuardarYCerrar");
+                return true;
+            };
+            using (var d = new Dialogos(contestar: capturar))
+            using (var frm = Ventana.Abrir(d))
+            {
+                Ventana.Seleccionar(frm, 0);
+                Ventana.Boton(frm, "Capacidad del grupo");
+                Assert.Equal(25, Ventana.Grupos(frm).Rows[0].Cells["colCapIntermedia"].Value);
+                Assert.Equal(38, Ventana.Grupos(frm).Rows[0].Cells["colCapacidad"].Value);
+            }
+            var pmh = Bd.Consultar("SELECT capacidad_intermedia, capacidad FROM dbo.ProfesoresMateriasHorario").Rows[0];
+            Assert.Equal(25, pmh["capacidad_intermedia"]);
+            Assert.Equal(38, pmh["capacidad"]);
+        }
+
+        [Fact]
+        public void NumeroDeActa_SeGuardaEnElKardexDelTipoElegido()
+        {
+            Escenario.Crear();
+            Escenario.Kardex(100001, 1, "08.5", 1, "A");
+            Escenario.Kardex(100002, 2, "07.0", 2, "A");
+            Func<Form, bool> capturar = f =>
+            {
+                if (!(f is FrmCapturaActa)) return false;
+                f.Controls.OfType<TextBox>().Single().Text = "E512";
+                f.Controls.OfType<Button>().First().PerformClick();
+                return true;
+            };
+            using (var d = new Dialogos(contestar: capturar))
+            using (var frm = Ventana.Abrir(d))
+            {
+                Ventana.Seleccionar(frm, 0);
+                ((ComboBox)Ventana.Control("cmbTipoActa", frm)).SelectedIndex = 1;
+                Ventana.Boton(frm, "Número de acta");
+                Assert.Equal("Acta guardada. | BuscaGrupos", d.Mensajes.Last());
+            }
+            Assert.Equal("E512", Bd.Escalar("SELECT numero_acta FROM dbo.Kardex WHERE clave_tipo_examen = 2"));
+            Assert.Equal(DBNull.Value, Bd.Escalar("SELECT numero_acta FROM dbo.Kardex WHERE clave_tipo_examen = 1"));
+        }
+
+        [Fact]
+        public void HojaDeFotografias_CincoAlumnosPorRenglonConSusFotos()
+        {
+            Escenario.Crear();
+            Ventana.BorrarPdfs();
+            using (var d = new Dialogos())
+            using (var frm = Ventana.Abrir(d))
+            {
+                Ventana.Seleccionar(frm, 0);
+                Ventana.Boton(frm, "Fotografías");
+                string texto = Ventana.TextoPdf();
+                Assert.Contains("ReportFotografias", texto);
+                Assert.Contains("nombre_alumno1: 100001 - ALVAREZ BETA ANA", texto);
+                Assert.Contains("nombre_alumno3: 100003 - CRUZ DIAZ CARLOS", texto);
+                Assert.Equal(3, Ventana.ImagenesPdf());
+
+                Bd.Ejecutar("DELETE FROM dbo.AlumnosInscripciones");
+                Ventana.Boton(frm, "Fotografías");
+                Assert.Equal("El grupo no tiene alumnos. | BuscaGrupos", d.Mensajes.Last());
+            }
+        }
+
+        [Fact]
+        public void ListaDeCorreos_AlumnosActivosNumeradosEntreGrupos()
+        {
+            Escenario.Crear();
+            Bd.Insertar("ProfesoresMateriasHorario", new
+            {
+                clave_ciclo_escolar = Escenario.Ciclo, periodo = Escenario.Periodo, clave_materia = Escenario.Materia, clave_grupo = "002",
+                rpe_profesor = Escenario.Rpe, clave_plan_estudios = Escenario.Plan, clave_carrera = Escenario.Carrera, nivel = 1, clave_habitat = "ING",
+            });
+            Bd.Ejecutar("UPDATE dbo.AlumnosInscripciones SET clave_grupo = '002' WHERE clave_unica = 100003");
+            Bd.Ejecutar("UPDATE dbo.AlumnosCarreras SET activo = @no WHERE clave_unica = 100002", ("@no", false));
+            Ventana.BorrarPdfs();
+            using (var d = new Dialogos())
+            using (var frm = Ventana.Abrir(d))
+            {
+                Ventana.Seleccionar(frm, 0, 1);
+                Ventana.Boton(frm, "Correos");
+                string texto = Ventana.TextoPdf();
+                Assert.Matches(@"id: 1\s+nombre_materia: CÁLCULO I\s+clave_grupo: 001\s+clave_unica: 100001\s+nombre_alumno: ALVAREZ BETA ANA\s+correo_jalvivio:\s+a100001@alumnos\.mx", texto);
+                Assert.Matches(@"id: 2\s+nombre_materia: CÁLCULO I\s+clave_grupo: 002\s+clave_unica: 100003", texto);
+                Assert.DoesNotContain("BRAVO", texto);
+            }
+        }
+    }
+}
