@@ -18,7 +18,7 @@ bash stubs/SqlServer/start.sh
 
 export LANG=es_MX.UTF-8
 set +e
-dotnet test tests/BuscaGrupos.Tests 2>&1 | tee /tmp/buscagrupos-tests.log
+DOTNET_CLI_UI_LANGUAGE=en dotnet test tests/BuscaGrupos.Tests 2>&1 | tee /tmp/buscagrupos-tests.log
 status=${PIPESTATUS[0]}
 set -e
 line=$(grep -E "(Passed|Failed)! +- Failed: +[0-9]+, Passed: +[0-9]+" /tmp/buscagrupos-tests.log | tail -1 || true)

@@ -195,13 +195,6 @@ namespace BuscaGrupos.Tests
             }
         }
 
-        internal static void Dump(DataGridView g)
-        {
-            Console.WriteLine(string.Join(",", g.Columns.Cast<DataGridViewColumn>().Where(c => c.Visible).Select(c => c.Name)));
-            foreach (DataGridViewRow r in g.Rows)
-                Console.WriteLine(string.Join(" | ", g.Columns.Cast<DataGridViewColumn>().Where(c => c.Visible).Select(c => r.Cells[c.Index].Value)));
-        }
-
         [Fact]
         public void Salir_PideConfirmacion()
         {

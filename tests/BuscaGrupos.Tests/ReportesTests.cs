@@ -91,7 +91,7 @@ namespace BuscaGrupos.Tests
                 int t = tipo;
                 string texto = Imprimir("Imprimir acta", f => ((ComboBox)Ventana.Control("cmbTipoActa", f)).SelectedIndex = t - 1);
                 Assert.Contains("Acta del Examen " + examenes[t - 1], texto);
-                Assert.Contains("Efectuado el día " + fechas[t - 1], texto);
+                Assert.Contains("Efectuado el día " + fechas[t - 1], System.Text.RegularExpressions.Regex.Replace(texto, @"\s+", " "));
                 Assert.Contains("Damos Fe", texto);
                 if (t == 2) Assert.Matches(@"1\s+100002\s+BRAVO CASAS BERTA\s+07\.0\s+EE\s+Aprobado", Linea(texto, "BRAVO"));
             }

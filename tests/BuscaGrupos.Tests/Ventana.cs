@@ -47,6 +47,9 @@ namespace BuscaGrupos.Tests
         /// <summary>Texto del PDF final que dejó la impresión (pdftotext), o null si no hay.</summary>
         public static string TextoPdf() => Poppler("pdftotext", "-layout", " -");
 
+        /// <summary>El texto del PDF en un renglón, con los espacios y saltos de línea reducidos a uno.</summary>
+        public static string TextoPdfPlano() => System.Text.RegularExpressions.Regex.Replace(TextoPdf() ?? "", @"\s+", " ");
+
         /// <summary>Cuántas imágenes tiene el PDF final (pdfimages -list).</summary>
         public static int ImagenesPdf() => Poppler("pdfimages", "-list", "").Split('\n').Count(l => l.Contains(" image "));
 

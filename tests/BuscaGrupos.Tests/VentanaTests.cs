@@ -93,7 +93,7 @@ namespace BuscaGrupos.Tests
             {
                 Ventana.Seleccionar(frm, 0);
                 Ventana.Boton(frm, "Fotografías");
-                string texto = Ventana.TextoPdf();
+                string texto = Ventana.TextoPdfPlano();
                 Assert.Contains("ReportFotografias", texto);
                 Assert.Contains("nombre_alumno1: 100001 - ALVAREZ BETA ANA", texto);
                 Assert.Contains("nombre_alumno3: 100003 - CRUZ DIAZ CARLOS", texto);
@@ -122,9 +122,9 @@ namespace BuscaGrupos.Tests
             {
                 Ventana.Seleccionar(frm, 0, 1);
                 Ventana.Boton(frm, "Correos");
-                string texto = Ventana.TextoPdf();
-                Assert.Matches(@"id: 1\s+nombre_materia: CÁLCULO I\s+clave_grupo: 001\s+clave_unica: 100001\s+nombre_alumno: ALVAREZ BETA ANA\s+correo_jalvivio:\s+a100001@alumnos\.mx", texto);
-                Assert.Matches(@"id: 2\s+nombre_materia: CÁLCULO I\s+clave_grupo: 002\s+clave_unica: 100003", texto);
+                string texto = Ventana.TextoPdfPlano();
+                Assert.Contains("id: 1 nombre_materia: CÁLCULO I clave_grupo: 001 clave_unica: 100001 nombre_alumno: ALVAREZ BETA ANA correo_jalvivio: a100001@alumnos.mx", texto);
+                Assert.Contains("id: 2 nombre_materia: CÁLCULO I clave_grupo: 002 clave_unica: 100003", texto);
                 Assert.DoesNotContain("BRAVO", texto);
             }
         }
