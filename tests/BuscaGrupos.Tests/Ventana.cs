@@ -45,7 +45,7 @@ namespace BuscaGrupos.Tests
         }
 
         /// <summary>Texto del PDF final que dejó la impresión (pdftotext), o null si no hay.</summary>
-        public static string TextoPdf() => Poppler("pdftotext", "-layout", " -");
+        public static string TextoPdf() => Poppler("pdftotext", "-enc UTF-8 -layout", " -");
 
         /// <summary>El texto del PDF en un renglón, con los espacios y saltos de línea reducidos a uno.</summary>
         public static string TextoPdfPlano() => System.Text.RegularExpressions.Regex.Replace(TextoPdf() ?? "", @"\s+", " ");
@@ -58,7 +58,7 @@ namespace BuscaGrupos.Tests
             string pdf = Directory.GetDirectories(Path.GetTempPath(), "BuscaGrupos_*")
                 .SelectMany(d => Directory.GetFiles(d, "Reporte_*.pdf")).OrderBy(File.GetLastWriteTime).LastOrDefault();
             if (pdf == null) return null;
-            var p = Process.Start(new ProcessStartInfo(programa, opcion + " \"" + pdf + "\"" + salida) { UseShellExecute = false, RedirectStandardOutput = true });
+            var p = Process.Start(new ProcessStartInfo(programa, opcion + " \"" + pdf + "\"" + salida) { UseShellExecute = false, RedirectStandardOutput = true, StandardOutputEncoding = System.Text.Encoding.UTF8 });
             string texto = p.StandardOutput.ReadToEnd();
             p.WaitForExit();
             return texto;
