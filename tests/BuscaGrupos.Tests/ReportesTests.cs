@@ -28,7 +28,7 @@ namespace BuscaGrupos.Tests
         private static string Imprimir(string boton, Action<FrmBuscaGrupos> preparar = null)
         {
             using (var d = new Dialogos())
-            using (var frm = Ventana.Abrir(d))
+            using (var frm = Ventana.Abrir())
             {
                 Ventana.Seleccionar(frm, 0);
                 preparar?.Invoke(frm);
@@ -112,7 +112,7 @@ namespace BuscaGrupos.Tests
         {
             Crear();
             using (var d = new Dialogos())
-            using (var frm = Ventana.Abrir(d))
+            using (var frm = Ventana.Abrir())
             {
                 var gestor = new GestorReportesBG(Bd.Cadena, "F", "", "", new DataTable(), new DataTable());
                 Assert.Null(gestor.ImprimirOrdinario(new List<DataGridViewRow>(), Escenario.Ciclo, Escenario.Periodo, false));

@@ -9,7 +9,7 @@ namespace BuscaGrupos.Tests
     /// <summary>La ventana principal con los grupos del escenario buscados, y los PDF que deja.</summary>
     public static class Ventana
     {
-        public static FrmBuscaGrupos Abrir(Dialogos d)
+        public static FrmBuscaGrupos Abrir()
         {
             var frm = new FrmBuscaGrupos(Bd.Cadena);
             frm.Show();

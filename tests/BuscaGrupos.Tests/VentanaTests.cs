@@ -13,7 +13,7 @@ namespace BuscaGrupos.Tests
         {
             Escenario.Crear();
             using (var d = new Dialogos())
-            using (var frm = Ventana.Abrir(d))
+            using (var frm = Ventana.Abrir())
             {
                 var fila = Ventana.Grupos(frm).Rows.Cast<DataGridViewRow>().Single();
                 Assert.Equal("CÁLCULO I", fila.Cells["colMateria"].Value);
@@ -46,7 +46,7 @@ namespace BuscaGrupos.Tests
                 return true;
             };
             using (var d = new Dialogos(contestar: capturar))
-            using (var frm = Ventana.Abrir(d))
+            using (var frm = Ventana.Abrir())
             {
                 Ventana.Seleccionar(frm, 0);
                 Ventana.Boton(frm, "Capacidad del grupo");
@@ -72,7 +72,7 @@ namespace BuscaGrupos.Tests
                 return true;
             };
             using (var d = new Dialogos(contestar: capturar))
-            using (var frm = Ventana.Abrir(d))
+            using (var frm = Ventana.Abrir())
             {
                 Ventana.Seleccionar(frm, 0);
                 ((ComboBox)Ventana.Control("cmbTipoActa", frm)).SelectedIndex = 1;
@@ -89,7 +89,7 @@ namespace BuscaGrupos.Tests
             Escenario.Crear();
             Ventana.BorrarPdfs();
             using (var d = new Dialogos())
-            using (var frm = Ventana.Abrir(d))
+            using (var frm = Ventana.Abrir())
             {
                 Ventana.Seleccionar(frm, 0);
                 Ventana.Boton(frm, "Fotografías");
@@ -118,7 +118,7 @@ namespace BuscaGrupos.Tests
             Bd.Ejecutar("UPDATE dbo.AlumnosCarreras SET activo = @no WHERE clave_unica = 100002", ("@no", false));
             Ventana.BorrarPdfs();
             using (var d = new Dialogos())
-            using (var frm = Ventana.Abrir(d))
+            using (var frm = Ventana.Abrir())
             {
                 Ventana.Seleccionar(frm, 0, 1);
                 Ventana.Boton(frm, "Correos");
