@@ -3,6 +3,7 @@ using System.Data;
 using System.Windows.Forms;
 using System.Data.SqlClient;
 using System.Drawing;
+using Microsoft.Reporting.WinForms;
 
 namespace BuscaGrupos
 {

@@ -357,7 +357,9 @@ ORDER BY m.nombre_materia, pmh.clave_grupo";
             DataGridViewRow f = GrupoSeleccionado();
             if (f == null) return;
             var filas = new List<DataGridViewRow> { f };
-            DataTable dt = new GestorReportesDatos(cadenaConexion).CargarDetalleDesdeBaseDeDatos(filas, Ciclo, Periodo, null, null, false, chkValidaPagos.Checked);
+            // Con el tipo de examen del ordinario: la consulta trae todas las columnas del grupo, y la
+            // calificación solicitada que añade queda oculta.
+            DataTable dt = new GestorReportesDatos(cadenaConexion).CargarDetalleDesdeBaseDeDatos(filas, Ciclo, Periodo, null, 1, false, chkValidaPagos.Checked);
 
             using (var frm = new Form { Text = "Lista completa - " + Celda(f, "colMateria"), Size = new Size(1000, 500), StartPosition = FormStartPosition.CenterParent })
             {

@@ -5,7 +5,7 @@ set -euo pipefail
 cd "$(dirname "$0")/.."
 export DEBIAN_FRONTEND=noninteractive
 need=""
-for p in mono-complete xvfb libgdiplus fonts-liberation postgresql-15 imagemagick poppler-utils; do
+for p in mono-complete xvfb libgdiplus fonts-liberation postgresql-15 poppler-utils; do
     dpkg -s "$p" >/dev/null 2>&1 || need="$need $p"
 done
 if [ -n "$need" ]; then apt-get update -qq && apt-get install -y -qq $need >/dev/null; fi

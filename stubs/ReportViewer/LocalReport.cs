@@ -108,8 +108,13 @@ namespace Microsoft.Reporting.WinForms
                     double x = margen;
                     foreach (byte[] img in imagenes)
                     {
-                        using (var ms = new MemoryStream(img))
+                        // Through System.Drawing to a true-colour PNG: PDFsharp takes pictures with the
+                        // same pixel indices as one image, whatever their colour tables.
+                        using (var original = System.Drawing.Image.FromStream(new MemoryStream(img)))
+                        using (var color = new System.Drawing.Bitmap(original))
+                        using (var ms = new MemoryStream())
                         {
+                            color.Save(ms, System.Drawing.Imaging.ImageFormat.Png);
                             XImage imagen = XImage.FromStream(ms);
                             g.DrawImage(imagen, x, y + 2, foto * imagen.PixelWidth / Math.Max(imagen.PixelWidth, imagen.PixelHeight),
                                 foto * imagen.PixelHeight / Math.Max(imagen.PixelWidth, imagen.PixelHeight));

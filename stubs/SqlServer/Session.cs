@@ -245,7 +245,14 @@ public sealed class Session
                 using var reader = cmd.ExecuteReader();
                 if (reader.FieldCount == 0)
                 {
-                    w.Done(done, 0x11, reader.RecordsAffected);
+                    // INSERT, DELETE and UPDATE carry their own command code, so that the client counts their rows.
+#pragma warning disable CS0618 // Statements is the statement type of a plain command (not a DbBatch).
+                    int command = reader.Statements[0].StatementType switch
+#pragma warning restore CS0618
+                    {
+                        StatementType.Insert => 0xC3, StatementType.Delete => 0xC4, StatementType.Update => 0xC5, _ => 0xC1,
+                    };
+                    w.Done(done, 0x11, reader.RecordsAffected, command);
                     return;
                 }
                 WriteResult(w, reader, spell, done);

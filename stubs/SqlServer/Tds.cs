@@ -302,7 +302,8 @@ public sealed class TdsWriter
         Bytes(b);
     }
 
-    public void Done(byte token, int status, long rows) { Byte(token); UShort(status); UShort(0xC1); ULong((ulong)rows); }
+    /// <summary>A DONE token; command is the statement's TDS command code (0xC1 SELECT).</summary>
+    public void Done(byte token, int status, long rows, int command = 0xC1) { Byte(token); UShort(status); UShort(command); ULong((ulong)rows); }
 
     public void Error(string message)
     {

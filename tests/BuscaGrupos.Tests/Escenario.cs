@@ -15,13 +15,15 @@ namespace BuscaGrupos.Tests
         public const int Materia = 1234, Plan = 2010, Rpe = 5001;
         public static readonly int[] Alumnos = { 100001, 100002, 100003 };
 
+        /// <summary>Una imagen de un color con tabla de colores: todas tienen los mismos índices de pixel.</summary>
         public static byte[] Png(Color color)
         {
-            using (var bmp = new Bitmap(30, 40))
-            using (var g = Graphics.FromImage(bmp))
+            using (var bmp = new Bitmap(30, 40, PixelFormat.Format8bppIndexed))
             using (var ms = new MemoryStream())
             {
-                g.Clear(color);
+                ColorPalette paleta = bmp.Palette;
+                paleta.Entries[0] = color;
+                bmp.Palette = paleta;
                 bmp.Save(ms, ImageFormat.Png);
                 return ms.ToArray();
             }

@@ -50,8 +50,10 @@ namespace BuscaGrupos.Tests
         /// <summary>El texto del PDF en un renglón, con los espacios y saltos de línea reducidos a uno.</summary>
         public static string TextoPdfPlano() => System.Text.RegularExpressions.Regex.Replace(TextoPdf() ?? "", @"\s+", " ");
 
-        /// <summary>Cuántas imágenes tiene el PDF final (pdfimages -list).</summary>
-        public static int ImagenesPdf() => Poppler("pdfimages", "-list", "").Split('\n').Count(l => l.Contains(" image "));
+        /// <summary>Cuántas imágenes distintas (objetos) dibuja el PDF final (pdfimages -list).</summary>
+        public static int ImagenesPdf() => Poppler("pdfimages", "-list", "").Split('\n')
+            .Select(l => l.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries)).Where(c => c.Length > 10 && c[2] == "image")
+            .Select(c => c[10]).Distinct().Count();
 
         private static string Poppler(string programa, string opcion, string salida)
         {

@@ -78,15 +78,26 @@ namespace BuscaGrupos.Tests
                 ((ComboBox)Ventana.Control("cmbTipoActa", frm)).SelectedIndex = 1;
                 Ventana.Boton(frm, "Número de acta");
                 Assert.Equal("Acta guardada. | BuscaGrupos", d.Mensajes.Last());
+                // Sin calificaciones de título en el kárdex no hay dónde guardar el acta.
+                ((ComboBox)Ventana.Control("cmbTipoActa", frm)).SelectedIndex = 2;
+                Ventana.Boton(frm, "Número de acta");
+                Assert.Equal("El grupo no tiene calificaciones de ese examen en el kárdex. | BuscaGrupos", d.Mensajes.Last());
             }
             Assert.Equal("E512", Bd.Escalar("SELECT numero_acta FROM dbo.Kardex WHERE clave_tipo_examen = 2"));
             Assert.Equal(DBNull.Value, Bd.Escalar("SELECT numero_acta FROM dbo.Kardex WHERE clave_tipo_examen = 1"));
         }
 
         [Fact]
-        public void HojaDeFotografias_CincoAlumnosPorRenglonConSusFotos()
+        public void HojaDeFotografias_CincoAlumnosPorRenglonConSusFotosYElHorario()
         {
             Escenario.Crear();
+            // Seis alumnos: fotos de colores distintos con los mismos índices de pixel.
+            System.Drawing.Color[] colores = { System.Drawing.Color.Orange, System.Drawing.Color.Purple, System.Drawing.Color.Teal };
+            for (int i = 0; i < colores.Length; i++)
+            {
+                Bd.Insertar("Alumnos", new { clave_unica = 100004 + i, apellido_paterno = "ZETA", apellido_materno = "ZETA", nombre = "N" + i, fotografia = Escenario.Png(colores[i]) });
+                Bd.Insertar("AlumnosInscripciones", new { clave_unica = 100004 + i, clave_ciclo_escolar = Escenario.Ciclo, periodo = Escenario.Periodo, clave_materia = Escenario.Materia, clave_grupo = Escenario.Grupo });
+            }
             Ventana.BorrarPdfs();
             using (var d = new Dialogos())
             using (var frm = Ventana.Abrir())
@@ -94,10 +105,12 @@ namespace BuscaGrupos.Tests
                 Ventana.Seleccionar(frm, 0);
                 Ventana.Boton(frm, "Fotografías");
                 string texto = Ventana.TextoPdfPlano();
-                Assert.Contains("ReportFotografias", texto);
+                Assert.Contains("dias: 135 horario: 07:00-08:00 salon: A1 fecha: " + DateTime.Today.ToString("dd/MM/yyyy"), texto);
                 Assert.Contains("nombre_alumno1: 100001 - ALVAREZ BETA ANA", texto);
-                Assert.Contains("nombre_alumno3: 100003 - CRUZ DIAZ CARLOS", texto);
-                Assert.Equal(3, Ventana.ImagenesPdf());
+                Assert.Contains("nombre_alumno5: 100005 - ZETA ZETA N1", texto);
+                Assert.Contains("nombre_alumno1: 100006 - ZETA ZETA N2", texto);
+                // Cada alumno con su foto, y el logotipo.
+                Assert.Equal(7, Ventana.ImagenesPdf());
 
                 Bd.Ejecutar("DELETE FROM dbo.AlumnosInscripciones");
                 Ventana.Boton(frm, "Fotografías");
