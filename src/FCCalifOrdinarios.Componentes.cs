@@ -25,7 +25,7 @@ namespace BuscaGrupos
             this.dtFechaAplicacion = new SelectorFecha();
             this.lblNombreProfesor = new System.Windows.Forms.Label();
             this.lblNombreMateria = new System.Windows.Forms.Label();
-            this.GridViewAlumnos = new System.Windows.Forms.DataGridView();
+            this.GridViewAlumnos = new TablaCalificaciones();
             this.btnRegresar = new System.Windows.Forms.Button();
             this.txtDetalles = new System.Windows.Forms.TextBox();
             this.lblDEUDOR = new System.Windows.Forms.Label();

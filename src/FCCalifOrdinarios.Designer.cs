@@ -1299,7 +1299,7 @@ if (clave_evaluacion_ordinario != "2")
                         for (int i = 0; i <= parcialesxMateria - 1; i++)
                         {
                             if (verificaVacioRenglon(r, i + 1) != "") continue;
-                            totalFilasIncompletas++;
+                            if (!algunaIncompleta) totalFilasIncompletas++;
                             totalIncompletasFila++;
                             algunaIncompleta = true;
                         }

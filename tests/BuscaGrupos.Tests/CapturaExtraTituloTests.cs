@@ -32,8 +32,7 @@ namespace BuscaGrupos.Tests
         {
             Crear();
             Escenario.Kardex(100002, 3, "NP", 3, "R");
-            using (var d = new Dialogos())
-            using (var frm = Abrir(2))
+            var mensajes = Ventana.Capturar<FCExtraTitulo>("Capturar extraordinario", frm =>
             {
                 var g = CapturaOrdinarioTests.Alumnos(frm);
                 Assert.Equal(new[] { "100002" }, g.Rows.Cast<DataGridViewRow>().Select(r => r.Cells["clave_unica"].Value.ToString()));
@@ -41,8 +40,8 @@ namespace BuscaGrupos.Tests
                 CapturaOrdinarioTests.Teclear(frm, 0, "extra_ordinario", "7");
                 Assert.Equal("07.0", CapturaOrdinarioTests.Celda(frm, 0, "extra_ordinario"));
                 CapturaOrdinarioTests.Publicar(frm, DateTime.Today, DateTime.Today);
-                Assert.Contains(d.Mensajes, m => m.StartsWith("Las calificaciones se han guardado correctamente"));
-            }
+            });
+            Assert.Contains(mensajes, m => m.StartsWith("Las calificaciones se han guardado correctamente"));
             DataTable k = Bd.Consultar("SELECT calificacion, estado_materia FROM dbo.Kardex WHERE clave_unica = 100002 AND clave_tipo_examen = 2");
             Assert.Equal("07.0", k.Rows[0]["calificacion"]);
             Assert.Equal("A", k.Rows[0]["estado_materia"]);
@@ -56,8 +55,7 @@ namespace BuscaGrupos.Tests
             Crear();
             Escenario.Kardex(100002, 1, "SD", 3, "R");
             Bd.Ejecutar("DELETE FROM dbo.Kardex WHERE clave_unica = 100002 AND clave_tipo_examen = 1 AND id_modalidad_sd = 2");
-            using (var d = new Dialogos())
-            using (var frm = Abrir(3))
+            Ventana.Capturar<FCExtraTitulo>("Capturar título", frm =>
             {
                 var g = CapturaOrdinarioTests.Alumnos(frm);
                 Assert.Equal(new[] { "100002", "100003" }, g.Rows.Cast<DataGridViewRow>().Select(r => r.Cells["clave_unica"].Value.ToString()));
@@ -65,7 +63,7 @@ namespace BuscaGrupos.Tests
                 Assert.Equal("R-77", CapturaOrdinarioTests.Celda(frm, 1, "recibo"));
                 CapturaOrdinarioTests.Teclear(frm, 1, "titulo", "9.5");
                 CapturaOrdinarioTests.Publicar(frm, DateTime.Today, DateTime.Today);
-            }
+            });
             Assert.Equal("NP", Bd.Escalar("SELECT calificacion FROM dbo.Kardex WHERE clave_unica = 100002 AND clave_tipo_examen = 3"));
             Assert.Equal("09.5", Bd.Escalar("SELECT calificacion FROM dbo.Kardex_PagosPendientes WHERE clave_unica = 100003 AND clave_tipo_examen = 3"));
         }

@@ -14,12 +14,17 @@ namespace BuscaGrupos.Tests
 
         internal static string Celda(Form frm, int fila, string columna) => Convert.ToString(Alumnos(frm).Rows[fila].Cells[columna].Value);
 
-        /// <summary>Escribe en una celda y termina la edición, como al teclear la calificación.</summary>
+        /// <summary>
+        /// Teclea la calificación como el usuario: la celda entra en edición (el formulario deja ya en
+        /// edición la primera que se captura), el texto va al control de edición y la edición termina.
+        /// </summary>
         internal static void Teclear(Form frm, int fila, string columna, string valor)
         {
             var g = Alumnos(frm);
-            g.Rows[fila].Cells[columna].Value = valor;
-            Escenario.Llamar(frm, "GridViewAlumnos_CellEndEdit", g, new DataGridViewCellEventArgs(g.Columns[columna].Index, fila));
+            g.CurrentCell = g.Rows[fila].Cells[columna];
+            Assert.True(g.IsCurrentCellInEditMode || g.BeginEdit(true), "No se puede editar " + columna + " de la fila " + fila);
+            g.EditingControl.Text = valor;
+            g.EndEdit();
         }
 
         internal static void Publicar(Form frm, DateTime aplicacion, DateTime entrega)
@@ -91,24 +96,36 @@ namespace BuscaGrupos.Tests
         {
             Escenario.Crear(literales: false);
             Escenario.Kardex(100001, 2, "07.0", 2, "A");
-            using (var d = new Dialogos())
-            using (var frm = Abrir())
+            var mensajes = Ventana.Capturar<FCCalifOrdinarios>("Capturar ordinario", frm =>
             {
+                // La lista abre con los alumnos a la vista, sin desplazarse a lo ancho.
+                Assert.True(Alumnos(frm).Columns["nombre_alumno"].Displayed);
                 Teclear(frm, 0, "examen_ordinario", "8");
                 Publicar(frm, DateTime.Today, DateTime.Today);
-                Assert.Contains(d.Mensajes, m => m.StartsWith("Las calificaciones se han guardado correctamente"));
+            });
+            Assert.Contains(mensajes, m => m.StartsWith("Las calificaciones se han guardado correctamente"));
 
-                DataTable k = Bd.Consultar("SELECT clave_unica, calificacion, estado_materia FROM dbo.Kardex WHERE clave_tipo_examen = 1");
-                Assert.Single(k.Rows);
-                Assert.Equal("08.4", k.Rows[0]["calificacion"]);
-                Assert.Equal("A", k.Rows[0]["estado_materia"]);
-                // Quien ahora aprueba el ordinario deja de tener extraordinario.
-                Assert.Equal(0, Convert.ToInt32(Bd.Escalar("SELECT COUNT(*) FROM dbo.Kardex WHERE clave_tipo_examen = 2")));
-                Assert.Equal("08.0", Bd.Escalar("SELECT calificacion FROM dbo.AlumnosParciales WHERE clave_unica = 100001 AND clave_tipo_examen = 10"));
-                // El alumno con adeudo queda en las tablas de pagos pendientes.
-                Assert.Equal("SD", Bd.Escalar("SELECT calificacion FROM dbo.Kardex_PagosPendientes WHERE clave_unica = 100003 AND clave_tipo_examen = 1"));
-                Assert.Equal("05.0", Bd.Escalar("SELECT calificacion FROM dbo.AlumnosParciales_PagosPendientes WHERE clave_unica = 100003 AND clave_tipo_examen = 9"));
-            }
+            DataTable k = Bd.Consultar("SELECT clave_unica, calificacion, estado_materia FROM dbo.Kardex WHERE clave_tipo_examen = 1");
+            Assert.Single(k.Rows);
+            Assert.Equal("08.4", k.Rows[0]["calificacion"]);
+            Assert.Equal("A", k.Rows[0]["estado_materia"]);
+            // Quien ahora aprueba el ordinario deja de tener extraordinario.
+            Assert.Equal(0, Convert.ToInt32(Bd.Escalar("SELECT COUNT(*) FROM dbo.Kardex WHERE clave_tipo_examen = 2")));
+            Assert.Equal("08.0", Bd.Escalar("SELECT calificacion FROM dbo.AlumnosParciales WHERE clave_unica = 100001 AND clave_tipo_examen = 10"));
+            // El alumno con adeudo queda en las tablas de pagos pendientes.
+            Assert.Equal("SD", Bd.Escalar("SELECT calificacion FROM dbo.Kardex_PagosPendientes WHERE clave_unica = 100003 AND clave_tipo_examen = 1"));
+            Assert.Equal("05.0", Bd.Escalar("SELECT calificacion FROM dbo.AlumnosParciales_PagosPendientes WHERE clave_unica = 100003 AND clave_tipo_examen = 9"));
+        }
+
+        [Fact]
+        public void AlumnosSinTodosSusParciales_CadaUnoSeCuentaUnaVezEnElAviso()
+        {
+            Escenario.Crear(literales: false);
+            // ANA no tiene el tercer parcial; BERTA, ni el segundo ni el tercero.
+            Bd.Ejecutar("DELETE FROM dbo.AlumnosParciales WHERE (clave_unica = 100001 AND numero_parcial = 3) OR (clave_unica = 100002 AND numero_parcial >= 2)");
+            using (var d = new Dialogos())
+            using (var frm = Abrir())
+                Assert.Contains("Existe 2 Alumnos que no tienen calificaciones completas | Advertencia", d.Mensajes);
         }
 
         [Fact]
@@ -173,14 +190,37 @@ namespace BuscaGrupos.Tests
             }
         }
 
-        [Fact]
-        public void PasarSobreElLaboratorio_MuestraElDetalleDeSusPracticas()
+        /// <summary>Materia teórico-práctica con el laboratorio 1235, en cuyo grupo 101 está ANA con 08.0.</summary>
+        private static void CrearConLaboratorio()
         {
-            Escenario.Crear(pp: 40, eo: 40, lp: 20, tp: true);
+            Escenario.Crear(pp: 60, eo: 20, lp: 20, tp: true, literales: false);
             Bd.Insertar("MateriasxPlanEstudio", new { clave_materia = 1235, clave_plan_estudios = Escenario.Plan, clave_carrera = Escenario.Carrera, clave_tipo = 2, modular = false, numero_parciales = 1, acepta_literales = false, numero_examenes = 1 });
             Bd.Insertar("MateriasDetalleLaboratorio", new { clave_materia = Escenario.Materia, clave_carrera = Escenario.Carrera, clave_plan_estudios = Escenario.Plan, clave_laboratorio = 1235 });
             Bd.Insertar("AlumnosInscripciones", new { clave_unica = 100001, clave_ciclo_escolar = Escenario.Ciclo, periodo = Escenario.Periodo, clave_materia = 1235, clave_grupo = "101", cve_plan_estudios = Escenario.Plan, cve_carrera = Escenario.Carrera, num_oportunidad = 1, id_tipo_modalidad = 1, activo = 1, generacion = 2024 });
             Bd.Insertar("AlumnosParciales", new { clave_unica = 100001, clave_ciclo_escolar = Escenario.Ciclo, periodo = Escenario.Periodo, clave_grupo = "101", clave_materia = 1235, cve_plan_estudios = Escenario.Plan, clave_tipo_examen = 8, numero_parcial = 1, calificacion = "08.0", numero_clases = 10, numero_faltas = 2, id_modalidad_sd = 1 });
+        }
+
+        [Fact]
+        public void PublicarConLaboratorio_ActualizaSuKardexAunSinOrdinarioPrevio()
+        {
+            CrearConLaboratorio();
+            // El laboratorio ya está en el kárdex con la calificación de la lista; la teoría, aún no.
+            Bd.Insertar("Kardex", new { clave_unica = 100001, clave_materia = 1235, clave_grupo = "101", periodo = Escenario.Periodo, clave_ciclo_escolar = Escenario.Ciclo, estado_materia = "R", clave_tipo_examen = 1, calificacion = "08.0" });
+            using (var d = new Dialogos())
+            using (var frm = Abrir())
+            {
+                Teclear(frm, 0, "examen_ordinario", "9");
+                Publicar(frm, DateTime.Today, DateTime.Today);
+                Assert.Contains(d.Mensajes, m => m.StartsWith("Las calificaciones se han guardado correctamente"));
+            }
+            // El laboratorio toma el estado de la teoría aprobada.
+            Assert.Equal("A", Bd.Escalar("SELECT estado_materia FROM dbo.Kardex WHERE clave_unica = 100001 AND clave_materia = 1235"));
+        }
+
+        [Fact]
+        public void PasarSobreElLaboratorio_MuestraElDetalleDeSusPracticas()
+        {
+            CrearConLaboratorio();
             using (var d = new Dialogos())
             using (var frm = Abrir())
             {

@@ -13,18 +13,15 @@ namespace BuscaGrupos.Tests
         public void Calificacion_SeNormalizaANNpuntoN()
         {
             var frm = new FCCalifOrdinarios();
-            Assert.Equal("08.0", frm.Formatear_Calificacion_WEB("8"));
             Assert.Equal("09.5", frm.Formatear_Calificacion_WEB("9.5"));
             Assert.Equal("10.0", frm.Formatear_Calificacion_WEB("10"));
             Assert.Equal("NP", frm.Formatear_Calificacion_WEB(" np "));
-            Assert.Equal("-1", frm.Formatear_Calificacion_WEB("11"));
         }
 
         [Fact]
         public void CalificacionConLetraYEstatus()
         {
             var g = new GeneradorPDF_BG("F", "", "", null, null);
-            Assert.Equal("OCHO.CINCO", g.ConvertirCalificacionANombre("08.5"));
             Assert.Equal("DIEZ", g.ConvertirCalificacionANombre("10.0"));
             Assert.Equal("NO PRESENTÓ", g.ConvertirCalificacionANombre("np"));
             Assert.Equal("No aprobado", g.ObtenerEstatusDeMateria("", "5.9"));

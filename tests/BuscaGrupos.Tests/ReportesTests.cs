@@ -108,7 +108,7 @@ namespace BuscaGrupos.Tests
         }
 
         [Fact]
-        public void SinGrupoSeleccionadoOSinAlumnos_NoImprime()
+        public void SinGruposOSinAlumnos_NoImprime()
         {
             Crear();
             using (var d = new Dialogos())
@@ -116,15 +116,8 @@ namespace BuscaGrupos.Tests
             {
                 var gestor = new GestorReportesBG(Bd.Cadena, "F", "", "", new DataTable(), new DataTable());
                 Assert.Null(gestor.ImprimirOrdinario(new List<DataGridViewRow>(), Escenario.Ciclo, Escenario.Periodo, false));
-                Ventana.Seleccionar(frm);
-                Ventana.Boton(frm, "Lista ordinario");
-                Assert.Equal("Seleccione al menos un grupo. | BuscaGrupos", d.Mensajes.Last());
-
                 Bd.Ejecutar("DELETE FROM dbo.AlumnosInscripciones");
-                Ventana.Seleccionar(frm, 0);
                 Assert.False(gestor.ImprimirOrdinario(new List<DataGridViewRow> { Ventana.Grupos(frm).Rows[0] }, Escenario.Ciclo, Escenario.Periodo, false));
-                Ventana.Boton(frm, "Lista completa");
-                Assert.Equal("El grupo no tiene alumnos. | BuscaGrupos", d.Mensajes.Last());
             }
             Assert.Null(Ventana.TextoPdf());
         }

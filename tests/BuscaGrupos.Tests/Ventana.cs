@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
+using Xunit;
 
 namespace BuscaGrupos.Tests
 {
@@ -18,6 +19,40 @@ namespace BuscaGrupos.Tests
             ((ComboBox)Control("cmbPeriodo", frm)).SelectedItem = Escenario.Periodo;
             Boton(frm, "Buscar grupos");
             return frm;
+        }
+
+        /// <summary>
+        /// Como el usuario: selecciona el grupo en la ventana principal y pulsa el botón que abre el
+        /// formulario T; ya cargado (sin otra ventana sobre él), le aplica la acción y lo cierra.
+        /// Devuelve los mensajes que se mostraron.
+        /// </summary>
+        public static System.Collections.Generic.List<string> Capturar<T>(string boton, Action<T> accion) where T : Form
+        {
+            Exception error = null;
+            bool hecho = false;
+            using (var d = new Dialogos(contestar: f =>
+            {
+                if (!(f is T t) || hecho || Application.OpenForms[Application.OpenForms.Count - 1] != f) return false;
+                hecho = true;
+                // Fuera del Tick, para que el Timer conteste los mensajes que la acción muestre.
+                f.BeginInvoke((Action)(() =>
+                {
+                    Application.DoEvents(); // ya pintado, como lo ve el usuario
+                    try { accion(t); } catch (Exception e) { error = e; }
+                    f.Close();
+                }));
+                return true;
+            }))
+            {
+                using (var frm = Abrir())
+                {
+                    Seleccionar(frm, 0);
+                    Boton(frm, boton);
+                }
+                if (error != null) System.Runtime.ExceptionServices.ExceptionDispatchInfo.Capture(error).Throw();
+                Assert.True(hecho, boton + " no abrió " + typeof(T).Name);
+                return d.Mensajes;
+            }
         }
 
         public static Control Control(string nombre, Form frm) => frm.Controls.Find(nombre, true)[0];

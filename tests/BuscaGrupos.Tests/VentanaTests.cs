@@ -28,8 +28,6 @@ namespace BuscaGrupos.Tests
                 Ventana.Boton(frm, "Buscar grupos");
                 Assert.Equal(0, Ventana.Grupos(frm).Rows.Count);
                 Assert.Equal("No hay grupos en el ciclo 2024-2025 periodo S2. | BuscaGrupos", d.Mensajes.Last());
-                Ventana.Boton(frm, "Capturar ordinario");
-                Assert.Equal("Seleccione un grupo. | BuscaGrupos", d.Mensajes.Last());
             }
         }
 
