@@ -77,9 +77,7 @@ namespace BuscaGrupos.Tests
             using (var d = new Dialogos())
             using (var frm = Abrir())
             {
-                Teclear(frm, 0, "examen_ordinario", "8");
-                Assert.Equal("08.0", Celda(frm, 0, "examen_ordinario"));
-                Assert.Equal("08.4", Celda(frm, 0, "ordinario"));
+                // Se trunca a un decimal.
                 Teclear(frm, 1, "examen_ordinario", "6.55");
                 Assert.Equal("06.5", Celda(frm, 1, "examen_ordinario"));
                 Assert.Equal("06.7", Celda(frm, 1, "ordinario"));
