@@ -134,7 +134,10 @@ namespace BuscaGrupos
                     // decodificamos como antes
                     if (raw == "SD" || raw == "NP") val = 0m;
                     else if (raw == "AC") val = 10m;
-                    else if (!decimal.TryParse(raw, out val))
+                    else if (!decimal.TryParse(raw,
+                                  System.Globalization.NumberStyles.Any,
+                                  System.Globalization.CultureInfo.InvariantCulture,
+                                  out val))
                         continue; // saltamos si no es válido
 
                     decimal peso = Convert.ToDecimal(row["Ponderacion"]) / 100m;

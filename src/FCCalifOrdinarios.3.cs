@@ -510,8 +510,8 @@ namespace BuscaGrupos
            ═══════════════════════════════════════════════════════*/
         SELECT
             pa.Laboratorio,
-            pl.Ponderacion,
-            pl.Automatica,
+            ISNULL(pl.Ponderacion, 100) AS Ponderacion,
+            ISNULL(pl.Automatica, 1)    AS Automatica,
             lc.ClaveTipoLab,
             lc.Modular,
             lc.NumeroParcialesCfg,
@@ -523,8 +523,8 @@ namespace BuscaGrupos
             (pa.NumeroClases - pa.NumeroFaltas) AS NumeroAsistencias,
             pa.IdModalidadSd
         FROM Parciales      pa
-        JOIN LabCfg         lc ON lc.Laboratorio = pa.Laboratorio
-        JOIN PonderacionLab pl ON pl.Laboratorio = pa.Laboratorio
+        LEFT JOIN LabCfg         lc ON lc.Laboratorio = pa.Laboratorio   /* la fila 3-b no tiene lab-hijo */
+        LEFT JOIN PonderacionLab pl ON pl.Laboratorio = pa.Laboratorio
         ORDER BY pa.Laboratorio, pa.NumeroParcial;";
 
             /* ----------------------------------------------------------

@@ -211,7 +211,7 @@ namespace BuscaGrupos
                     rowView.Cells["reg_adm_ord"].Value = valorForzado;
                     rowView.Cells["reg_adm_exa_ord"].Value = valorForzado;
 
-                    registroAdmOrd = valorForzado;
+                    registroAdmOrd = registroAdmExaOrd = valorForzado;
                 }
 
                 // 3. LÓGICA DE FALTAS O LAB FORZADO
@@ -220,7 +220,7 @@ namespace BuscaGrupos
                     // Failed attendance or a forced lab sets RM on both partials and ordinary,
                     // before any status derived from the grade.
                     ForzarSD(rowView.Cells["ordinario"], true);
-                    rowView.Cells["reg_adm_ord"].Value = "RM";
+                    rowView.Cells["reg_adm_ord"].Value = registroAdmOrd = "RM";
                     rowView.Cells["reg_adm_par"].Value = "RM";
                 }
 
@@ -249,7 +249,7 @@ namespace BuscaGrupos
                 {
                     // Si no es número (SD, NA), limpiamos el reca calculado
                     // PERO ojo: si noLabFalso/LabForzado es TRUE, NO borramos nada (ahí ya se puso RM arriba)
-                    if (!noLabFalso) rowView.Cells["reg_adm_par"].Value = "";
+                    if (!noLabFalso && cumpleAsistencia != 0) rowView.Cells["reg_adm_par"].Value = "";
                 }
 
                 // G. LÓGICA MAXIMIZADORA (LA "M" GANA A TODO)
@@ -258,8 +258,8 @@ namespace BuscaGrupos
                 // IMPORTANTE: Si ya se forzó "RM" (por faltas o lab), no permitimos que baje con las notas nuevas
                 if (DebeActualizarRA(recaActual, nuevoReca))
                 {
-                    rowView.Cells["reg_adm_ord"].Value = nuevoReca;
-                    rowView.Cells["reg_adm_exa_ord"].Value = nuevoReca;
+                    rowView.Cells["reg_adm_ord"].Value = registroAdmOrd = nuevoReca;
+                    rowView.Cells["reg_adm_exa_ord"].Value = registroAdmExaOrd = nuevoReca;
                     ForzarSD(rowView.Cells["examen_ordinario"], true);
                     ForzarSD(rowView.Cells["ordinario"], true);
                 }
@@ -318,7 +318,7 @@ namespace BuscaGrupos
                 if (recaBloqueo == "EE" || recaBloqueo == "ET" || recaBloqueo == "RM")
                 {
                     ForzarSD(rowView.Cells["ordinario"], true);
-                    if (registroAdmOrd != null) rowView.Cells["reg_adm_ord"].Value = recaBloqueo;
+                    if (registroAdmOrd != null) rowView.Cells["reg_adm_ord"].Value = registroAdmOrd = recaBloqueo;
                 }
             }
 
@@ -374,17 +374,19 @@ namespace BuscaGrupos
                 // An incomplete average on a weighted subject locks all final inputs, and the
                 // finals take the partials status.
                 BloquearInputsFinales(rowView);
-                if (registroAdmExaOrd != null) registroAdmExaOrd = registroAdmPar;
-                if (registroAdmOrd != null) registroAdmOrd = registroAdmPar;
+                if (registroAdmExaOrd != null) rowView.Cells["reg_adm_exa_ord"].Value = registroAdmExaOrd = registroAdmPar;
+                if (registroAdmOrd != null) rowView.Cells["reg_adm_ord"].Value = registroAdmOrd = registroAdmPar;
             }
             else
             {
                 string recaParciales = registroAdmPar != null ? registroAdmPar.Trim().ToUpper() : "";
                 if (UsaPromParc && (recaParciales == "EE" || recaParciales == "ET"))
                 {
-                    ForzarSD(rowView.Cells["ordinario"], true);
+                    ForzarSD(rowView.Cells["examen_ordinario"], true);
                     ForzarSD(rowView.Cells["ordinario"], true);
                     SetRegAdm(ref registroAdmExaOrd, ref registroAdmOrd, recaParciales);
+                    rowView.Cells["reg_adm_exa_ord"].Value = registroAdmExaOrd;
+                    rowView.Cells["reg_adm_ord"].Value = registroAdmOrd;
                 }
                 else
                 {
@@ -422,6 +424,8 @@ namespace BuscaGrupos
                             rowView.Cells["reg_adm_exa_ord"].Value = recaCalculado;
                         if (registroAdmOrd != null && !registroAdmOrd.Equals(recaCalculado, StringComparison.OrdinalIgnoreCase))
                             rowView.Cells["reg_adm_ord"].Value = recaCalculado;
+                        // The write-back below then keeps the codes just written.
+                        SetRegAdm(ref registroAdmExaOrd, ref registroAdmOrd, recaCalculado);
 
                         // Any status other than EO stops further edits of the exam cell.
                         if (recaCalculado != "EO")
@@ -691,11 +695,10 @@ namespace BuscaGrupos
             if (usaPromParc == true && aceptaLiterales == false && (registroAdmPar == "EE" || registroAdmPar == "ET" || registroAdmPar == "RM")
                 && (bloqueoRecInc == true))
             {
-                // This branch changes only local values. Its codes are written to the cells only
-                // when a later write-back runs.
-                if (ordinario != null) ordinario = "SD";
-                if (registroAdmExaOrd != null) registroAdmExaOrd = registroAdmPar;
-                if (registroAdmOrd != null) registroAdmOrd = registroAdmPar;
+                // The ordinary takes SD and the partials status, written to the cells here.
+                if (ordinario != null) row.Cells["ordinario"].Value = ordinario = "SD";
+                if (registroAdmExaOrd != null) row.Cells["reg_adm_exa_ord"].Value = registroAdmExaOrd = registroAdmPar;
+                if (registroAdmOrd != null) row.Cells["reg_adm_ord"].Value = registroAdmOrd = registroAdmPar;
             }
             else
             {
@@ -1009,7 +1012,8 @@ namespace BuscaGrupos
                                         if (incorporacionEval == "SD" && new[] { "EE", "ET", "RM" }.Contains(registroAdmExaOrd.Trim().ToUpper()))
                                             registroAdmOrd = registroAdmExaOrd;
                                     }
-                                    ordinario = Formatear_Calificacion_WEB(califOrd.ToString());
+                                    // An SD forced by an NP or SD exam is kept.
+                                    if (ordinario != "SD") ordinario = Formatear_Calificacion_WEB(califOrd.ToString());
                                 }
 
 
@@ -1025,8 +1029,9 @@ namespace BuscaGrupos
                                 }
                             }
 
-                            // The computed values are written back to the row only in this branch.
-                            // Every earlier return leaves the cells as they were read.
+                            // The computed values are written back to the row here, as in the RM
+                            // branch below and the direct lock above. Every earlier return leaves
+                            // the cells as they were read.
                             row.Cells["reg_adm_exa_ord"].Value = registroAdmExaOrd;
                             row.Cells["reg_adm_ord"].Value = registroAdmOrd;
                             row.Cells["ordinario"].Value = ordinario;
@@ -1039,6 +1044,9 @@ namespace BuscaGrupos
                         else
                         {
                             registroAdmOrd = "RM"; registroAdmExaOrd = "RM";
+                            row.Cells["reg_adm_exa_ord"].Value = registroAdmExaOrd;
+                            row.Cells["reg_adm_ord"].Value = registroAdmOrd;
+                            row.Cells["ordinario"].Value = ordinario;
                         }
                     }
                 }

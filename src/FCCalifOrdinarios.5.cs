@@ -370,10 +370,10 @@ namespace BuscaGrupos
                 GridViewAlumnos.Columns["prom_teorico_practico"].Visible = true;
 
                 var colPromTp = GridViewAlumnos.Columns["prom_teorico_practico"];
-                int idxLab = GridViewAlumnos.Columns["laboratorio_practica"].Index;
+                int idxLab = GridViewAlumnos.Columns["laboratorio_practica"].DisplayIndex;
                 // Places the theoretical/practical average right after the laboratory column by
-                // using the lab column's index as its display position.
-                colPromTp.DisplayIndex = idxLab + 1;           // inmediatamente después
+                // its display position, which may already be the last one.
+                colPromTp.DisplayIndex = colPromTp.DisplayIndex < idxLab ? idxLab : idxLab + 1;           // inmediatamente después
             }
         }
 
@@ -582,13 +582,17 @@ namespace BuscaGrupos
                 row["clave_unica"] = tablaAlumIns.Rows[i]["clave_unica"].ToString();
                 row["nombre_alumno"] = tablaAlumIns.Rows[i]["nombre_completo"].ToString();
                 row["pagos_al_corriente"] = tablaAlumIns.Rows[i]["pagos_al_corriente"].ToString();
+                // Sin fila de calificaciones, la asistencia queda como la da la consulta sin capturas.
+                row["cumple_asistencia"] = "1";
+                row["total_faltas"] = "0";
+                row["total_clases"] = "0";
 
                 // *** Buscar y asignar calificaciones ***
                 for (int j = 0; j < tablaAlumCalif.Rows.Count; j++)
                 {
                     // Inner scan over every grade row per enrolled student; a student with no
-                    // grade row keeps only number, key, name and payment status, and if two rows
-                    // share a key the later one wins.
+                    // grade row keeps only number, key, name, payment status and attendance, and
+                    // if two rows share a key the later one wins.
                     if (tablaAlumIns.Rows[i]["clave_unica"].ToString() == tablaAlumCalif.Rows[j]["clave"].ToString())
                     {
                         // Both arrays are paired by position: parcialesBD[p] is read from the

@@ -71,14 +71,14 @@ namespace BuscaGrupos
 
             if (!string.IsNullOrEmpty(fechaInicial.ToString()))
             {
-                // These checks compare full DateTime values, including the time part. Two pickers
-                // on the same day can therefore still differ.
-                if (dtFechaInicioCalendarioP.Value > dtPFechaEntrega.Value)
+                // These checks compare the dates only, so two pickers on the same day are equal
+                // whatever their time of day.
+                if (dtFechaInicioCalendarioP.Value.Date > dtPFechaEntrega.Value.Date)
                 {
                     MessageBox.Show("La fecha de entrega de calificaciones, no puedes ser menor a la fecha de programación de captura del parcial " + numParcialActual, "Valor fuera de rango", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
                     return;
                 }
-                if (dtFechaAplicacion.Value > dtPFechaEntrega.Value)
+                if (dtFechaAplicacion.Value.Date > dtPFechaEntrega.Value.Date)
                 {
                     MessageBox.Show("La fecha de entrega de calificaciones no puede ser menor a la fecha de aplicacion del examen con fecha: " + fechaAplicacionExamenTemp.ToString("dd/MM/yyyy"), "Valor fuera de rango", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
                     return;
@@ -144,10 +144,9 @@ namespace BuscaGrupos
 
                                 using (var rd2 = cmd2.ExecuteReader())
                                 {
-                                    // promLab is declared outside the loop and is not reset for
-                                    // each row. If no row is found, the value read for the
-                                    // previous student is kept.
-                                    if (rd2.Read()) promLab = rd2["calificacion"].ToString().Trim();
+                                    // promLab is read again for each row, and is null when the
+                                    // student has no record.
+                                    promLab = rd2.Read() ? rd2["calificacion"].ToString().Trim() : null;
                                 }
                             }
                         }
@@ -184,7 +183,7 @@ namespace BuscaGrupos
                     string valida_tipo_registro = fila.Cells["reg_adm_ord"].Value?.ToString()?.ToUpper() ?? "";
 
                     // Extrae el valor actual del campo (número)
-                    string calificacion_num = ordinario.Trim().ToUpper();
+                    string calificacion_num = (ordinario ?? "").Trim().ToUpper();
 
                     // The pending-payment state decides which tables are written. It is queried
                     // for every row, once here and again below.
@@ -234,8 +233,7 @@ namespace BuscaGrupos
 
                     // The count spans Kardex and Kardex_PagosPendientes, so a record in either
                     // table sends the student down the update/delete path. The UPDATE and DELETE
-                    // below, however, only touch the table picked from the current pending-payment
-                    // state.
+                    // below touch the Kardex table that holds the record.
                     string verificarRegistroQuery = @"SELECT COUNT(*) AS total_registros FROM (
                         SELECT clave_unica FROM Kardex 
                         WHERE clave_unica = @clave_unica  AND clave_grupo = @clave_grupo AND clave_materia = @clave_materia AND clave_ciclo_escolar = @ciclo AND periodo = @periodo  AND clave_tipo_examen = @clave_tipo_examen                             
@@ -275,13 +273,14 @@ namespace BuscaGrupos
 
                     if (numeroRegistros > 0)
                     {
-                        // A pending-payment student is always read from and written to the
-                        // *_PagosPendientes tables, and every other student to the main tables.
-                        string tablaKardex = bAlumnoPagoPendiente == true ? "Kardex_PagosPendientes" : "Kardex";
+                        // The Kardex record is changed where it is, even if the payment state has
+                        // changed since; the partials follow the pending-payment state.
+                        verificarCmd.CommandText = "SELECT COUNT(*) FROM Kardex_PagosPendientes WHERE clave_unica = @clave_unica AND clave_grupo = @clave_grupo AND clave_materia = @clave_materia AND clave_ciclo_escolar = @ciclo AND periodo = @periodo AND clave_tipo_examen = @clave_tipo_examen";
+                        string tablaKardex = (int)verificarCmd.ExecuteScalar() > 0 ? "Kardex_PagosPendientes" : "Kardex";
                         string tablaParciales = bAlumnoPagoPendiente == true ? "AlumnosParciales_PagosPendientes" : "AlumnosParciales";
                         // Verificar si las columnas están visibles para validar las filas
                         if (GridViewAlumnos.Columns.Contains("examen_ordinario") && GridViewAlumnos.Columns["examen_ordinario"].Visible &&
-                            fila.Cells["examen_ordinario"].Value.ToString() == "" && fila.Cells["examen_ordinario"].Value.ToString().Length == 0)
+                            Convert.ToString(fila.Cells["examen_ordinario"].Value) == "" && Convert.ToString(fila.Cells["examen_ordinario"].Value).Length == 0)
                         {
                             string updateQuery1 = $@"
                                     DELETE FROM {tablaKardex} 

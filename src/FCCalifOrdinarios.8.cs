@@ -337,9 +337,9 @@ namespace BuscaGrupos
                             }
                         }
 
-                        // This block runs even when the value above was rejected and cleared,
-                        // because it reads celdaValor, which was captured before clearing.
-                        if (columnName == "promedio_parciales")
+                        // This block reads celdaValor, which was captured before any clearing, so
+                        // it is skipped when the value above was rejected as invalid.
+                        if (columnName == "promedio_parciales" && calif != "-1")
                         {
                             string valorPromedio = celdaValor.Trim();
 
@@ -613,7 +613,7 @@ namespace BuscaGrupos
 
         /// <summary>
         /// Runs the partial-grade procedure first, then the ordinary one. Both results are
-        /// discarded, and a failure in either shows up only as a null DataSet.
+        /// discarded; a failure in either is shown to the user and gives a null DataSet.
         /// </summary>
         public void ActualizaCalifBloqueadas()
         {
@@ -626,8 +626,8 @@ namespace BuscaGrupos
 
 
         /// <summary>
-        /// Returns null on any error or when the procedure yields no tables, and the exception is
-        /// swallowed. Convert.ToInt32(clave_materia) runs before the try, so a non-numeric subject
+        /// Returns null on any error or when the procedure yields no tables; an error is shown to
+        /// the user. Convert.ToInt32(clave_materia) runs before the try, so a non-numeric subject
         /// key throws to the caller.
         /// </summary>
         public DataSet ActualizaCalificacionesParcialesBloqueadas_BD(string ciclo, string periodo, string grupo, string clave_materia, bool ordinario, string cadena)
@@ -659,8 +659,9 @@ namespace BuscaGrupos
                     return dsConfiguracionNotificacion;
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                MessageBox.Show("No se pudieron actualizar las calificaciones bloqueadas: " + ex.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
 
             // Closing here covers the case where Fill threw after the connection was opened.
@@ -707,8 +708,9 @@ namespace BuscaGrupos
                     return dsConfiguracionNotificacion;
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                MessageBox.Show("No se pudieron actualizar las calificaciones bloqueadas: " + ex.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
 
             if (conexion.State == ConnectionState.Open) conexion.Close();

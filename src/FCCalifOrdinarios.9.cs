@@ -274,15 +274,17 @@ namespace BuscaGrupos
                     int iCalD2 = cal_D.Length > 1 ? int.Parse(cal_D.Substring(1, 1)) : 0;
 
                     // Rounds up only when the second decimal is 6 to 9, so 8.76 gives "08.8" but
-                    // 8.75 gives "08.7". A first decimal of 9 stays 9, so 9.96 gives "09.9".
+                    // 8.75 gives "08.7". A first decimal of 9 carries into the integer part from 6
+                    // up, so 9.96 gives "10.0", while 5.96 stays "05.9".
                     if (iCalD2 > 5)
                     {
                         if (iCalD < 9)
                         {
                             iCalD += 1;
                         }
-                        if (iCalD > 9 && int.Parse(cal_A) > 5)
+                        else if (int.Parse(cal_A) > 5)
                         {
+                            iCalD = 0;
                             cal_A = (int.Parse(cal_A) + 1).ToString();
                         }
                     }
@@ -303,6 +305,8 @@ namespace BuscaGrupos
                         cal_Redondea = "0.00";
                     }  else if (Convert.ToDouble(cal_tmp) == 10) {
                         cal_Redondea = "10.0";
+                    } else {
+                        cal_Redondea = Convert.ToDouble(cal_tmp).ToString("00.0");
                     }
                 }
             }
@@ -355,7 +359,7 @@ namespace BuscaGrupos
                                 if (calificacion == "")
                                     el_porcentaje += 1;
                                 else
-                                    tooltipText.AppendLine($"Lab:{laboratorio} - {calificacion} - Cl: {numeroClases} - (A: {asistenciasLaboratorio} F: {numeroFaltas}) RA: {this.RegresaRegistroAdm(int.Parse(modalidad_diferida))}");
+                                    tooltipText.AppendLine($"Lab:{laboratorio} - {calificacion} - Cl: {numeroClases} - (A: {asistenciasLaboratorio} F: {numeroFaltas}) RA: {(modalidad_diferida == "" ? "" : this.RegresaRegistroAdm(int.Parse(modalidad_diferida)))}");
                             }
                             this.txtDetalles.Text = tooltipText.ToString();
                             this.txtDetalles.Visible = true;

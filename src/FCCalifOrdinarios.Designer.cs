@@ -232,7 +232,7 @@ namespace BuscaGrupos
 
                     /* 1) CAPTURA MANUAL (tipo-9) */
                     WHEN @CapturaPromParc = 1
-                         AND MAX(CASE WHEN ap.clave_tipo_examen = 9 THEN 1 END) = 0
+                         AND MAX(CASE WHEN ap.clave_tipo_examen = 9 THEN 1 ELSE 0 END) = 0
                     THEN NULL         -- aún no capturan el tipo-9
 
                     WHEN @CapturaPromParc = 1 THEN
@@ -969,11 +969,11 @@ namespace BuscaGrupos
                     /* 1) Leer y normalizar PromedioParciales → PROMMANUAL */
                     string cell = r.Cells["promedio_parciales"]?.Value?.ToString()?.Trim().ToUpper();
                     if (!decimal.TryParse(
-                            cell.Replace(",", "."),
+                            cell?.Replace(",", "."),
                             System.Globalization.NumberStyles.Any,
                             System.Globalization.CultureInfo.InvariantCulture,
                             out decimal prom))
-                        return;                       // celda inválida – fin
+                        continue;                     // celda inválida – siguiente alumno
 
                     prom = Math.Floor(prom * 10) / 10;   // deja 0 – 10 tolerando redondeos
 
@@ -1228,7 +1228,7 @@ if (esTP)
                 if (incompleto || (nocap == nocap2 && numParc != 0) || idModLab == 5)
                 {
                     row["prom_teorico_practico"] = ""; // queda visible pero vacío
-                    if (nocap == nocap2 || idModLab == 5)
+                    if ((nocap == nocap2 && numParc != 0) || idModLab == 5)
                     {
                         row["__IdModLab"] = 5;
                     }

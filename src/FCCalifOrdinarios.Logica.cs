@@ -444,7 +444,7 @@ namespace BuscaGrupos
 
                     // Ver si la calificación final teórica "ordinario" ≥6
                     bool teorAprobada = (califOrdi == "AC" ||
-                                         (decimal.TryParse(califOrdi.Replace(',', '.'), out decimal vOrdi) && vOrdi >= 6.0m)
+                                         (decimal.TryParse(califOrdi?.Replace(',', '.'), out decimal vOrdi) && vOrdi >= 6.0m)
                                          );
                     // Y la práctica
                     bool labAprobado = (calPrac == "AC" ||
@@ -741,8 +741,8 @@ namespace BuscaGrupos
                 return MapaRaAId(adm);
             else if (claveTipoExamen == 10)// Ordinario
             {
-                // 1) ADM
-                if (!string.Equals(adm, "EO", StringComparison.OrdinalIgnoreCase))
+                // 1) ADM (blank falls back to the grade bands, as EO does)
+                if (!string.IsNullOrEmpty(adm) && !string.Equals(adm, "EO", StringComparison.OrdinalIgnoreCase))
                     return MapaRaAId(adm);
 
                 // 3) SD-EE (extra es obligatorio)
@@ -928,7 +928,7 @@ namespace BuscaGrupos
               AND clave_pago IN (2, 10); 
         ";
 
-                SqlCommand cmd = new SqlCommand(sql, conn);
+                using SqlCommand cmd = new SqlCommand(sql, conn);
                 cmd.Parameters.AddWithValue("@ClaveUnica", claveUnica);
                 cmd.Parameters.AddWithValue("@CicloEscolar", cicloEscolar);
 

@@ -510,8 +510,8 @@ namespace BuscaGrupos
                         materiaUsada = datosInsc.ClaveMateriaRevalidacion;
                     }
                     
-                    // The count looks in both tables. The table actually written below is chosen
-                    // separately from the student's current payment rows.
+                    // The count looks in both tables. An existing record is changed in the table
+                    // that holds it; a new one goes to the table of the current payment state.
                     using (SqlCommand cmdExiste = new SqlCommand(sqlExisteKardexOPP, cn))
                     {
                         cmdExiste.Parameters.AddWithValue("@clave_unica", claveUnica);
@@ -535,14 +535,16 @@ namespace BuscaGrupos
                         // A matching record in each table counts 2. Any positive count means
                         // update or delete, never insert.
                         int cuantosRegistros = (int)cmdExiste.ExecuteScalar();
-                        // true means payment pending, and the row goes to Kardex_PagosPendientes,
+                        // true means payment pending, and a new row goes to Kardex_PagosPendientes,
                         // otherwise to Kardex. This opens its own connection for every student.
                         bool enKardex = VerificarPagoPendiente(claveUnica, claveCicloEscolar);
 
                         if (cuantosRegistros > 0)
                         {
                             // (8) Ya existe → o hago UPDATE (si la calificación ≠ vacía) o DELETE (si el usuario la borró)
-                            string tablaDestino = enKardex ? "Kardex_PagosPendientes" : "Kardex";
+                            // en la tabla que tiene el registro, aunque el estado de pago haya cambiado.
+                            cmdExiste.CommandText = "SELECT COUNT(*) FROM Kardex_PagosPendientes WHERE clave_unica = @clave_unica AND clave_grupo = @clave_grupo AND clave_materia = @clave_materia AND clave_ciclo_escolar = @ciclo AND periodo = @periodo AND clave_tipo_examen = @clave_tipo_examen";
+                            string tablaDestino = (int)cmdExiste.ExecuteScalar() > 0 ? "Kardex_PagosPendientes" : "Kardex";
 
                             // A blank or whitespace-only grade on an existing record deletes it
                             // instead of updating it.
@@ -1980,7 +1982,7 @@ namespace BuscaGrupos
         }
         /// <summary>
         /// Runs the two unlock procedures for this group before the grid is read. Their results are
-        /// not used, and errors inside them return null. claveMateria and rpe_profesor must be
+        /// not used, and errors inside them are shown and return null. claveMateria and rpe_profesor must be
         /// numeric text, because Convert.ToInt32 runs before the try and throws otherwise.
         /// </summary>
         public void ActualizaCalifBloqueadas()
@@ -2025,8 +2027,9 @@ namespace BuscaGrupos
                     return DSRO;
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                MessageBox.Show("No se pudieron actualizar las calificaciones bloqueadas: " + ex.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
 
             if (conn.State == ConnectionState.Open)
@@ -2075,8 +2078,9 @@ namespace BuscaGrupos
                     return DSRO;
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                MessageBox.Show("No se pudieron actualizar las calificaciones bloqueadas: " + ex.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
 
             if (conn.State == ConnectionState.Open)

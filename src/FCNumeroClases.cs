@@ -17,6 +17,12 @@ namespace BuscaGrupos
 
         private void BtnMParciales_Click(object sender, EventArgs e)
         {
+            // Texto pegado que no es número: se avisa y el diálogo sigue abierto.
+            if (!int.TryParse(txtBClases.Text, out int numero))
+            {
+                MessageBox.Show("Número de clases debe ser entre 1-25", "Valor fuera de rango", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+                return;
+            }
             // Asignar el valor del TextBox a la propiedad y cerrar el formulario con OK
             numeroClases = txtBClases.Text;
             this.DialogResult = DialogResult.OK;

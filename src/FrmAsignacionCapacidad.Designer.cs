@@ -391,7 +391,7 @@ namespace BuscaGrupos
         {
             int w = 40, h = 45, r = 8;
 
-            GraphicsPath path = new GraphicsPath();
+            using GraphicsPath path = new GraphicsPath();
             path.AddArc(x, y, r, r, 180, 90);
             path.AddArc(x + w - r, y, r, r, 270, 90);
             path.AddArc(x + w - r, y + h - r, r, r, 0, 90);
@@ -455,10 +455,8 @@ namespace BuscaGrupos
                 this.Close();
                 return;
             }
-            if (e.KeyCode == Keys.Return)
-            {
-                GuardarYCerrar();
-            }
+            // Enter se atiende solo al bajar la tecla (Digito_KeyDown): al soltarla tras cerrar
+            // un aviso con Enter no se vuelve a guardar.
         }
 
         private char ObtenerDigito(Keys key)

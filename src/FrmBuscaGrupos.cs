@@ -357,9 +357,8 @@ ORDER BY m.nombre_materia, pmh.clave_grupo";
             DataGridViewRow f = GrupoSeleccionado();
             if (f == null) return;
             var filas = new List<DataGridViewRow> { f };
-            // Con el tipo de examen del ordinario: la consulta trae todas las columnas del grupo, y la
-            // calificación solicitada que añade queda oculta.
-            DataTable dt = new GestorReportesDatos(cadenaConexion).CargarDetalleDesdeBaseDeDatos(filas, Ciclo, Periodo, null, 1, false, chkValidaPagos.Checked);
+            // Sin parcial ni tipo de examen: la consulta trae el registro completo del grupo.
+            DataTable dt = new GestorReportesDatos(cadenaConexion).CargarDetalleDesdeBaseDeDatos(filas, Ciclo, Periodo, null, null, false, chkValidaPagos.Checked);
 
             using (var frm = new Form { Text = "Lista completa - " + Celda(f, "colMateria"), Size = new Size(1000, 500), StartPosition = FormStartPosition.CenterParent })
             {

@@ -282,9 +282,8 @@ namespace BuscaGrupos.ReportesBG
 
                 // Rounded to one decimal before splitting. Example: 8.46 gives "8.5", so entero 8
                 // and dec 5, spelled via NumeroEnLetra with a dot between. The "0.0" format uses
-                // the current culture, so the '.' split assumes a culture whose decimal separator
-                // is a dot.
-                string formato = calif.ToString("0.0");
+                // the invariant culture, so the '.' split holds whatever the machine's culture.
+                string formato = calif.ToString("0.0", System.Globalization.CultureInfo.InvariantCulture);
                 string[] partes = formato.Split('.');
 
                 int entero = int.Parse(partes[0]);

@@ -232,7 +232,7 @@ namespace BuscaGrupos.ReportesBG
                 // Each run gets a unique folder. Its "BuscaGrupos_" prefix matches the cleanup
                 // pattern, so the next run deletes it.
                 string tempFolder = Path.Combine(Path.GetTempPath(), "BuscaGrupos_" + Guid.NewGuid().ToString("N"));
-                var acumuladorPdf = new PdfBatchAccumulator(30, tempFolder);
+                using var acumuladorPdf = new PdfBatchAccumulator(30, tempFolder); // se libera también si un grupo falla
 
                 // Se procesa cada grupo secuencialmente y se acumula en un único PDF
                 foreach (var fila in filas)

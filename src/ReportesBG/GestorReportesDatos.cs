@@ -74,9 +74,8 @@ namespace BuscaGrupos.ReportesBG
             int? numeroParcial, int? claveTipoExamen, bool soloListado, bool validaPagos)
         {
             var dt = new DataTable();
-            // Without a partial number or an exam type there is nothing to select, so an empty
-            // table with no columns is returned and no query is run.
-            if (!numeroParcial.HasValue && !claveTipoExamen.HasValue) return dt;
+            // Without a partial number or an exam type the query runs in complete mode, or in list
+            // mode when soloListado is set.
 
             DataTable dtListado = ConstruirListadoDeGrupos(filas);
             if (dtListado.Rows.Count == 0) return dt;

@@ -32,6 +32,9 @@ namespace BuscaGrupos.Tests
         {
             Crear();
             Escenario.Kardex(100002, 3, "NP", 3, "R");
+            // BERTA ahora debe la inscripción; su extraordinario anterior se guardó cuando estaba al corriente.
+            Escenario.Kardex(100002, 2, "05.0", 2, "R");
+            Bd.Ejecutar("UPDATE dbo.AlumnosPagos SET pagos_al_corriente = @no WHERE clave_unica = 100002", ("@no", false));
             var mensajes = Ventana.Capturar<FCExtraTitulo>("Capturar extraordinario", frm =>
             {
                 var g = CapturaOrdinarioTests.Alumnos(frm);
@@ -42,6 +45,7 @@ namespace BuscaGrupos.Tests
                 CapturaOrdinarioTests.Publicar(frm, DateTime.Today, DateTime.Today);
             });
             Assert.Contains(mensajes, m => m.StartsWith("Las calificaciones se han guardado correctamente"));
+            // El registro que ya existía se corrige en la tabla donde está.
             DataTable k = Bd.Consultar("SELECT calificacion, estado_materia FROM dbo.Kardex WHERE clave_unica = 100002 AND clave_tipo_examen = 2");
             Assert.Equal("07.0", k.Rows[0]["calificacion"]);
             Assert.Equal("A", k.Rows[0]["estado_materia"]);

@@ -48,14 +48,35 @@ namespace BuscaGrupos.Tests
             Escenario.Crear(literales: false);
             // El segundo alumno ya pagó: sus parciales retenidos se liberan al abrir.
             Bd.Insertar("AlumnosParciales_PagosPendientes", new { clave_unica = 100002, clave_ciclo_escolar = Escenario.Ciclo, periodo = Escenario.Periodo, clave_grupo = Escenario.Grupo, clave_materia = Escenario.Materia, cve_plan_estudios = Escenario.Plan, clave_tipo_examen = 14, calificacion = "06.0" });
-            using (var d = new Dialogos())
+            // Y no se presentó al examen ordinario.
+            Bd.Insertar("AlumnosParciales", new { clave_unica = 100002, clave_ciclo_escolar = Escenario.Ciclo, periodo = Escenario.Periodo, clave_grupo = Escenario.Grupo, clave_materia = Escenario.Materia, cve_plan_estudios = Escenario.Plan, clave_tipo_examen = 10, calificacion = "NP", id_modalidad_sd = 1 });
+            // El número de clases se pide al abrir: un texto pegado que no es número no se acepta.
+            bool pegado = false;
+            Func<Form, bool> clases = f =>
+            {
+                if (!(f is FCNumeroClases) || pegado) return false;
+                pegado = true;
+                // Fuera del Tick, para que el Timer conteste el aviso.
+                f.BeginInvoke((Action)(() =>
+                {
+                    f.Controls.Find("txtBClases", true)[0].Text = "diez";
+                    f.Controls.Find("BtnMParciales", true).OfType<Button>().First().PerformClick();
+                }));
+                return true;
+            };
+            using (var d = new Dialogos(contestar: clases))
             using (var frm = Abrir())
             {
                 var g = Alumnos(frm);
                 Assert.Equal(new[] { "100001", "100002", "100003" }, g.Rows.Cast<DataGridViewRow>().Select(r => r.Cells["clave_unica"].Value.ToString()));
                 Assert.Equal("09.0", Celda(frm, 0, "promedio_parciales"));
                 Assert.Equal("EO", Celda(frm, 0, "reg_adm_par"));
+                // Con el promedio aprobado, el registro del ordinario queda EO antes del examen.
+                Assert.Equal("EO", Celda(frm, 0, "reg_adm_ord"));
+                // El NP en el examen deja el final en SD.
+                Assert.Equal("SD", Celda(frm, 1, "ordinario"));
                 Assert.Equal("EE", Celda(frm, 2, "reg_adm_par"));
+                Assert.Contains("Número de clases debe ser entre 1-25 | Valor fuera de rango", d.Mensajes);
                 Assert.Equal("10", Escenario.Campo<TextBox>(frm, "txtBClases").Text);
                 // Al dar formato a la lista, el nombre del alumno con adeudo va en rojo y se muestra el aviso.
                 Assert.Equal("CRUZ DIAZ CARLOS", g.Rows[2].Cells["nombre_alumno"].FormattedValue);
@@ -94,19 +115,25 @@ namespace BuscaGrupos.Tests
         {
             Escenario.Crear(literales: false);
             Escenario.Kardex(100001, 2, "07.0", 2, "A");
+            // BERTA ahora debe la inscripción; su ordinario anterior se guardó cuando estaba al corriente.
+            Escenario.Kardex(100002, 1, "05.0", 2, "R");
+            Bd.Ejecutar("UPDATE dbo.AlumnosPagos SET pagos_al_corriente = @no WHERE clave_unica = 100002", ("@no", false));
             var mensajes = Ventana.Capturar<FCCalifOrdinarios>("Capturar ordinario", frm =>
             {
                 // La lista abre con los alumnos a la vista, sin desplazarse a lo ancho.
                 Assert.True(Alumnos(frm).Columns["nombre_alumno"].Displayed);
                 Teclear(frm, 0, "examen_ordinario", "8");
+                Teclear(frm, 1, "examen_ordinario", "9");
                 Publicar(frm, DateTime.Today, DateTime.Today);
             });
             Assert.Contains(mensajes, m => m.StartsWith("Las calificaciones se han guardado correctamente"));
 
-            DataTable k = Bd.Consultar("SELECT clave_unica, calificacion, estado_materia FROM dbo.Kardex WHERE clave_tipo_examen = 1");
-            Assert.Single(k.Rows);
+            DataTable k = Bd.Consultar("SELECT clave_unica, calificacion, estado_materia FROM dbo.Kardex WHERE clave_tipo_examen = 1 ORDER BY clave_unica");
+            Assert.Equal(2, k.Rows.Count);
             Assert.Equal("08.4", k.Rows[0]["calificacion"]);
             Assert.Equal("A", k.Rows[0]["estado_materia"]);
+            // El registro que ya existía se corrige en la tabla donde está.
+            Assert.Equal("08.2", k.Rows[1]["calificacion"]);
             // Quien ahora aprueba el ordinario deja de tener extraordinario.
             Assert.Equal(0, Convert.ToInt32(Bd.Escalar("SELECT COUNT(*) FROM dbo.Kardex WHERE clave_tipo_examen = 2")));
             Assert.Equal("08.0", Bd.Escalar("SELECT calificacion FROM dbo.AlumnosParciales WHERE clave_unica = 100001 AND clave_tipo_examen = 10"));
@@ -202,23 +229,34 @@ namespace BuscaGrupos.Tests
         public void PublicarConLaboratorio_ActualizaSuKardexAunSinOrdinarioPrevio()
         {
             CrearConLaboratorio();
-            // El laboratorio ya está en el kárdex con la calificación de la lista; la teoría, aún no.
-            Bd.Insertar("Kardex", new { clave_unica = 100001, clave_materia = 1235, clave_grupo = "101", periodo = Escenario.Periodo, clave_ciclo_escolar = Escenario.Ciclo, estado_materia = "R", clave_tipo_examen = 1, calificacion = "08.0" });
+            // BERTA también está en el laboratorio, con 10.0.
+            Bd.Insertar("AlumnosInscripciones", new { clave_unica = 100002, clave_ciclo_escolar = Escenario.Ciclo, periodo = Escenario.Periodo, clave_materia = 1235, clave_grupo = "101", cve_plan_estudios = Escenario.Plan, cve_carrera = Escenario.Carrera, num_oportunidad = 1, id_tipo_modalidad = 1, activo = 1, generacion = 2024 });
+            Bd.Insertar("AlumnosParciales", new { clave_unica = 100002, clave_ciclo_escolar = Escenario.Ciclo, periodo = Escenario.Periodo, clave_grupo = "101", clave_materia = 1235, cve_plan_estudios = Escenario.Plan, clave_tipo_examen = 8, numero_parcial = 1, calificacion = "10.0", numero_clases = 10, numero_faltas = 2, id_modalidad_sd = 1 });
+            // Los laboratorios ya están en el kárdex con la calificación de la lista. La teoría de
+            // BERTA, aún no; la de ANA sí, con el final que BERTA va a obtener.
+            foreach (var (cu, lab) in new[] { (100001, "08.0"), (100002, "10.0") })
+                Bd.Insertar("Kardex", new { clave_unica = cu, clave_materia = 1235, clave_grupo = "101", periodo = Escenario.Periodo, clave_ciclo_escolar = Escenario.Ciclo, estado_materia = "R", clave_tipo_examen = 1, calificacion = lab });
+            Escenario.Kardex(100001, 1, "07.6", 1, "A");
             using (var d = new Dialogos())
             using (var frm = Abrir())
             {
                 Teclear(frm, 0, "examen_ordinario", "9");
+                Teclear(frm, 1, "examen_ordinario", "9");
+                Assert.Equal("07.6", Celda(frm, 1, "ordinario"));
                 Publicar(frm, DateTime.Today, DateTime.Today);
                 Assert.Contains(d.Mensajes, m => m.StartsWith("Las calificaciones se han guardado correctamente"));
             }
-            // El laboratorio toma el estado de la teoría aprobada.
+            // Cada laboratorio toma el estado de la teoría aprobada de su alumno.
             Assert.Equal("A", Bd.Escalar("SELECT estado_materia FROM dbo.Kardex WHERE clave_unica = 100001 AND clave_materia = 1235"));
+            Assert.Equal("A", Bd.Escalar("SELECT estado_materia FROM dbo.Kardex WHERE clave_unica = 100002 AND clave_materia = 1235"));
         }
 
         [Fact]
         public void PasarSobreElLaboratorio_MuestraElDetalleDeSusPracticas()
         {
             CrearConLaboratorio();
+            // La práctica calificada no tiene modalidad de diferido.
+            Bd.Ejecutar("UPDATE dbo.AlumnosParciales SET id_modalidad_sd = NULL WHERE clave_materia = 1235");
             using (var d = new Dialogos())
             using (var frm = Abrir())
             {
@@ -227,9 +265,37 @@ namespace BuscaGrupos.Tests
                 Assert.False(detalle.Visible);
                 Escenario.Llamar(frm, "GridViewAlumnos_CellMouseEnter", g, new DataGridViewCellEventArgs(g.Columns["laboratorio_practica"].Index, 0));
                 Assert.True(detalle.Visible);
-                Assert.StartsWith("Lab:1235 - 08.0 - Cl: 10 - (A: 8 F: 2)", detalle.Text);
+                Assert.StartsWith("Lab:1235 - 08.0 - Cl: 10 - (A: 8 F: 2) RA: ", detalle.Text);
                 Escenario.Llamar(frm, "GridViewAlumnos_MouseLeave", g, EventArgs.Empty);
                 Assert.False(detalle.Visible);
+            }
+        }
+
+        [Fact]
+        public void MateriaTeoricoPracticaSinLaboratorios_SuLaboratorioEsSuPropioOrdinario()
+        {
+            Escenario.Crear(pp: 60, eo: 20, lp: 20, tp: true, literales: false);
+            Bd.Ejecutar("UPDATE dbo.MateriasxPlanEstudio SET clave_tipo = 10");
+            Bd.Insertar("AlumnosParciales", new { clave_unica = 100001, clave_ciclo_escolar = Escenario.Ciclo, periodo = Escenario.Periodo, clave_grupo = Escenario.Grupo, clave_materia = Escenario.Materia, cve_plan_estudios = Escenario.Plan, clave_tipo_examen = 1, calificacion = "08.0" });
+            using (var d = new Dialogos())
+            using (var frm = Abrir())
+                Assert.Equal("08.0", Celda(frm, 0, "laboratorio_practica"));
+        }
+
+        [Fact]
+        public void PromedioCapturadoAMano_SinCapturarQuedaSinRegistroYLosDemasSeClasifican()
+        {
+            Escenario.Crear(literales: false);
+            Bd.Ejecutar("UPDATE dbo.TiposEvaluacionOrdinario SET captura_manual_promedio_parcial = @si", ("@si", true));
+            // ANA aún no tiene promedio; BERTA tiene 05.5.
+            Bd.Insertar("AlumnosParciales", new { clave_unica = 100002, clave_ciclo_escolar = Escenario.Ciclo, periodo = Escenario.Periodo, clave_grupo = Escenario.Grupo, clave_materia = Escenario.Materia, cve_plan_estudios = Escenario.Plan, clave_tipo_examen = 9, calificacion = "05.5" });
+            using (var d = new Dialogos())
+            using (var frm = Abrir())
+            {
+                Assert.Equal("", Celda(frm, 0, "reg_adm_par"));
+                Assert.Equal("EE", Celda(frm, 1, "reg_adm_par"));
+                Assert.Equal("SD", Celda(frm, 1, "ordinario"));
+                Assert.Equal("EE", Celda(frm, 1, "reg_adm_ord"));
             }
         }
 

@@ -35,12 +35,17 @@ namespace BuscaGrupos.Tests
         public void CapacidadDelGrupo_GuardaYMuestraLaNueva()
         {
             Escenario.Crear();
+            bool guardadoAlSoltar = true;
             Func<Form, bool> capturar = f =>
             {
-                if (!(f is FrmAsignacionCapacidad)) return false;
+                if (!(f is FrmAsignacionCapacidad c)) return false;
                 foreach (var (caja, digito) in new[] { ("txtI1", "2"), ("txtI2", "5"), ("txtT1", "3"), ("txtT2", "8") })
                     Escenario.Campo<TextBox>(f, caja).Text = digito;
-                Escenario.Llamar(f, "GuardarYCerrar");
+                // Enter guarda al bajar la tecla; soltarla (tras cerrar un aviso con Enter) no guarda.
+                var enter = new KeyEventArgs(Keys.Return);
+                Escenario.Llamar(f, "Digito_KeyUp", Escenario.Campo<TextBox>(f, "txtT2"), enter);
+                guardadoAlSoltar = c.GuardadoOK;
+                Escenario.Llamar(f, "Digito_KeyDown", Escenario.Campo<TextBox>(f, "txtT2"), enter);
                 return true;
             };
             using (var d = new Dialogos(contestar: capturar))
@@ -48,6 +53,7 @@ namespace BuscaGrupos.Tests
             {
                 Ventana.Seleccionar(frm, 0);
                 Ventana.Boton(frm, "Capacidad del grupo");
+                Assert.False(guardadoAlSoltar);
                 Assert.Equal(25, Ventana.Grupos(frm).Rows[0].Cells["colCapIntermedia"].Value);
                 Assert.Equal(38, Ventana.Grupos(frm).Rows[0].Cells["colCapacidad"].Value);
             }

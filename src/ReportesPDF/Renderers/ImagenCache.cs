@@ -66,12 +66,10 @@ namespace BuscaGrupos.ReportesPDF.Renderers
 
         private static Image ByteArrayToImage(byte[] bytes)
         {
-            // GDI+ generally needs the stream to stay open for the image's lifetime, but here the
-            // stream is closed as soon as the image is created.
-            using (var ms = new MemoryStream(bytes))
-            {
-                return Image.FromStream(ms);
-            }
+            // GDI+ needs the stream to stay open for the image's lifetime, so it is not closed
+            // here.
+            var ms = new MemoryStream(bytes);
+            return Image.FromStream(ms);
         }
     }
 }

@@ -308,9 +308,6 @@ namespace BuscaGrupos.ReportesPDF.Renderers.Encabezados
                 var corte = PartirLineas(g, f, r, w);
 
                 totalLineas += corte.Length;
-
-                if (totalLineas >= 4)
-                    break;
             }
 
             if (totalLineas < 1) totalLineas = 1;
@@ -448,8 +445,7 @@ namespace BuscaGrupos.ReportesPDF.Renderers.Encabezados
 
             // 4) Altura real del texto según los renglones reales
             double altoLinea = f.GetHeight();
-            // Every wrapped line of every paragraph counts here, so several paragraphs can give
-            // more than the 4 lines that the row height allowed for.
+            // Every wrapped line of every paragraph counts here, as in the row height.
             double altoTexto = altoLinea * lineas.Count;
 
             // Centrado vertical dentro de la celda
