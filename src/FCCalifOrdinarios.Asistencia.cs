@@ -1,10 +1,6 @@
 using System;
 using System.Drawing;
-using System.Drawing.Drawing2D;
-using System.Drawing.Printing;
-using System.Net.NetworkInformation;
 using System.Windows.Forms;
-using static System.Windows.Forms.VisualStyles.VisualStyleElement.ToolBar;
 
 namespace BuscaGrupos
 {
@@ -18,15 +14,12 @@ namespace BuscaGrupos
 
             foreach (DataGridViewRow fila in GridViewAlumnos.Rows)
             {
-                // No es necesario volver a declarar 'fila', se reutiliza la del foreach
                 if (fila.IsNewRow)
                     continue;
 
                 // A null cell converts to 0 and is treated as not meeting attendance. A DBNull
                 // value throws here instead.
                 int cumpleAsistencia = Convert.ToInt32(fila.Cells["cumple_asistencia"].Value);
-                string claveUnica = fila.Cells["clave_unica"]?.Value?.ToString()?.Trim().ToUpper();
-                string totalFaltas = fila.Cells["total_faltas"]?.Value?.ToString()?.Trim().ToUpper();
 
                 if (cumpleAsistencia == 0)
                 {

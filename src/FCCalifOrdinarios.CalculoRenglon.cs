@@ -18,12 +18,8 @@ namespace BuscaGrupos
         /// <param name="rowView">Fila de la vista de datos que se desea procesar.</param>
         private void creaDatosRenglon(DataGridViewRow rowView)
         {
-            // --- 1. Validación Inicial ---
+            // Validación inicial
             int cumpleAsistencia = Convert.ToInt32(rowView.Cells["cumple_asistencia"].Value);
-            // The count and the flag are copied into locals, so every rule below sees the values
-            // they had when processing of the row began.
-            int NumExa = numExamenes;
-            var UsaPromParc = this.UsaPromParc;
             string claveUnica = rowView.Cells["clave_unica"].Value.ToString().Trim();
 
             // Bandera: Indica si alguna calificación parcial está vacía
@@ -32,7 +28,7 @@ namespace BuscaGrupos
             // Para la bandera de reprobación
             int reprobadas = 0;
 
-            // --- 2. Limpieza y formato de parciales ---
+            // Limpieza y formato de parciales
             for (int p = 1; p <= numParciales; p++)
             {
                 string nombreCol = $"parcial_{p}";
@@ -97,8 +93,8 @@ namespace BuscaGrupos
                 // text is replaced by a visible marker.
                 parcialCell.Value = calif;
             }
-            // --- 2.X. Formateo de Columnas Calculadas (Extraordinario, Trabajo, Proyecto) ---
-            var extraOrd = rowView.Cells["examen_ordinario"]?.Value?.ToString()?.Trim().ToUpper() ?? "";
+            // Formateo de columnas calculadas (examen ordinario, trabajo, proyecto)
+            var examenOrd = rowView.Cells["examen_ordinario"]?.Value?.ToString()?.Trim().ToUpper() ?? "";
             // These values are captured before any formatting or forcing below. The later rules
             // compare against these original strings, not against the updated cells.
             var ordinario = rowView.Cells["ordinario"]?.Value?.ToString()?.Trim().ToUpper() ?? "";
@@ -111,7 +107,7 @@ namespace BuscaGrupos
             var promedioParciales = rowView.Cells["promedio_parciales"]?.Value?.ToString()?.Trim().ToUpper() ?? "";
 
             // Formateo de Examen Ordinario
-            FormatearValorCelda(rowView, "examen_ordinario", extraOrd);
+            FormatearValorCelda(rowView, "examen_ordinario", examenOrd);
             // Formateo de Trabajo Final
             FormatearValorCelda(rowView, "trabajo_final", trabajoFinal);
             // Formateo de Proyecto Final
@@ -119,11 +115,11 @@ namespace BuscaGrupos
             // Formateo de Laboratorio/Práctica Final
             FormatearValorCelda(rowView, "laboratorio_practica", labp);
 
-            // --- 2.Y. Lógica de Asignación del Laboratorio PRECARGADO
+            // Asignación del laboratorio precargado
             string califLabExistente = rowView.Cells["laboratorio_practica"]?.Value?.ToString()?.Trim().ToUpper() ?? "";
             // A prior lab grade is fetched only when the visible lab cell is blank, and never for
             // TP subjects. A lab grade typed on screen is never overwritten.
-            if (califLabExistente != null && rowView.Cells["laboratorio_practica"].Visible && IsNullOrWhiteSpace(califLabExistente.ToString()) && !esTP)
+            if (califLabExistente != null && rowView.Cells["laboratorio_practica"].Visible && string.IsNullOrWhiteSpace(califLabExistente) && !esTP)
             {
                 // Obtener la calificación de laboratorio actualizada de Kardex o pagos pendientes
                 string califLab = ObtenerCalifLaboratorio(claveUnica);
@@ -188,9 +184,9 @@ namespace BuscaGrupos
                 }
 
                 // 2. ANÁLISIS DEL LABORATORIO
-                bool noLabFalso = false;
+                bool labForzado = false;
                 if (drv.Row.Table.Columns.Contains("__LabForzado") && drv["__LabForzado"] != DBNull.Value)
-                    noLabFalso = (bool)drv["__LabForzado"];
+                    labForzado = (bool)drv["__LabForzado"];
 
                 int idLab = 0;
                 if (drv.Row.Table.Columns.Contains("__IdModLab") && drv["__IdModLab"] != DBNull.Value)
@@ -215,7 +211,7 @@ namespace BuscaGrupos
                 }
 
                 // 3. LÓGICA DE FALTAS O LAB FORZADO
-                if (noLabFalso || cumpleAsistencia == 0)
+                if (labForzado || cumpleAsistencia == 0)
                 {
                     // Failed attendance or a forced lab sets RM on both partials and ordinary,
                     // before any status derived from the grade.
@@ -248,11 +244,11 @@ namespace BuscaGrupos
                 else
                 {
                     // Si no es número (SD, NA), limpiamos el reca calculado
-                    // PERO ojo: si noLabFalso/LabForzado es TRUE, NO borramos nada (ahí ya se puso RM arriba)
-                    if (!noLabFalso && cumpleAsistencia != 0) rowView.Cells["reg_adm_par"].Value = "";
+                    // PERO ojo: si labForzado es TRUE, NO borramos nada (ahí ya se puso RM arriba)
+                    if (!labForzado && cumpleAsistencia != 0) rowView.Cells["reg_adm_par"].Value = "";
                 }
 
-                // G. LÓGICA MAXIMIZADORA (LA "M" GANA A TODO)
+                // LÓGICA MAXIMIZADORA (LA "M" GANA A TODO)
                 string recaActual = rowView.Cells["reg_adm_par"].Value?.ToString();
 
                 // IMPORTANTE: Si ya se forzó "RM" (por faltas o lab), no permitimos que baje con las notas nuevas
@@ -266,10 +262,10 @@ namespace BuscaGrupos
             }
 
             //logica cuando solo hay un examen ordinario y acepta literales
-            if (NumExa == 1 && aceptaLiterales)
+            if (numExamenes == 1 && aceptaLiterales)
             {
                 // PASO ÚNICO: según AC / lo que sea
-                if (extraOrd?.Trim().ToUpper() == "AC")
+                if (examenOrd.Trim().ToUpper() == "AC")
                 {
                     // These assignments change only local copies. They reach the cells only
                     // through the later write-back under !reqLab.
@@ -285,7 +281,7 @@ namespace BuscaGrupos
 
             // A partials status other than empty or EO, combined with any failed partial, copies
             // that status to both finals and forces them to SD.
-            var noHayRecIncorporacion = registroAdmPar == null || IsNullOrWhiteSpace(registroAdmPar);
+            var noHayRecIncorporacion = registroAdmPar == null || string.IsNullOrWhiteSpace(registroAdmPar);
             var esEO = registroAdmPar != null && registroAdmPar.Trim().Equals("EO", StringComparison.OrdinalIgnoreCase);
             var recBajo = (noHayRecIncorporacion == false && esEO == false && reprobadas > 0);
             if (recBajo)
@@ -295,7 +291,7 @@ namespace BuscaGrupos
 
                 var registroAdmX = "";
 
-                if (registroAdmPar != null && registroAdmPar != null)
+                if (registroAdmPar != null)
                     registroAdmX = registroAdmPar.Trim().ToUpper();
                 if (registroAdmExaOrd != null)
                     registroAdmExaOrd = registroAdmX;
@@ -343,7 +339,7 @@ namespace BuscaGrupos
                 {
                     ForzarSD(rowView.Cells["ordinario"], true);
                     decimal promReprobado = 0m;
-                    bool promReprobadoValido = promedioParciales != null && decimal.TryParse(promedioParciales.ToString(), out promReprobado);
+                    bool promReprobadoValido = promedioParciales != null && decimal.TryParse(promedioParciales, out promReprobado);
                     // With only a few failures, an average of 5 or more gives EE. An unparseable
                     // average gives ET.
                     string recaReprobado = promReprobadoValido && promReprobado >= 5m ? "EE" : "ET";
@@ -392,14 +388,14 @@ namespace BuscaGrupos
                 {
                     if (UsaPromParc && esEO)
                     {
-                        string examen = extraOrd != null ? extraOrd.Trim().ToUpper() : "";
+                        string examen = examenOrd != null ? examenOrd.Trim().ToUpper() : "";
                         bool examenSD = examen == "NP" || examen == "SD";
                         int parcialesReprobados = reprobadas;
                         bloqueoRecInc = parcialesReprobados > 0 || examenSD;
                         if (bloqueoRecInc) ForzarSD(rowView.Cells["ordinario"], true);
 
                         string recaCalculado;
-                        if (NumExa == 1)
+                        if (numExamenes == 1)
                         {
                             // With one exam, any failed partial or an NP/SD exam gives RM.
                             // Otherwise 6 or more gives EO, and anything else gives RM.
@@ -554,11 +550,8 @@ namespace BuscaGrupos
         // -----------------------------------------------------------------
         private string verificaVacioRenglon(DataGridViewRow row, int parcial)
         {
-            string califx = "";
-            string nomP = "parcial_";
-            string califP = row.Cells[nomP + parcial.ToString()]?.Value?.ToString()?.Trim().ToUpper();
             // A blank cell returns an empty string, while a missing cell returns null.
-            return califP != "" ? row.Cells[nomP + parcial.ToString()]?.Value?.ToString()?.Trim().ToUpper() : califx;
+            return row.Cells["parcial_" + parcial]?.Value?.ToString()?.Trim().ToUpper();
         }
         // Auxiliar: devuelve AC / NA / SD / "" según lo que haya en Kardex y Kardex_PagosPendientes
         private string ObtenerCalifLaboratorio(string claveUnica)
@@ -651,8 +644,8 @@ namespace BuscaGrupos
         /// <param name="porcLab">Porcentaje de laboratorio/práctica</param>
         public void recalcularFinal(DataGridViewRow row, bool usaPromParc, decimal porcPromParc,
                             decimal porcExOrd, decimal porcTrab, decimal porcProy, decimal porcLab)
-        {  // 1) Leer datos de la fila
-            var raEficienciaPar = row.Cells["reg_adm_par"]?.Value?.ToString()?.Trim().ToUpper() ?? "";
+        {  // Leer datos de la fila
+            var registroAdmPar = row.Cells["reg_adm_par"]?.Value?.ToString()?.Trim().ToUpper() ?? "";
             var registroAdmExaOrd = row.Cells["reg_adm_exa_ord"]?.Value?.ToString()?.Trim().ToUpper() ?? "";
             var registroAdmOrd = row.Cells["reg_adm_ord"]?.Value?.ToString()?.Trim().ToUpper() ?? "";
             var ordinario = row.Cells["ordinario"]?.Value?.ToString()?.Trim().ToUpper();
@@ -661,25 +654,21 @@ namespace BuscaGrupos
             var pFinalx = row.Cells["proyecto_final"]?.Value?.ToString()?.Trim() ?? "0";
             var labpx = row.Cells["laboratorio_practica"]?.Value?.ToString()?.Trim() ?? "0";
 
-            var registroAdmPar = (raEficienciaPar != null && !IsNullOrWhiteSpace(raEficienciaPar))
-                                  ? raEficienciaPar.Trim().ToUpper()
-                                  : "";
-
             // An empty exam is kept as an empty string, so it matches neither NP nor SD in the
             // checks that follow.
-            var extA = !IsNullOrWhiteSpace(extOrdx) ? extOrdx.Trim().ToUpper() : "";
+            var extA = !string.IsNullOrWhiteSpace(extOrdx) ? extOrdx.Trim().ToUpper() : "";
 
             // Puntos de bloqueo bajo acreditación del plan
-            bool bloqueoRecInc = new[] { "NP", "SD" }.Contains(extA) || new[] { "NA", "SD" }.Contains(labpx?.ToString().Trim().ToUpper())
+            bool bloqueoRecInc = new[] { "NP", "SD" }.Contains(extA) || new[] { "NA", "SD" }.Contains(labpx.Trim().ToUpper())
                                  || Enumerable.Range(1, 3).Any(i =>
                                     row.Cells[$"parcial_{i}"] is DataGridViewTextBoxCell dc &&
                                     new[] { "NP", "SD" }.Contains(dc.Value?.ToString().Trim().ToUpper()));
 
-            // 2) if lab visible y NO esTP (solo afecta MateriasEspeciales)
+            // if lab visible y NO esTP (solo afecta MateriasEspeciales)
             if (labpx != null && row.Cells["laboratorio_practica"].Visible && esTP == false)
             {
 
-                string labX = labpx?.ToString().Trim().ToUpper();
+                string labX = labpx.Trim().ToUpper();
                 // For non-TP subjects with a visible lab, anything other than AC, including a
                 // blank lab, sets the ordinary to SD and RM and stops the calculation.
                 if (labX != "AC")
@@ -691,7 +680,7 @@ namespace BuscaGrupos
                 }
             }
 
-            // 3) Si materia usa promedio de parciales y NO aceptaLiterales → bloqueo directo
+            // Si materia usa promedio de parciales y NO aceptaLiterales → bloqueo directo
             if (usaPromParc == true && aceptaLiterales == false && (registroAdmPar == "EE" || registroAdmPar == "ET" || registroAdmPar == "RM")
                 && (bloqueoRecInc == true))
             {
@@ -702,7 +691,7 @@ namespace BuscaGrupos
             }
             else
             {
-                // 3bis) CASO LITERALES: NumExa == 1 y aceptaLiterales == true
+                // CASO LITERALES: numeroExamenes == 1 y aceptaLiterales == true
                 if (numeroExamenes == 1 && aceptaLiterales == true)
                 {
                     // Si el examen ordinario es AC o NA, permanece intacto
@@ -710,12 +699,12 @@ namespace BuscaGrupos
                         return;
                 }
 
-                // 4) Ordinario en SD → restablecer según el examen ordinario
-                if (ordinario?.ToString()?.Trim().ToUpper() == "SD" && registroAdmPar?.ToString().ToUpper() != "EO")
+                // Ordinario en SD → restablecer según el examen ordinario
+                if (ordinario?.Trim().ToUpper() == "SD" && registroAdmPar != "EO")
                 {
                     if (esTP == false)
                     {
-                        string examenActual = extOrdx?.ToString().Trim().ToUpper() ?? "";
+                        string examenActual = extOrdx.Trim().ToUpper();
                         // A blank or NP/SD exam restores the partials status onto the ordinary and
                         // skips the calculation. A graded exam clears the SD so the final can be
                         // recalculated.
@@ -732,18 +721,18 @@ namespace BuscaGrupos
 
                 }
 
-                // 5.a) Si examen, trabajo, proyecto o lab visibles están vacíos → neutralizar ordinario
-                if ((extOrdx != null && row.Cells["examen_ordinario"].Visible && extOrdx.ToString().Trim() == "")
-                    || (tFinalx != null && row.Cells["trabajo_final"].Visible && tFinalx.ToString().Trim() == "")
-                    || (pFinalx != null && row.Cells["proyecto_final"].Visible && pFinalx.ToString().Trim() == "")
-                    || (labpx != null && row.Cells["laboratorio_practica"].Visible && labpx.ToString().Trim() == ""))
+                // Si examen, trabajo, proyecto o lab visibles están vacíos → neutralizar ordinario
+                if ((row.Cells["examen_ordinario"].Visible && extOrdx == "")
+                    || (row.Cells["trabajo_final"].Visible && tFinalx == "")
+                    || (row.Cells["proyecto_final"].Visible && pFinalx == "")
+                    || (row.Cells["laboratorio_practica"].Visible && labpx == ""))
                 {
                     // Solo vaciar ordinario, sin mostrar alerta:
                     ordinario = "";
                 }
                 else
                 {
-                    // 6) Verificar si hay parciales incompletos
+                    // Verificar si hay parciales incompletos
                     var promedio = row.Cells["promedio_parciales"].Value.ToString();
                     // An incomplete partial average stops the weighted calculation and shows a
                     // message to the user.
@@ -767,16 +756,16 @@ namespace BuscaGrupos
                         // --- Nuevo cálculo para materias teórico-prácticas ---
                         if (esTP)
                         {
-                            // 0. EXCEPCIÓN BLOQUEANTE: ordinario y examen ordinario en SD → no calcular
-                            if (ordinario?.ToString().Trim().ToUpper() == "SD" &&
+                            // EXCEPCIÓN BLOQUEANTE: ordinario y examen ordinario en SD → no calcular
+                            if (ordinario?.Trim().ToUpper() == "SD" &&
                                 row.Cells["prom_teorico_practico"].Visible &&
-                                extOrdx?.ToString().Trim().ToUpper() == "SD")
+                                extOrdx == "SD")
                             {
                                 object val2 = row.Cells["prom_teorico_practico"].Value;
 
                                 if (val2 != null && decimal.TryParse(val2.ToString(), out decimal promTeoPrac))
                                 {
-                                    // A. RECUPERACIÓN DE DATOS DEL DTO
+                                    // Recuperación de los datos de laboratorio
                                     string recaExamenOrd = "";
                                     bool aplicaNoLabSD = false;
 
@@ -784,12 +773,12 @@ namespace BuscaGrupos
                                     {
                                         bool.TryParse(row.Cells["__LabNoTDerecho"].Value.ToString(), out aplicaNoLabSD);
                                     }
-                                    string valorDTO = "";
+                                    string recaLabParcial = "";
                                     if (row.Cells["__LabTSDParcial"].Value != null)
                                     {
-                                        valorDTO = row.Cells["__LabTSDParcial"].Value.ToString();
+                                        recaLabParcial = row.Cells["__LabTSDParcial"].Value.ToString();
                                     }
-                                    // B. DETERMINACIÓN DEL RESULTADO
+                                    // Determinación del resultado
                                     if (aplicaNoLabSD == true)
                                     {
                                         if (row.Cells["reg_adm_par"].Value.ToString() == "RM")
@@ -814,15 +803,14 @@ namespace BuscaGrupos
 
                                     if (aplicaNoLabSD == false)
                                     {
-                                        if (valorDTO.ToString() == "EE" || valorDTO.ToString() == "ET")
+                                        if (recaLabParcial == "EE" || recaLabParcial == "ET")
                                         {
-                                            var recaExamenParc = (row.Cells["reg_adm_par"].Value?.ToString()
-                                           ?? row.Cells["reg_adm_par"].Value?.ToString() ?? "").Trim().ToUpper();
+                                            var recaExamenParc = (row.Cells["reg_adm_par"].Value?.ToString() ?? "").Trim().ToUpper();
 
                                             // When the lab code matches the partials status, the
                                             // TP-derived code is written directly, with no
                                             // ranking.
-                                            if (valorDTO.ToString() == recaExamenParc.ToString())
+                                            if (recaLabParcial == recaExamenParc)
                                             {
                                                 row.Cells["reg_adm_ord"].Value = recaExamenOrd;
 
@@ -830,8 +818,7 @@ namespace BuscaGrupos
                                             }
                                             else
                                             {
-                                                var recaExamenOrdx = (row.Cells["reg_adm_ord"].Value?.ToString()
-                                               ?? row.Cells["reg_adm_ord"].Value?.ToString() ?? "").Trim().ToUpper();
+                                                var recaExamenOrdx = (row.Cells["reg_adm_ord"].Value?.ToString() ?? "").Trim().ToUpper();
                                                 var ranking = new Dictionary<string, int>
                                               {
                                                 { "SD", 0 }, { "EO", 1 }, { "EE", 2 }, { "ET", 3 }, { "ER", 4 }, { "RM", 5 }
@@ -848,12 +835,12 @@ namespace BuscaGrupos
                                                     // GANA: la nota práctica si conserva RE_INC de curso
                                                     row.Cells["reg_adm_ord"].Value = row.Cells["reg_adm_par"].Value;
 
-                                                int __idLab = 0;
+                                                int idModLab = 0;
                                                 // Modality 3 or higher overrides the ranking just
                                                 // applied. reg_adm_ord is always copied from
                                                 // reg_adm_par, whatever the comparison above
                                                 // decided.
-                                                if (row.Cells["__IdModLab"].Value != null && int.TryParse(row.Cells["__IdModLab"].Value.ToString(), out __idLab) && __idLab >= 3)
+                                                if (row.Cells["__IdModLab"].Value != null && int.TryParse(row.Cells["__IdModLab"].Value.ToString(), out idModLab) && idModLab >= 3)
                                                 {
                                                     // Modalidad de laboratorio 3 o mayor: SIEMPRE gana la Nota Práctica
                                                     row.Cells["reg_adm_ord"].Value = row.Cells["reg_adm_par"].Value;
@@ -864,8 +851,7 @@ namespace BuscaGrupos
                                         {
 
 
-                                            var recaExamenOrdx = (row.Cells["reg_adm_ord"].Value?.ToString()
-                                                ?? row.Cells["reg_adm_ord"].Value?.ToString() ?? "").Trim().ToUpper();
+                                            var recaExamenOrdx = (row.Cells["reg_adm_ord"].Value?.ToString() ?? "").Trim().ToUpper();
 
                                             var ranking = new Dictionary<string, int>
                                           {
@@ -885,19 +871,19 @@ namespace BuscaGrupos
                                 return;
                             }
 
-                            // 1. Calcular Promedio Teórico (Ponderado)
+                            // Calcular Promedio Teórico (Ponderado)
                             decimal califPromParc = (capProm ? 0m : calif1parcial) * porcPromParc / 100m;
                             // Cálculo de la parte de Práctica (2 decimales)
                             decimal califLab = (labp * porcLab) / 100m;
 
                             // --- SIMULACIÓN DE 2 DECIMALES (Truncado Manual) ---
-                            // 1. Truncando primero la parte de teóricas (2 decimales)
+                            // Truncando primero la parte de teóricas (2 decimales)
                             decimal truncTeorico = Math.Truncate(califPromParc * 100m) / 100m;
 
-                            // 2. Truncando primero la parte de prácticas (2 decimales)
+                            // Truncando primero la parte de prácticas (2 decimales)
                             decimal truncPractico = Math.Truncate(califLab * 100m) / 100m;
 
-                            // 3. Sumando estos valores ya truncados
+                            // Sumando estos valores ya truncados
                             decimal sumaDecimales = truncTeorico + truncPractico;
                             // --------------------------------------------------------------------
 
@@ -928,12 +914,12 @@ namespace BuscaGrupos
                         }
 
                         string calFinal = Formatear_Calificacion_WEB(califOrd.ToString());
-                        // 9) Setear campo ordinario con el calFinal formateado
+                        // Setear campo ordinario con el calFinal formateado
                         if (ordinario == "" || ordinario != calFinal)
                         {
                             // An NP or SD exam forces SD on the final, even when the weighted
                             // number would pass.
-                            if (new[] { "NP", "SD" }.Contains(extOrdx1.ToString()))
+                            if (new[] { "NP", "SD" }.Contains(extOrdx1))
                             {
                                 ordinario = "SD";
                             }
@@ -956,7 +942,7 @@ namespace BuscaGrupos
                                 if (rowIndex % 2 == 0)
                                     row.Cells["ordinario"].Style.BackColor = Color.LightCyan;
                                 else
-                                    row.Cells["ordinario"].Style.BackColor = Color.White; ;
+                                    row.Cells["ordinario"].Style.BackColor = Color.White;
 
                                 row.Cells["ordinario"].Style.ForeColor = Color.Black;
 
@@ -964,11 +950,11 @@ namespace BuscaGrupos
 
                         }
 
-                        // 10) Solo si reca_parciales != "RM", calcular reca_final
+                        // Solo si reca_parciales != "RM", calcular reca_final
                         if (registroAdmPar == null || registroAdmPar.Trim().ToUpper() != "RM")
                         {
                             // --------------------------------------------------------------------------
-                            // CASO NumExa == 1 y acepta literales
+                            // CASO numeroExamenes == 1 y acepta literales
                             // --------------------------------------------------------------------------
                             if (numeroExamenes == 1 && aceptaLiterales == true)
                             {
@@ -982,7 +968,7 @@ namespace BuscaGrupos
                             // --------------------------------------------------------------------------
                             // CASO GENERAL
                             // --------------------------------------------------------------------------
-                            if (IsNullOrWhiteSpace(califOrd.ToString().Trim().ToUpper()) == false)
+                            if (string.IsNullOrWhiteSpace(califOrd.ToString().Trim().ToUpper()) == false)
                             {
                                 string incorporacionEval = califOrd.ToString().Trim().ToUpper();
 
@@ -1061,7 +1047,7 @@ namespace BuscaGrupos
         private bool FinalOrdinarioTieneDato(DataGridViewRow row)
         {
             string val = row.Cells["examen_ordinario"].Value.ToString();
-            return val != null && !IsNullOrWhiteSpace(val);
+            return val != null && !string.IsNullOrWhiteSpace(val);
         }
     }
 }

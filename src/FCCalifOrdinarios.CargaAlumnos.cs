@@ -10,24 +10,20 @@ namespace BuscaGrupos
     {
         private void CargaGridAlumnos()
         {
-           
+            DataTable dtInscritos = new DataTable();
 
-            DataTable dt = new DataTable();
-            DataTable dtCapturas = new DataTable();
-            DataTable dtParcialesDets = new DataTable();
+            DataTable tablaAlumnos = CreaColumnasxCodigo(parcialesxMateria);
 
-            DataTable dt2 = CreaColumnasxCodigo(parcialesxMateria);
-
-            GridViewAlumnos.DataSource = dt2;
+            GridViewAlumnos.DataSource = tablaAlumnos;
 
 
             PreparaColumnasGridView(GridViewAlumnos, parcialesxMateria); 
 
-            using (SqlConnection cnEarly = new SqlConnection(cadenaConexion))
+            using (SqlConnection conexion = new SqlConnection(cadenaConexion))
             {
-                cnEarly.Open();
+                conexion.Open();
 
-                string qryCapEarly = @"
+                string qryInscritos = @"
                        SELECT DISTINCT ai.clave_unica, ISNULL(a.apellido_paterno, '') + ' ' + ISNULL(a.apellido_materno, '') + ' ' + ISNULL(a.nombre, '') AS nombre_completo,
                                 CASE 
                                     WHEN ISNULL(ap.pagos_al_corriente, 0) = 1 THEN 1
@@ -47,14 +43,14 @@ namespace BuscaGrupos
                           AND ai.clave_ciclo_escolar = @ClaveCicloEscolar
                         ORDER BY nombre_completo";
 
-                SqlCommand cmdCapEarly = new SqlCommand(qryCapEarly, cnEarly);
-                cmdCapEarly.Parameters.AddWithValue("@ClaveMateria", claveMateria);
-                cmdCapEarly.Parameters.AddWithValue("@ClaveCicloEscolar", claveCicloEscolar);
-                cmdCapEarly.Parameters.AddWithValue("@ClaveGrupo", claveGrupo);
-                cmdCapEarly.Parameters.AddWithValue("@ClavePeriodo", Periodo);
+                SqlCommand cmdInscritos = new SqlCommand(qryInscritos, conexion);
+                cmdInscritos.Parameters.AddWithValue("@ClaveMateria", claveMateria);
+                cmdInscritos.Parameters.AddWithValue("@ClaveCicloEscolar", claveCicloEscolar);
+                cmdInscritos.Parameters.AddWithValue("@ClaveGrupo", claveGrupo);
+                cmdInscritos.Parameters.AddWithValue("@ClavePeriodo", Periodo);
 
-                SqlDataAdapter daEarly = new SqlDataAdapter(cmdCapEarly);
-                daEarly.Fill(dtCapturas);
+                SqlDataAdapter daInscritos = new SqlDataAdapter(cmdInscritos);
+                daInscritos.Fill(dtInscritos);
 
                 string qryParciales = @"
                 SELECT TOP 1 fecha_aplicacion_examen AS FechaAplicacion, fecha_entrega_calificaciones AS FechaEntrega, numero_clases AS NumeroClases
@@ -68,7 +64,7 @@ namespace BuscaGrupos
                 WHERE clave_materia = @ClaveMateria AND clave_ciclo_escolar = @Ciclo AND periodo = @Periodo AND clave_grupo = @ClaveGrupo AND clave_tipo_examen = 9             
                 ) AS Resultados";
 
-                SqlCommand cmdParciales = new SqlCommand(qryParciales, cnEarly);
+                SqlCommand cmdParciales = new SqlCommand(qryParciales, conexion);
                 cmdParciales.Parameters.AddWithValue("@ClaveMateria", claveMateria);
                 cmdParciales.Parameters.AddWithValue("@Ciclo", claveCicloEscolar);
                 cmdParciales.Parameters.AddWithValue("@Periodo", Periodo);
@@ -92,7 +88,7 @@ namespace BuscaGrupos
                     }
                 }
 
-                ObtenerNumeroParcialesYLiterales(cnEarly, out numParciales, out aceptaLiterales, out numExamenes);
+                ObtenerNumeroParcialesYLiterales(conexion, out numParciales, out aceptaLiterales, out numExamenes);
 
                 string qryBase = @"
             SELECT 
@@ -105,7 +101,7 @@ namespace BuscaGrupos
             FROM TiposEvaluacionOrdinario
             WHERE clave_evaluacion_ordinario = @ClaveEvaluacion";
 
-                SqlCommand cmd1 = new SqlCommand(qryBase, cnEarly);
+                SqlCommand cmd1 = new SqlCommand(qryBase, conexion);
                 cmd1.Parameters.AddWithValue("@ClaveEvaluacion", clave_evaluacion_ordinario);
                 SqlDataReader reader = cmd1.ExecuteReader();
 
@@ -120,10 +116,8 @@ namespace BuscaGrupos
                 PorcentajeTrabajoFinal = reader["Porcentaje_trabajo_final_en_calificacion_final_ordinaria"].ToString();
                 PorcentajeProyectoFinal = reader["Porcentaje_proyecto_final_en_calificacion_final_ordinaria"].ToString();
                 PorcentajeLaboratorio = reader["Porcentaje_Laboratorio_practica_en_calificacion_final_ordinaria"].ToString();
-                bool usaPromParc = !(reader["utiliza_promedio_parcial"] is DBNull) && Convert.ToBoolean(reader["utiliza_promedio_parcial"]);
-                int clave_maestra = Convert.ToInt32(reader["clave_maestra"].ToString());
-                ClaveMaestra = clave_maestra;
-                UsaPromParc = usaPromParc;
+                UsaPromParc = !(reader["utiliza_promedio_parcial"] is DBNull) && Convert.ToBoolean(reader["utiliza_promedio_parcial"]);
+                ClaveMaestra = Convert.ToInt32(reader["clave_maestra"].ToString());
                 reader.Close();
 
 
@@ -909,7 +903,7 @@ namespace BuscaGrupos
                 string sqlFinal = sqlBuilder.ToString();
 
 
-                SqlCommand cmd = new SqlCommand(sqlFinal, cnEarly);
+                SqlCommand cmd = new SqlCommand(sqlFinal, conexion);
 
 
                 cmd.Parameters.AddWithValue("@AceptaLiterales", aceptaLiterales ? 1 : 0);
@@ -941,12 +935,12 @@ namespace BuscaGrupos
                 DataTable dtCalifs = new DataTable();
                 da.Fill(dtCalifs);
 
-                cargaDatosAlumnos(dt2, dtCalifs, dtCapturas);
+                cargaDatosAlumnos(tablaAlumnos, dtCalifs, dtInscritos);
 
 
                 GridViewAlumnos.AllowUserToAddRows = false;
 
-                cnEarly.Close();
+                conexion.Close();
             }
 
             if(txtBClases.Text=="")
@@ -1009,10 +1003,9 @@ else
    ▸▸▸ CÁLCULO DEL LABORATORIO PARA ALUMNOS “TP” — TODAS LAS MODALIDADES
                      y adjuntar tooltip  __LabTip
    ================================================================ */
-/* ─────────── PASO 2 ─────────── */
 if (esTP)
 {
-    // 🔹 BUFFER CENTRAL PARA TODOS LOS AVISOS DE TEORÍA/PRÁCTICA
+    // BUFFER CENTRAL PARA TODOS LOS AVISOS DE TEORÍA/PRÁCTICA
     var auditTP = new System.Text.StringBuilder();
     DataTable dtGrid = GridViewAlumnos.DataSource as DataTable;
 
@@ -1063,10 +1056,10 @@ if (esTP)
                 decimal promLab = ObtenerPromedioLaboratorio(
                     cnTP,
                     row["clave_unica"].ToString(),
-                    out int pesoLab,
+                    out int clasesLab,
                     out int faltLab,
                     auditTP);      // ← nuestro StringBuilder
-                row["TotClases"] = pesoLab;
+                row["TotClases"] = clasesLab;
                 row["TotFaltas"] = faltLab;
 
                 /* ====== 1.1) Si viene -99 → NP ===== */
@@ -1096,14 +1089,14 @@ if (esTP)
                 var tip = new System.Text.StringBuilder();
 
                 int idModLab = 0;      // mayor RA encontrado
-                int faltas = 0,      // contador de SD
-                    nocap = 0,      // SD + NP/NA + reprobados
-                    nocap2 = 0,
+                int totalSD = 0,      // contador de SD
+                    noAcreditados = 0,      // SD + NP/NA + reprobados
+                    totalFilasLab = 0,
                     numParc = 0;
 
                 bool modular = false;      // flag ‘modular’
 
-                int parcialesPeso = 0;
+                int labsConCalificacion = 0;
                 string ultimoLab = "";
 
                 if (dtLab.Rows.Count == 0)
@@ -1114,20 +1107,20 @@ if (esTP)
                 {
                     foreach (DataRow dl in dtLab.Rows)
                     {
-                        nocap2 += 1;
+                        totalFilasLab += 1;
 
                         /* ---- Dato básico de cada fila ---- */
                         string labId = dl["Laboratorio"].ToString();
                         string califTxt = (dl["Calificacion"] ?? "").ToString().Trim().ToUpper();
 
                         /* Contar laboratorios únicos que SÍ tienen registro */
-                        if (labId != ultimoLab && !string.IsNullOrEmpty(califTxt) && califTxt != DBNull.Value.ToString())
+                        if (labId != ultimoLab && !string.IsNullOrEmpty(califTxt))
                         {
-                            parcialesPeso++;
+                            labsConCalificacion++;
                             ultimoLab = labId;
                         }
 
-                        int peso = dl["NumeroClases"] != DBNull.Value
+                        int clases = dl["NumeroClases"] != DBNull.Value
                                        ? Convert.ToInt32(dl["NumeroClases"]) : 0;
                         int flt = dl["NumeroFaltas"] != DBNull.Value
                                        ? Convert.ToInt32(dl["NumeroFaltas"]) : 0;
@@ -1138,7 +1131,7 @@ if (esTP)
                         numParc = dl["NumeroParcial"] != DBNull.Value
                                        ? Convert.ToInt32(dl["NumeroParcial"]) : 0;
 
-                        int asist = peso - flt;
+                        int asist = clases - flt;
 
                         /* ---------- tomar el mayor RA ---------- */
                         string raTxt = (dl["IdModalidadSd"] ?? "").ToString();
@@ -1155,12 +1148,12 @@ if (esTP)
 
                         if (califTxt == "SD")
                         {
-                            faltas++;
-                            nocap++;
+                            totalSD++;
+                            noAcreditados++;
                         }
                         else if (califTxt == "NP" || califTxt == "NA" ||
                                  (esNum && tmpVal < 6))
-                            nocap++;
+                            noAcreditados++;
 
                         tip.Append("Lab ").Append(labId)
                            .Append("—")
@@ -1176,12 +1169,10 @@ if (esTP)
                 /* ====== asignar tooltip y mayor RA ====== */
                 row["__LabTip"] = tip.ToString();
 
-                if (!dtGrid.Columns.Contains("__IdModLab"))
-                    dtGrid.Columns.Add("__IdModLab", typeof(int));
                 row["__IdModLab"] = idModLab;
 
                 /* ====== 3) Forzar EO si aplica ====== */
-                bool forzar = (faltas >= 2) || (nocap == nocap2 && numParc != 0);
+                bool forzar = (totalSD >= 2) || (noAcreditados == totalFilasLab && numParc != 0);
                 row["__LabForzado"] = forzar;
 
                 /* ===============    4)   CALIFICACION T-P   ================= */
@@ -1214,7 +1205,7 @@ if (esTP)
 
                 int totalLab = ObtenerTotalLaboratorios(cnTP, row["clave_unica"].ToString());
 
-                if (parcialesPeso != totalLab)
+                if (labsConCalificacion != totalLab)
                     bloquearCalculo = true;
 
 
@@ -1225,10 +1216,10 @@ if (esTP)
                 row["__TpIncompleto"] = incompleto;
 
 
-                if (incompleto || (nocap == nocap2 && numParc != 0) || idModLab == 5)
+                if (incompleto || (noAcreditados == totalFilasLab && numParc != 0) || idModLab == 5)
                 {
                     row["prom_teorico_practico"] = ""; // queda visible pero vacío
-                    if ((nocap == nocap2 && numParc != 0) || idModLab == 5)
+                    if ((noAcreditados == totalFilasLab && numParc != 0) || idModLab == 5)
                     {
                         row["__IdModLab"] = 5;
                     }
@@ -1254,7 +1245,6 @@ if (esTP)
         if (GridViewAlumnos.Columns.Contains("TotFaltas")) GridViewAlumnos.Columns["TotFaltas"].Visible = false;
         if (GridViewAlumnos.Columns.Contains("__IdModLab")) GridViewAlumnos.Columns["__IdModLab"].Visible = false;
         if (GridViewAlumnos.Columns.Contains("__LabForzado")) GridViewAlumnos.Columns["__LabForzado"].Visible = false;
-        if (GridViewAlumnos.Columns.Contains("__IdModLab")) GridViewAlumnos.Columns["__IdModLab"].Visible = false;
         if (GridViewAlumnos.Columns.Contains("__TpIncompleto")) GridViewAlumnos.Columns["__TpIncompleto"].Visible = false;
         if (GridViewAlumnos.Columns.Contains("__LabNoTDerecho")) GridViewAlumnos.Columns["__LabNoTDerecho"].Visible = false;
         if (GridViewAlumnos.Columns.Contains("__LabTSDParcial")) GridViewAlumnos.Columns["__LabTSDParcial"].Visible = false;                
@@ -1310,7 +1300,7 @@ if (clave_evaluacion_ordinario != "2")
                             && esTP
                             && r.Cells["prom_teorico_practico"]?.Value?.ToString()?.Trim().ToUpper() == "")
                         {
-                            algunaIncompleta = true;            // 👈 asegúrate de marcar la fila
+                            algunaIncompleta = true;            // asegúrate de marcar la fila
                             parcialesIncompletas = true;
                         }
 

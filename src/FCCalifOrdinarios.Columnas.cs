@@ -2,18 +2,13 @@ using System;
 using System.Data;
 using System.Linq;
 using System.Windows.Forms;
-
-
 using System.Data.SqlClient;
 using System.Drawing;
-using System.Windows.Forms.VisualStyles;
 
 namespace BuscaGrupos
 {
     public partial class FCCalifOrdinarios : Form
     {
-        #region "Eventos"
-
         #region "Metodos"
 
 
@@ -57,25 +52,21 @@ namespace BuscaGrupos
         /// <param name="row">Fila del DataGridView que será limpiada.</param>
         public void BorrarCalculos(DataGridViewRow row)
         {
-            DataGridViewCell valorParcial = row.Cells["ordinario"];
-            DataGridViewCell valorAdmParcial = row.Cells["reg_adm_ord"];
-            // Both variables refer to the same reg_adm_ord cell, so the second clearing repeats
-            // the first.
-            DataGridViewCell valorAdmOrd = row.Cells["reg_adm_ord"];
+            DataGridViewCell celdaOrdinario = row.Cells["ordinario"];
+            DataGridViewCell celdaRegAdmOrd = row.Cells["reg_adm_ord"];
 
             // SD rows keep their final grade and records intact; the comparison ignores case and
             // surrounding spaces, so " sd " also counts.
-            bool esSD = valorParcial?.Value?.ToString().Trim().ToUpper() == "SD";
+            bool esSD = celdaOrdinario?.Value?.ToString().Trim().ToUpper() == "SD";
 
-            if (valorParcial != null && !esSD)
+            if (celdaOrdinario != null && !esSD)
             {
-                valorParcial.Value = "";
-                valorParcial.ReadOnly = false;
-                valorParcial.Style.BackColor = Color.White;
-                valorParcial.Style.ForeColor = Color.Black;
+                celdaOrdinario.Value = "";
+                celdaOrdinario.ReadOnly = false;
+                celdaOrdinario.Style.BackColor = Color.White;
+                celdaOrdinario.Style.ForeColor = Color.Black;
 
-                if (valorAdmParcial != null) valorAdmParcial.Value = "";
-                if (valorAdmOrd != null) valorAdmOrd.Value = "";
+                if (celdaRegAdmOrd != null) celdaRegAdmOrd.Value = "";
             }
         }
 
@@ -230,8 +221,8 @@ namespace BuscaGrupos
 
         private void ValidarTipoEvaluacion()
         {
-            // 1) Conexión y consulta
-            using (var conn = new System.Data.SqlClient.SqlConnection(cadenaConexion))
+            // Conexión y consulta
+            using (var conn = new SqlConnection(cadenaConexion))
             {
                 conn.Open();
 
@@ -249,7 +240,7 @@ namespace BuscaGrupos
             WHERE mdo.clave_materia = @ClaveMateria
               AND mdo.clave_plan_estudios = @ClavePlanEstudios;";
 
-                using (var cmd = new System.Data.SqlClient.SqlCommand(sql, conn))
+                using (var cmd = new SqlCommand(sql, conn))
                 {
                     cmd.Parameters.AddWithValue("@ClaveMateria", claveMateria);
                     cmd.Parameters.AddWithValue("@ClavePlanEstudios", clavePlan);
@@ -278,18 +269,14 @@ namespace BuscaGrupos
             }
         }
 
-        // ────────── 2-B. Método principal ──────────
         private void ConfigurarColumnasDinamicas()
         {
             int numParciales;
             bool aceptaLit;
-            int numeroExamenes;
             using (var conn = new SqlConnection(cadenaConexion))
             {
                 conn.Open();
                 ObtenerNumeroParcialesYLiterales(conn, out numParciales, out aceptaLit, out numeroExamenes);
-                // Kept on the form for later use, since the out variable is local to this method.
-                this.numeroExamenes = numeroExamenes;
             }
 
             // Offset of 2 assumes the partial columns start at grid index 3, right after numero,
@@ -312,7 +299,7 @@ namespace BuscaGrupos
                 if (colLab != null)
                 {
                     colLab.Visible = true;
-                    colLab.ReadOnly = true;      // 👉 evita tecleo por el usuario
+                    colLab.ReadOnly = true;      // evita tecleo por el usuario
                     colLab.DisplayIndex = GridViewAlumnos.Columns.Count - 1;   // al final
                 }
             }
@@ -323,7 +310,7 @@ namespace BuscaGrupos
                 GridViewAlumnos.Columns["promedio_parciales"].ReadOnly = false;
                 GridViewAlumnos.Columns["examen_ordinario"].ReadOnly = false;
 
-                // 🔹 1) Recorrer las filas
+                // Recorrer las filas
                 int rowIndexToEdit = 0;
                 foreach (DataGridViewRow row in GridViewAlumnos.Rows)
                 {
@@ -334,13 +321,13 @@ namespace BuscaGrupos
                     // block; only an explicitly empty key is skipped.
                     if (clave_unica != "")
                     {
-                        // 🔹 2) Asignar valor formateado a la celda
+                        // Asignar valor formateado a la celda
                         if (row.Cells["promedio_parciales"].Value?.ToString()?.Trim() != "")
                         {
                             row.Cells["promedio_parciales"].Value = Formatear_Calificacion_WEB(row.Cells["promedio_parciales"].Value.ToString());
                         }
 
-                        // 🔹 3) Bloquear celdas si corresponde
+                        // Bloquear celdas si corresponde
                         if ((row.Cells["examen_ordinario"].Value?.ToString()?.Trim() == "NP" || row.Cells["examen_ordinario"].Value?.ToString()?.Trim() == "SD"))
                         {
                             row.Cells["examen_ordinario"].ReadOnly = true;
@@ -462,15 +449,13 @@ namespace BuscaGrupos
             }
         }
 
-        // ────────── 2-C. Validar fechas ──────────
+        // Fechas de captura del ordinario
         private bool ValidarFechasOrdinario(out DateTime fechaInicial, out DateTime fechaFinal)
         {
             fechaInicial = DateTime.MinValue;
             fechaFinal = DateTime.MinValue;
 
-            string connectionString = this.cadenaConexion;
-            
-            using (SqlConnection conn = new SqlConnection(connectionString))
+            using (SqlConnection conn = new SqlConnection(cadenaConexion))
             {
                 conn.Open();
 
@@ -500,7 +485,7 @@ namespace BuscaGrupos
             return false; // No se encontraron fechas en la BD
         }
 
-        // ──────────────── 2-F. Configurar Líderes de listview Individual ────────────────
+        // Configura una columna del grid
         private DataGridView Configura_Columna(DataGridView dgv_datos, string col_nombre, string encabezado, bool visible, bool solo_lectura, bool agregada,
                                                DataGridViewContentAlignment align_header, DataGridViewContentAlignment align_cell,
                                                Color col_col, Int16 ancho = 0)
@@ -568,7 +553,7 @@ namespace BuscaGrupos
                 return "";
         }
 
-        // ──────────────── 3. Cargar la Información de Calificaciones ────────────────        
+        // Cargar la información de calificaciones
         private void cargaDatosAlumnos(DataTable tablaFinal, DataTable tablaAlumCalif, DataTable tablaAlumIns)
         {
             // *** Cargar datos en la tabla generada ***
@@ -577,8 +562,7 @@ namespace BuscaGrupos
                 DataRow row = tablaFinal.NewRow();
                 // Row numbering is 1-based in enrollment order, e.g. the third enrolled student
                 // gets numero 3.
-                int valor = i + 1;
-                row["numero"] = valor.ToString();
+                row["numero"] = (i + 1).ToString();
                 row["clave_unica"] = tablaAlumIns.Rows[i]["clave_unica"].ToString();
                 row["nombre_alumno"] = tablaAlumIns.Rows[i]["nombre_completo"].ToString();
                 row["pagos_al_corriente"] = tablaAlumIns.Rows[i]["pagos_al_corriente"].ToString();
@@ -615,16 +599,15 @@ namespace BuscaGrupos
 
                                 if (valorCalificacion != DBNull.Value)
                                 {
-                                    object tzasdt = valorCalificacion;
                                     decimal calificacionDecimal;
 
                                     // A numeric grade is reformatted through
                                     // Formatear_Calificacion_WEB; the literals AC, NA, NP and SD
                                     // are copied as they are, and any other text is dropped,
                                     // leaving the cell null.
-                                    if (tzasdt != null && tzasdt != DBNull.Value && decimal.TryParse(tzasdt.ToString(), out calificacionDecimal))
+                                    if (decimal.TryParse(valorCalificacion.ToString(), out calificacionDecimal))
                                     {
-                                        row[parcialesTabla[p]] = Formatear_Calificacion_WEB(calificacionDecimal.ToString()); // 🔹 Aplicamos el formateo aquí
+                                        row[parcialesTabla[p]] = Formatear_Calificacion_WEB(calificacionDecimal.ToString());
                                     }
                                     else if (valorCalificacion.ToString() == "AC" || valorCalificacion.ToString() == "NA" || valorCalificacion.ToString() == "NP" || valorCalificacion.ToString() == "SD")
                                     {
@@ -633,7 +616,7 @@ namespace BuscaGrupos
                                 }
                             }
                         }
-                        // 🔹 4) Promedio parcial  (SIEMPRE)
+                        // Promedio parcial (siempre)
                         object promObj = tablaAlumCalif.Rows[j]["PromParcial"];
                         if (promObj != null && promObj != DBNull.Value)
                         {
@@ -694,7 +677,7 @@ namespace BuscaGrupos
             ConfigurarColumnasDinamicas();
         }
 
-        // ________ 5. Metodos auxiliares Generales ________
+        // Métodos auxiliares generales
 
         private DataTable CreaColumnaPonderacion()
         {
@@ -746,22 +729,12 @@ namespace BuscaGrupos
                     {
                         j = i + 1;
                         // *** Ocultar todas las columnas de parciales ***                    
-                        if (i < this.parcialesxMateria)
-                        {
-                            GridViewAlumnos.Columns["parcial_" + j.ToString()].Visible = false;
-                        }
-                        else
-                        {
-                            GridViewAlumnos.Columns["parcial_" + j.ToString()].Visible = false;
-                        }
+                        GridViewAlumnos.Columns["parcial_" + j.ToString()].Visible = false;
                     }
                 }
             }
 
-            if (muestraParciales)
-                muestraParciales = false;
-            else
-                muestraParciales = true;
+            muestraParciales = !muestraParciales;
         }
 
         private void pintaRenglon()
@@ -783,7 +756,6 @@ namespace BuscaGrupos
                     GridViewAlumnos.Rows[i].DefaultCellStyle.BackColor = System.Drawing.Color.White;
             }
         }       
-        #endregion        
         #endregion
     }
 }

@@ -3,7 +3,6 @@ using System.Data;
 using System.Data.SqlClient;
 using System.Drawing;
 using System.Windows.Forms;
-using DataTable = System.Data.DataTable;
 
 namespace BuscaGrupos
 {
@@ -11,10 +10,10 @@ namespace BuscaGrupos
     {
         /// <summary>
         /// Devuelve un DataTable con TODOS los laboratorios (parciales y ponderaciones)
-        /// para el alumno dado según el esquema v3 (AlumnosParciales).
+        /// para el alumno dado, según AlumnosParciales.
         /// </summary>
         private DataTable ObtenerDetallesLaboratorio(
-            System.Data.SqlClient.SqlConnection cn,
+            SqlConnection cn,
             string claveUnica            // clave única del alumno
         )
         {
@@ -24,7 +23,7 @@ namespace BuscaGrupos
             var dt = new DataTable();
 
             /* ----------------------------------------------------------
-               2) Comando SQL actualizado para el nuevo esquema
+               2) Comando SQL
                ----------------------------------------------------------*/
             const string SQL = @"
         /* ═══════════════════════════════════════════════════════
@@ -546,14 +545,14 @@ namespace BuscaGrupos
                 // The SQL declares Ciclo and Periodo as VARCHAR(10), so any value longer than ten
                 // characters is cut to ten when assigned to the variable, and rows are then
                 // matched on the shortened text.
-                cmdLab.Parameters.AddWithValue("@CicloParam", claveCicloEscolar.ToString());
-                cmdLab.Parameters.AddWithValue("@PeriodoParam", Periodo.ToString());
+                cmdLab.Parameters.AddWithValue("@CicloParam", claveCicloEscolar);
+                cmdLab.Parameters.AddWithValue("@PeriodoParam", Periodo);
                 cmdLab.Parameters.AddWithValue("@PlanParam", Convert.ToInt32(clavePlan));
                 // Carrera filters only the weightings (MateriasPonderaciones); the lab list itself
                 // uses the career found in the student's enrollment row. If this value differs
                 // from that enrollment career, labs are still listed but have no weighting row,
                 // and they fall back to partial 1 with the automatic split.
-                cmdLab.Parameters.AddWithValue("@CarreraParam", claveCarrera.ToString());
+                cmdLab.Parameters.AddWithValue("@CarreraParam", claveCarrera);
 
                 // The adapter opens the connection if it is closed and restores it afterwards, and
                 // leaves it as it found it if it was already open, so the caller keeps ownership

@@ -3,7 +3,6 @@ using System.Data;
 using System.Windows.Forms;
 using System.Data.SqlClient;
 using System.Drawing;
-using Microsoft.Reporting.WinForms;
 
 namespace BuscaGrupos
 {
@@ -17,7 +16,6 @@ namespace BuscaGrupos
         private void pintaCalificacionDeudor()
         {
             DataTable dtPagosPendientes = new DataTable();
-            string cadenaConexion = this.cadenaConexion;
 
             using (SqlConnection cnn = new SqlConnection(cadenaConexion))
             {
@@ -81,7 +79,7 @@ namespace BuscaGrupos
                 {
                     // Only rows with a grade and clave_tipo_examen "8" colour a partial cell.
                     // Students are matched by clave_unica compared as text.
-                    if (GridViewAlumnos.Rows[i].Cells["clave_unica"].Value.ToString() == dtPagosPendientes.Rows[j]["clave_unica"].ToString() && !(IsNullOrWhiteSpace(dtPagosPendientes.Rows[j]["calificacion"].ToString())) && dtPagosPendientes.Rows[j]["clave_tipo_examen"].ToString() == "8")
+                    if (GridViewAlumnos.Rows[i].Cells["clave_unica"].Value.ToString() == dtPagosPendientes.Rows[j]["clave_unica"].ToString() && !(string.IsNullOrWhiteSpace(dtPagosPendientes.Rows[j]["calificacion"].ToString())) && dtPagosPendientes.Rows[j]["clave_tipo_examen"].ToString() == "8")
                     {
                         // For example, numero_parcial 3 gives "parcial_3". The grid must have a
                         // column of that name or the indexer throws.
@@ -333,8 +331,6 @@ namespace BuscaGrupos
                     {
                         cnn1.Open();
 
-                        int el_porcentaje = 0; // Laboratorios sin calificación
-
                         // Obtener los detalles de los laboratorios
                         string clave_unica = GridViewAlumnos.Rows[e.RowIndex].Cells["clave_unica"].Value.ToString();
                         DataTable laboratoriosTable = ObtenerDetallesLaboratorio(cnn1, clave_unica);
@@ -354,11 +350,9 @@ namespace BuscaGrupos
                                 int asistenciasLaboratorio = numeroClases - numeroFaltas;
                                 string modalidad_diferida = (row["IdModalidadSd"] ?? "").ToString();
 
-                                // Labs with no grade are counted in el_porcentaje and left out of
-                                // the text. If every lab is ungraded, the box is shown empty.
-                                if (calificacion == "")
-                                    el_porcentaje += 1;
-                                else
+                                // Labs with no grade are left out of the text. If every lab is
+                                // ungraded, the box is shown empty.
+                                if (calificacion != "")
                                     tooltipText.AppendLine($"Lab:{laboratorio} - {calificacion} - Cl: {numeroClases} - (A: {asistenciasLaboratorio} F: {numeroFaltas}) RA: {(modalidad_diferida == "" ? "" : this.RegresaRegistroAdm(int.Parse(modalidad_diferida)))}");
                             }
                             this.txtDetalles.Text = tooltipText.ToString();
@@ -423,24 +417,15 @@ namespace BuscaGrupos
         {
             for (int i = 0; i <= tablaPonderacion.Rows.Count - 1; i++)
             {
-                DataRow row;
-                row = tablaGridPond.NewRow();
-                int parcial = 0;
+                DataRow row = tablaGridPond.NewRow();
                 // The partial number comes from row position, starting at 1, so tablaPonderacion
                 // must be ordered by partial.
-                parcial = i + 1;
-                row["parcial"] = parcial.ToString();
+                row["parcial"] = (i + 1).ToString();
                 // A true "automatica" prints as "True". Any other value, null included, uses
                 // Ponderacion.
                 if (tablaPonderacion.Rows[i]["automatica"].ToString() == "True") row["ponderacion"] = tablaPonderacion.Rows[i]["PonderacionFraccion"].ToString(); else row["ponderacion"] = tablaPonderacion.Rows[i]["Ponderacion"].ToString();
                 tablaGridPond.Rows.Add(row);
             }
-        }
-
-        // Helper method to check if a string is null, empty, or only contains whitespace
-        private bool IsNullOrWhiteSpace(string value)
-        {
-            return string.IsNullOrEmpty(value) || value.Trim().Length == 0;
         }
 
         protected override void Dispose(bool disposing)

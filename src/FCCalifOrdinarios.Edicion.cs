@@ -7,11 +7,7 @@ using System.Linq;
 using System.Text;
 using System.Windows.Forms;
 using System.Data.SqlClient;
-using System.Data.SqlTypes;
-using System.Data.Sql;
 using System.Globalization;
-
- 
 
 namespace BuscaGrupos
 {
@@ -29,18 +25,12 @@ namespace BuscaGrupos
 
         private void GridViewAlumnos_CellEndEdit(object sender, DataGridViewCellEventArgs e)
         {
-
-
-           
- 
-                Codigo_CellEndEdit(true, sender, e, true, parcialesxMateria, clavePlan.ToString(), claveCarrera);
+            Codigo_CellEndEdit(true, sender, e, true, parcialesxMateria, clavePlan.ToString(), claveCarrera);
         }
 
         private void GridViewAlumnos_CellFormatting(object sender, DataGridViewCellFormattingEventArgs e)
         {
-            
-                Codigo_CellFormatting(true, sender, e);
-          
+            Codigo_CellFormatting(true, sender, e);
         }
 
         private void GridViewAlumnos_CellValidating(object sender, DataGridViewCellValidatingEventArgs e)
@@ -55,11 +45,7 @@ namespace BuscaGrupos
 
         private void GridViewAlumnos_EditingControlShowing(object sender, DataGridViewEditingControlShowingEventArgs e)
         {
-
-
-            
-                Codigo_EditingControlShowing(true, sender, e);
-            
+            Codigo_EditingControlShowing(true, sender, e);
         }
 
         /// <summary>
@@ -262,9 +248,7 @@ namespace BuscaGrupos
                 string celdaValor = grid.Rows[e.RowIndex].Cells[e.ColumnIndex].Value?.ToString();
 
                 // Validaciones preventivas
-                if (celdaValor != null &&
-                    celdaValor.ToString() != "" &&
-                    celdaValor.ToString().Length > 0)
+                if (celdaValor != null && celdaValor != "")
                 {
 
                     //**** Las calificaciones que capturan (forma de escritura) el campo promedio_parciales cuando es menor a 6.0, automáticamente aparecerá un cero antes del 6 para que quede 06.0
@@ -315,8 +299,8 @@ namespace BuscaGrupos
                                     string alCorriente = rowView["pagos_al_corriente"].ToString();
                                     // A value of "1" or "True" in pagos_al_corriente keeps the
                                     // edited cell black. Any other value turns it red.
-                                    bool esMoroso = (alCorriente == "1" || alCorriente.Equals("True", StringComparison.OrdinalIgnoreCase));
-                                    if (esMoroso)
+                                    bool estaAlCorriente = (alCorriente == "1" || alCorriente.Equals("True", StringComparison.OrdinalIgnoreCase));
+                                    if (estaAlCorriente)
                                     {
                                         // Alumno al corriente: color normal en la celda que se acaba de editar.
                                         grid.Rows[e.RowIndex].Cells[e.ColumnIndex].Style.ForeColor = Color.Black;
@@ -419,16 +403,16 @@ namespace BuscaGrupos
                 DataGridViewTextBoxColumn textBoxColumn = grid?.Columns[e.ColumnIndex] as DataGridViewTextBoxColumn;
                 string nombreColumna = GridViewAlumnos.Columns[e.ColumnIndex].Name;
 
-                if (GridViewAlumnos.Columns[e.ColumnIndex].Name == "nombre_alumno")
+                if (nombreColumna == "nombre_alumno")
                 {
                     DataRowView rowView = GridViewAlumnos.Rows[e.RowIndex].DataBoundItem as DataRowView;
                     if (rowView != null)
                     {
                         string alCorriente = rowView["pagos_al_corriente"].ToString();
 
-                        bool esMoroso = (alCorriente == "1" || alCorriente.Equals("True", StringComparison.OrdinalIgnoreCase));
+                        bool estaAlCorriente = (alCorriente == "1" || alCorriente.Equals("True", StringComparison.OrdinalIgnoreCase));
 
-                        if (esMoroso)
+                        if (estaAlCorriente)
                         {
                             // Alumno al corriente: color normal.
                             e.CellStyle.ForeColor = Color.Black;
@@ -444,10 +428,6 @@ namespace BuscaGrupos
                     }
                 }
 
-
-
-
-
                 // Limitar caracteres si aplica
                 if (textBoxColumn != null &&
                     (nombreColumna == "examen_ordinario" ||
@@ -462,16 +442,16 @@ namespace BuscaGrupos
         {
             // The cast yields null for editors that are not text boxes, and the next line would
             // then throw. Every editable column is therefore assumed to be a text box.
-            DataGridViewTextBoxEditingControl Control = e.Control as DataGridViewTextBoxEditingControl;
-            DataGridViewCellStyle CellStyle = e.CellStyle;
-            Control.ReadOnly = false;
-            // tama;o
-            CellStyle.Font = new Font(CellStyle.Font.FontFamily, 11, FontStyle.Bold);
+            DataGridViewTextBoxEditingControl editor = e.Control as DataGridViewTextBoxEditingControl;
+            DataGridViewCellStyle estilo = e.CellStyle;
+            editor.ReadOnly = false;
+            // tamaño
+            estilo.Font = new Font(estilo.Font.FontFamily, 11, FontStyle.Bold);
 
-            CellStyle.BackColor = Color.Beige;
-            CellStyle.ForeColor = Color.Blue;
+            estilo.BackColor = Color.Beige;
+            estilo.ForeColor = Color.Blue;
 
-            Control.Refresh();
+            editor.Refresh();
         }
 
         /// <summary>
@@ -482,7 +462,7 @@ namespace BuscaGrupos
         /// </summary>
         public string Formatear_Calificacion_WEB(string calificacion)
         {
-            if (!IsNullOrWhiteSpace(calificacion))
+            if (!string.IsNullOrWhiteSpace(calificacion))
             {
                 calificacion = calificacion.ToUpper().Trim();
 
@@ -618,9 +598,9 @@ namespace BuscaGrupos
         public void ActualizaCalifBloqueadas()
         {
             // Llamar a los procedimientos de parciales y de ordinario usando las variables actualizadas
-            DataSet ds_1 = ActualizaCalificacionesParcialesBloqueadas_BD(claveCicloEscolar, Periodo, claveGrupo, claveMateria, false, cadenaConexion);
+            ActualizaCalificacionesParcialesBloqueadas_BD(claveCicloEscolar, Periodo, claveGrupo, claveMateria, false, cadenaConexion);
 
-            DataSet datosdos = ActualizaCalificacionesOrdinarioBloqueadas_BD(claveCicloEscolar, Periodo, claveGrupo, claveMateria, true, rpe_profesor, cadenaConexion);
+            ActualizaCalificacionesOrdinarioBloqueadas_BD(claveCicloEscolar, Periodo, claveGrupo, claveMateria, true, rpe_profesor, cadenaConexion);
         }
 
 
@@ -634,7 +614,7 @@ namespace BuscaGrupos
         {
             SqlConnection conexion = new SqlConnection(cadena);
             SqlDataAdapter sqlda = new SqlDataAdapter("ActualizaCalificacionesBloqueadas", conexion);
-            DataSet dsConfiguracionNotificacion = null;
+            DataSet dsResultado = null;
 
             sqlda.SelectCommand.CommandType = CommandType.StoredProcedure;
             sqlda.SelectCommand.Parameters.Add("@ciclo", SqlDbType.Char, 9).Value = ciclo;
@@ -647,16 +627,16 @@ namespace BuscaGrupos
             {
                 conexion.Open();
 
-                dsConfiguracionNotificacion = new DataSet();
+                dsResultado = new DataSet();
 
-                sqlda.Fill(dsConfiguracionNotificacion);
+                sqlda.Fill(dsResultado);
 
                 sqlda.Dispose();
                 conexion.Close();
 
-                if (dsConfiguracionNotificacion != null && dsConfiguracionNotificacion.Tables.Count > 0)
+                if (dsResultado != null && dsResultado.Tables.Count > 0)
                 {
-                    return dsConfiguracionNotificacion;
+                    return dsResultado;
                 }
             }
             catch (Exception ex)
@@ -682,7 +662,7 @@ namespace BuscaGrupos
         {
             SqlConnection conexion = new SqlConnection(cadena);
             SqlDataAdapter sqlda = new SqlDataAdapter("ActualizaCalificacionesOrdinarioBloqueadas", conexion);
-            DataSet dsConfiguracionNotificacion = null;
+            DataSet dsResultado = null;
 
             sqlda.SelectCommand.CommandType = CommandType.StoredProcedure;
             sqlda.SelectCommand.Parameters.Add("@ciclo", SqlDbType.Char, 9).Value = ciclo;
@@ -696,16 +676,16 @@ namespace BuscaGrupos
             {
                 conexion.Open();
 
-                dsConfiguracionNotificacion = new DataSet();
+                dsResultado = new DataSet();
 
-                sqlda.Fill(dsConfiguracionNotificacion);
+                sqlda.Fill(dsResultado);
 
                 sqlda.Dispose();
                 conexion.Close();
 
-                if (dsConfiguracionNotificacion != null && dsConfiguracionNotificacion.Tables.Count > 0)
+                if (dsResultado != null && dsResultado.Tables.Count > 0)
                 {
-                    return dsConfiguracionNotificacion;
+                    return dsResultado;
                 }
             }
             catch (Exception ex)

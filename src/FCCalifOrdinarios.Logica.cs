@@ -13,7 +13,7 @@ namespace BuscaGrupos
         /// group and cycle from both transcript tables. This runs in a single transaction, so
         /// either both deletes apply or neither does.
         /// </summary>
-        private void eliminaCalifPossiyaPaso(
+        private void eliminaCalifPosiblePaso(
             SqlConnection conn,
             string clave_unica,
             string clave_ciclo_escolar,
@@ -162,7 +162,7 @@ namespace BuscaGrupos
                 ? "AlumnosParciales_PagosPendientes"
                 : "AlumnosParciales";
 
-            // 3.1) Obtenemos info de la tabla AlumnosCarreras
+            // Obtenemos info de la tabla AlumnosCarreras
             DatosAlumnoCarrera datos = ObtenerDatosAlumnoCarrera(claveUnica);
             // With no active AlumnosCarreras row there is no plan key to match on, so the grade is
             // silently not saved. Callers get no signal that nothing was written.
@@ -172,8 +172,7 @@ namespace BuscaGrupos
                 return;
             }
 
-            // 1) Preparamos variables para la inserción/actualización
-            string rpe = (this.rpe_profesor != null) ? this.rpe_profesor : "Desconocido";
+            // Preparamos variables para la inserción/actualización
             // Null form context collapses to an empty string, so the match below then looks for
             // rows with empty ciclo, periodo, grupo or materia rather than failing.
             string cicloEscolar = (this.claveCicloEscolar != null) ? this.claveCicloEscolar : "";
@@ -191,10 +190,10 @@ namespace BuscaGrupos
             // GETDATE(), so the two can differ when client and server clocks disagree.
             DateTime fechaModificacion = DateTime.Now;
 
-            // 4) Determinar fechaEntrega
+            // Determinar fechaEntrega
             DateTime fechaEntrega = dtPFechaEntrega.Value;
 
-            // 5) Mes según la fecha de aplicación
+            // Mes según la fecha de aplicación
             int mesCalculado = fechaAplicacion.Month;
 
             // === REVISAR SI EXISTE EL REGISTRO ===
@@ -363,15 +362,15 @@ namespace BuscaGrupos
         /// </summary>
         private void PublicarLaboratorios(string clave_unica, DateTime fechaAplicacion, string califOrdiActual, bool borrarRegistro)
         {
-            // 1) Quién modificó
-            string modificador = System.Environment.UserName;
+            // Quién modificó
+            string modificador = Environment.UserName;
 
-            // 3) Consultar cuántos registros hay en el GridView para este clave_unica
+            // Consultar cuántos registros hay en el GridView para este clave_unica
             //    Por cada fila del teórico, se generan N inserciones en Kardex
             //    donde N = número de laboratorios en MateriasDetalleLaboratorio
             //    que pertenecen a (clave_materia, clave_carrera, clave_plan_estudios)
 
-            // -- A) Obtener los laboratorios del plan
+            // Obtener los laboratorios del plan
             //       en la tabla MateriasDetalleLaboratorio
             var listaLab = new List<decimal>();
             // The lab list depends only on form-level subject, career and plan, so it is read once
@@ -411,7 +410,7 @@ namespace BuscaGrupos
             if (listaLab.Count == 0)
                 return; // no hay laboratorios asociados
 
-            // -- B) Abrir conexión y barrer filas del GridView
+            // Abrir conexión y barrer filas del GridView
             using (SqlConnection conn = new SqlConnection(cadenaConexion))
             {
                 conn.Open();
@@ -446,19 +445,12 @@ namespace BuscaGrupos
                     bool teorAprobada = (califOrdi == "AC" ||
                                          (decimal.TryParse(califOrdi?.Replace(',', '.'), out decimal vOrdi) && vOrdi >= 6.0m)
                                          );
-                    // Y la práctica
-                    bool labAprobado = (calPrac == "AC" ||
-                                         (decimal.TryParse(calPrac.Replace(',', '.'), out decimal vPrac) && vPrac >= 6.0m)
-                                         );
-
-                    // Determinar el estado a grabar en Kardex
+                    // Determinar el estado a grabar en Kardex: el registro del laboratorio sigue
+                    // a la teoría.
                     string estado_materia = teorAprobada ? "A" : "R";
-                    // Computed but not written: inserts and updates store estado_materia from the
-                    // theory result, so the lab record's status follows the theory grade.
-                    string estado_materia_Lab = labAprobado ? "A" : "R";
 
                     // Verificamos si tiene pago pendiente que no se haya cumplido
-                    bool esPagoPendiente = VerificarPagoPendiente(cu, System.Convert.ToString(claveCicloEscolar));
+                    bool esPagoPendiente = VerificarPagoPendiente(cu, claveCicloEscolar);
                     // Payment status is checked per student, so each student's lab records go to
                     // the table matching their own fee status.
                     string tablaDestino = esPagoPendiente ? "Kardex_PagosPendientes" : "Kardex";
@@ -668,8 +660,7 @@ namespace BuscaGrupos
                     {
                         // An SD on the extraordinary with numeroExamenes equal to 1 takes
                         // precedence over the register and returns 5.
-                        int nextraordinario = this.numeroExamenes;
-                        if (nextraordinario == 1)
+                        if (numeroExamenes == 1)
                         {
                             return 5;
                         }
@@ -724,17 +715,9 @@ namespace BuscaGrupos
         /// </summary>
         private int CalcularIdModalidadSd(DataGridViewRow row, int claveTipoExamen)
         {
-            string adm = row.Cells["reg_adm_par"]?.Value?.ToString()?.Trim().ToUpper() ?? null;
-            string ad1 = row.Cells["reg_adm_exa_ord"]?.Value?.ToString()?.Trim().ToUpper() ?? null;
-            string ad2 = row.Cells["reg_adm_ord"]?.Value?.ToString()?.Trim().ToUpper() ?? null;
+            string adm = row.Cells["reg_adm_par"]?.Value?.ToString()?.Trim().ToUpper();
             string examenO = row.Cells["examen_ordinario"]?.Value?.ToString()?.Trim().ToUpperInvariant() ?? ""; // NP/SD/num
-            string ordinrio = row.Cells["ordinario"]?.Value?.ToString()?.Trim().ToUpperInvariant() ?? ""; // NP/SD/num
-            string promParc = row.Cells["promedio_parciales"]?.Value?.ToString()?.Trim() ?? "";
-            string examenPSD = promParc?.ToString().Trim() ?? "";
-            decimal promPar;
-            // The parse result is ignored, and promPar and Usa are not used by the rules below.
-            decimal.TryParse(examenPSD, out promPar);
-            int Usa = this.numeroExamenes; //0/1
+            string ordinario = row.Cells["ordinario"]?.Value?.ToString()?.Trim().ToUpperInvariant() ?? ""; // NP/SD/num
 
             // === REGLA 1: ADM (si viene EO/EE/ET/ER/RM) ===
             if (claveTipoExamen == 9) // Extraordinario
@@ -763,10 +746,10 @@ namespace BuscaGrupos
             {
                 // For the extraordinary, the register is not consulted; only the grade in the
                 // "ordinario" column decides.
-                if (ordinrio == "SD" || ordinrio == "NP")
+                if (ordinario == "SD" || ordinario == "NP")
                     return MapaRaAId("EE");
 
-                if (decimal.TryParse(ordinrio.Replace(",", "."), out var califExt))
+                if (decimal.TryParse(ordinario.Replace(",", "."), out var califExt))
                 {
                     if (califExt >= 6m) return 1; // Acreditado
                     if (califExt >= 5m) return 2; // Extemporáneo
@@ -845,14 +828,7 @@ namespace BuscaGrupos
                 cmd.Parameters.AddWithValue("@periodo", this.Periodo ?? "");
                 cmd.Parameters.AddWithValue("@grupo", this.claveGrupo ?? "");
                 cmd.Parameters.AddWithValue("@materia", this.claveMateria ?? "");
-                decimal dec = 0;
-                // This condition is always true when clavePlan is non-null; if clavePlan is null,
-                // ToString throws before reaching it.
-                if (this.clavePlan.ToString() != null) 
-                {
-                    decimal.TryParse(this.clavePlan.ToString(), out dec);
-                }
-                cmd.Parameters.AddWithValue("@plan", dec);
+                cmd.Parameters.AddWithValue("@plan", (decimal)clavePlan);
                 cmd.Parameters.AddWithValue("@tipo", claveTipoExamen);
 
                 cmd.ExecuteNonQuery();

@@ -10,7 +10,7 @@ namespace BuscaGrupos
 {
     public partial class FCCalifOrdinarios : Form
     {
-        // ✅ Obtiene el promedio del laboratorio y los totales de clases y faltas
+        // Obtiene el promedio del laboratorio y los totales de clases y faltas
         private decimal ObtenerPromedioLaboratorio(SqlConnection cn, string claveUnica, out int totalClases, out int totalFaltas, StringBuilder errores)
         {
             totalClases = 0;
@@ -18,13 +18,13 @@ namespace BuscaGrupos
 
             try
             {
-                // ✅ Obtenemos los datos del laboratorio del alumno
-                var datosLaboratorio = ObtenerDetallesLaboratorio(cn, claveUnica); // <- Retorna DataTable
+                // Obtenemos los datos del laboratorio del alumno
+                var datosLaboratorio = ObtenerDetallesLaboratorio(cn, claveUnica);
 
                 // When there are no rows, both totals stay 0 and the grade is -1.
-                if (datosLaboratorio.Rows.Count == 0) return -1; // <- SIEMPRE retorna -1 si no se encuentran datos
+                if (datosLaboratorio.Rows.Count == 0) return -1;
 
-                // ✅ Sumamos valores correctamente (si es NULL, convertir a 0)
+                // Sumamos valores correctamente (si es NULL, convertir a 0)
                 foreach (DataRow row in datosLaboratorio.Rows)
                 {
                     // A null class or absence count adds nothing instead of failing the
@@ -116,12 +116,11 @@ namespace BuscaGrupos
                     return -99m;
                 }
 
-                // ✅ Si llega aquí, CALIFICAR NORMALMENTE. EL ALUMNO NO TIENE LABORATORIO REPETIDO, Y LA SUMA DE LAS PONDERACIONES ES 100
+                // Si llega aquí, CALIFICAR NORMALMENTE. EL ALUMNO NO TIENE LABORATORIO REPETIDO, Y LA SUMA DE LAS PONDERACIONES ES 100
                 // 3) Calcular período con los laboratorios seleccionados
                 decimal resultado = 0m;
 
-                foreach (
-                    var g in gruposPorNombre)
+                foreach (var g in gruposPorNombre)
                 {
                     // Only the first row of each lab is graded, which matches how the weight total
                     // was checked.
@@ -159,7 +158,7 @@ namespace BuscaGrupos
 
 
 
-        // ✅ Obtiene el total de laboratorios del alumno
+        // Obtiene el total de laboratorios del alumno
         private int ObtenerTotalLaboratorios(SqlConnection cn, string claveUnica)
         {
             using (SqlCommand cmd = new SqlCommand(@"
@@ -202,17 +201,15 @@ namespace BuscaGrupos
                 // method's arguments.
                 cmd.Parameters.AddWithValue("@MateriaParam", Convert.ToInt32(claveMateria));
                 cmd.Parameters.AddWithValue("@ClaveUnicaParam", claveUnica);
-                cmd.Parameters.AddWithValue("@CicloParam", claveCicloEscolar.ToString());
-                cmd.Parameters.AddWithValue("@PeriodoParam", Periodo.ToString());
+                cmd.Parameters.AddWithValue("@CicloParam", claveCicloEscolar);
+                cmd.Parameters.AddWithValue("@PeriodoParam", Periodo);
                 cmd.Parameters.AddWithValue("@PlanParam", Convert.ToInt32(clavePlan));
 
 
                 // COUNT always returns a row, so the result is 0 when the student has no matching
                 // lab enrollments. That includes the case where no enrollment supplies a career
                 // for the lab list.
-                int totalLaboratorios = Convert.ToInt32(cmd.ExecuteScalar());
-
-                return totalLaboratorios;
+                return Convert.ToInt32(cmd.ExecuteScalar());
             }
         }
     }

@@ -1,8 +1,6 @@
 using System;
 using System.Windows.Forms;
 using System.Data.SqlClient;
-using System.Security.AccessControl;
-using System.Security.Principal;
 using System.Data;
 
 
@@ -95,9 +93,8 @@ namespace BuscaGrupos
                 // conexion for the whole loop.
                 conexion.Open();
 
-                bool esCorrecto = true;
-                bool modifico = false;
-                bool cambioAPermitido = false;
+                bool insertoAlguno = false;
+                bool actualizoAlguno = false;
 
                 string promLab = null;
 
@@ -109,9 +106,9 @@ namespace BuscaGrupos
 
                     // Rows with an empty or missing key are skipped silently.
                     string claveUnica = fila.Cells["clave_unica"].Value?.ToString()?.Trim();
-                    bool yaRegul = false; // indica si ya se registró la calificación del alumno
+                    bool yaRegistrado = false; // indica si ya se registró la calificación del alumno
 
-                    // ✅ Validar que la clave única no esté vacía
+                    // Validar que la clave única no esté vacía
                     if (string.IsNullOrEmpty(claveUnica))
                     {
                         continue;
@@ -138,9 +135,9 @@ namespace BuscaGrupos
                             {
                                 cmd2.Parameters.Add("@claveUni", SqlDbType.Decimal).Value = Convert.ToDecimal(claveUnica);
                                 cmd2.Parameters.Add("@mat", SqlDbType.Decimal).Value = Convert.ToDecimal(claveMateria);
-                                cmd2.Parameters.Add("@grup", SqlDbType.VarChar, 3).Value = Convert.ToString(claveGrupo);
-                                cmd2.Parameters.Add("@ciclo", SqlDbType.VarChar, 9).Value = Convert.ToString(claveCicloEscolar);
-                                cmd2.Parameters.Add("@per", SqlDbType.VarChar, 2).Value = Convert.ToString(Periodo);
+                                cmd2.Parameters.Add("@grup", SqlDbType.VarChar, 3).Value = claveGrupo;
+                                cmd2.Parameters.Add("@ciclo", SqlDbType.VarChar, 9).Value = claveCicloEscolar;
+                                cmd2.Parameters.Add("@per", SqlDbType.VarChar, 2).Value = Periodo;
 
                                 using (var rd2 = cmd2.ExecuteReader())
                                 {
@@ -163,20 +160,20 @@ namespace BuscaGrupos
                     bool requeridasVaciasEO = false;
                     // Each percentage is parsed with the current culture. A non-numeric value
                     // throws FormatException and ends the whole save loop.
-                    if (decimal.Parse(PorcentajeExamenOrdinario) > 0 && IsNullOrWhiteSpace(scoreExOrdinario))
+                    if (decimal.Parse(PorcentajeExamenOrdinario) > 0 && string.IsNullOrWhiteSpace(scoreExOrdinario))
                         requeridasVaciasEO = true;
 
-                    if (decimal.Parse(PorcentajeTrabajoFinal) > 0 && IsNullOrWhiteSpace(scoreTrabajoFinal))
+                    if (decimal.Parse(PorcentajeTrabajoFinal) > 0 && string.IsNullOrWhiteSpace(scoreTrabajoFinal))
                         requeridasVaciasEO = true;
 
-                    if (decimal.Parse(PorcentajeProyectoFinal) > 0 && IsNullOrWhiteSpace(scoreProyectoFinal))
+                    if (decimal.Parse(PorcentajeProyectoFinal) > 0 && string.IsNullOrWhiteSpace(scoreProyectoFinal))
                         requeridasVaciasEO = true;
 
-                    if (decimal.Parse(PorcentajeLaboratorio) > 0 && IsNullOrWhiteSpace(scoreLaboratorioPractica))
+                    if (decimal.Parse(PorcentajeLaboratorio) > 0 && string.IsNullOrWhiteSpace(scoreLaboratorioPractica))
                         requeridasVaciasEO = true;
 
                     // The ordinario total is always required, whatever the percentages are.
-                    if (IsNullOrWhiteSpace(ordinario))
+                    if (string.IsNullOrWhiteSpace(ordinario))
                         requeridasVaciasEO = true;
 
 
@@ -186,10 +183,10 @@ namespace BuscaGrupos
                     string calificacion_num = (ordinario ?? "").Trim().ToUpper();
 
                     // The pending-payment state decides which tables are written. It is queried
-                    // for every row, once here and again below.
+                    // for every row.
                     bool bAlumnoPagoPendiente = VerificarPagoPendiente(claveUnica, claveCicloEscolar);
                     // The Windows logon name is recorded as the modifier of each written record.
-                    string usuario = System.Environment.UserName;
+                    string usuario = Environment.UserName;
 
                     // --- Tomamos de Inscripcion los campos que no mapean en GridViewAlumnos ---                    
                     DatosInscripcion datosAlumno = ObtenerDatosAlumnoInscripcion(conexion, claveUnica);
@@ -199,7 +196,6 @@ namespace BuscaGrupos
                     if (datosAlumno == null)
                     {
                         // Sin datos de inscripción -> omitir este alumno
-                        esCorrecto = false;
                         continue;
                     }
 
@@ -220,15 +216,14 @@ namespace BuscaGrupos
                     bool yaEliminado = false;
 
                     //datos necesarios para insertar los datos de modelo de seguimiento
-                    int numExamen = numeroExamenes;
                     // The authorization type depends only on the modality computed here, so the
                     // two values always travel together.
-                    int idModalidadSd = DeterminarIdModalidadSd(valida_tipo_registro, numExamen);
+                    int idModalidadSd = DeterminarIdModalidadSd(valida_tipo_registro, numeroExamenes);
                     int claveTipoAutorizacion = DeterminarClaveTipoAutorizacion(idModalidadSd);
                     // Modality types 5 and 6 record the revalidation subject key instead of the
                     // group's subject key. That key is also used to find, update and delete the
                     // existing record.
-                    string ClaveMateria_ = (datosAlumno.IdTipoModalidad == 5 || datosAlumno.IdTipoModalidad == 6) ? datosAlumno.ClaveMateriaRevalidacion : claveMateria;
+                    string claveMateriaKardex = (datosAlumno.IdTipoModalidad == 5 || datosAlumno.IdTipoModalidad == 6) ? datosAlumno.ClaveMateriaRevalidacion : claveMateria;
 
 
                     // The count spans Kardex and Kardex_PagosPendientes, so a record in either
@@ -247,7 +242,7 @@ namespace BuscaGrupos
                     // clave_tipo_examen are referenced by the query. The other parameters are not
                     // used by it.
                     verificarCmd.Parameters.AddWithValue("@clave_unica", claveUnica);
-                    verificarCmd.Parameters.AddWithValue("@clave_materia", ClaveMateria_);
+                    verificarCmd.Parameters.AddWithValue("@clave_materia", claveMateriaKardex);
                     verificarCmd.Parameters.AddWithValue("@clave_grupo", claveGrupo);
                     verificarCmd.Parameters.AddWithValue("@plan_estudios", datosAlumno.CvePlanEstudios);
                     verificarCmd.Parameters.AddWithValue("@cve_carrera", datosAlumno.CveCarrera);
@@ -266,10 +261,6 @@ namespace BuscaGrupos
 
                     // COUNT(*) comes back from SQL Server as int, so the direct cast holds.
                     int numeroRegistros = (int)verificarCmd.ExecuteScalar();
-                    // This holds the negation of the pending-payment check. The
-                    // UpsertAlumnosParciales and DeleteAlumnosParciales calls pass
-                    // !bAlumnoPagoPendienteFlag, which is true for a student with pending payments.
-                    bool bAlumnoPagoPendienteFlag = !VerificarPagoPendiente(claveUnica, claveCicloEscolar);
 
                     if (numeroRegistros > 0)
                     {
@@ -280,7 +271,7 @@ namespace BuscaGrupos
                         string tablaParciales = bAlumnoPagoPendiente == true ? "AlumnosParciales_PagosPendientes" : "AlumnosParciales";
                         // Verificar si las columnas están visibles para validar las filas
                         if (GridViewAlumnos.Columns.Contains("examen_ordinario") && GridViewAlumnos.Columns["examen_ordinario"].Visible &&
-                            Convert.ToString(fila.Cells["examen_ordinario"].Value) == "" && Convert.ToString(fila.Cells["examen_ordinario"].Value).Length == 0)
+                            Convert.ToString(fila.Cells["examen_ordinario"].Value) == "")
                         {
                             string updateQuery1 = $@"
                                     DELETE FROM {tablaKardex} 
@@ -291,7 +282,7 @@ namespace BuscaGrupos
                             using (SqlCommand updateCmd = new SqlCommand(updateQuery1, conexion))
                             {
                                 updateCmd.Parameters.AddWithValue("@clave_unica", claveUnica);
-                                updateCmd.Parameters.AddWithValue("@clave_materia", ClaveMateria_);
+                                updateCmd.Parameters.AddWithValue("@clave_materia", claveMateriaKardex);
                                 updateCmd.Parameters.AddWithValue("@clave_grupo", claveGrupo);
                                 updateCmd.Parameters.AddWithValue("@periodo", Periodo);
                                 updateCmd.Parameters.AddWithValue("@ciclo", claveCicloEscolar);
@@ -313,7 +304,7 @@ namespace BuscaGrupos
                             using (SqlCommand updateCmd = new SqlCommand(updateQuery1b, conexion))
                             {
                                 updateCmd.Parameters.AddWithValue("@clave_unica", claveUnica);
-                                updateCmd.Parameters.AddWithValue("@clave_materia", ClaveMateria_);
+                                updateCmd.Parameters.AddWithValue("@clave_materia", claveMateriaKardex);
                                 updateCmd.Parameters.AddWithValue("@clave_grupo", claveGrupo);
                                 updateCmd.Parameters.AddWithValue("@periodo", Periodo);
                                 updateCmd.Parameters.AddWithValue("@ciclo", claveCicloEscolar);
@@ -353,7 +344,7 @@ namespace BuscaGrupos
                             using (SqlCommand updateCmd = new SqlCommand(updateQuery1, conexion))
                             {
                                 updateCmd.Parameters.AddWithValue("@clave_unica", claveUnica);
-                                updateCmd.Parameters.AddWithValue("@clave_materia", ClaveMateria_);
+                                updateCmd.Parameters.AddWithValue("@clave_materia", claveMateriaKardex);
                                 updateCmd.Parameters.AddWithValue("@clave_grupo", claveGrupo);
                                 updateCmd.Parameters.AddWithValue("@plan_estudios", datosAlumno.CvePlanEstudios);
                                 updateCmd.Parameters.AddWithValue("@cve_carrera", datosAlumno.CveCarrera);
@@ -396,11 +387,11 @@ namespace BuscaGrupos
                                         // and the final project, final work and laboratory (types
                                         // 16, 14, 15) always store 0.
                                         int idModalidadCurrent = IdModalidadDesdePromedio(fila, claveTipoExamen: 1);
-                                        UpsertAlumnosParciales(conexion, claveUnica, val, 1, !bAlumnoPagoPendienteFlag, dtFechaAplicacion.Value, idModalidadCurrent);
+                                        UpsertAlumnosParciales(conexion, claveUnica, val, 1, bAlumnoPagoPendiente, dtFechaAplicacion.Value, idModalidadCurrent);
                                     }
                                     else
                                     {
-                                        DeleteAlumnosParciales(conexion, claveUnica, 1, !bAlumnoPagoPendienteFlag);
+                                        DeleteAlumnosParciales(conexion, claveUnica, 1, bAlumnoPagoPendiente);
                                     }
                                 }
                             }
@@ -419,11 +410,11 @@ namespace BuscaGrupos
                                     val != "NO CALCULABLE")
                                 {
                                     int idModalidadActual = CalcularIdModalidadSd(fila, claveTipoExamen: 9);
-                                    UpsertAlumnosParciales(conexion, claveUnica, val, 9, !bAlumnoPagoPendienteFlag, dtFechaAplicacion.Value, idModalidadActual);
+                                    UpsertAlumnosParciales(conexion, claveUnica, val, 9, bAlumnoPagoPendiente, dtFechaAplicacion.Value, idModalidadActual);
                                 }
                                 else
                                 {
-                                    DeleteAlumnosParciales(conexion, claveUnica, 9, !bAlumnoPagoPendienteFlag);
+                                    DeleteAlumnosParciales(conexion, claveUnica, 9, bAlumnoPagoPendiente);
                                 }
                             }
 
@@ -438,11 +429,11 @@ namespace BuscaGrupos
                                     if (!string.IsNullOrEmpty(val))
                                     {
                                         int idModalidadCurrent = IdModalidadDesdePromedio(fila, claveTipoExamen: 10);
-                                        UpsertAlumnosParciales(conexion, claveUnica, val, 10, !bAlumnoPagoPendienteFlag, dtFechaAplicacion.Value, idModalidadCurrent);
+                                        UpsertAlumnosParciales(conexion, claveUnica, val, 10, bAlumnoPagoPendiente, dtFechaAplicacion.Value, idModalidadCurrent);
                                     }
                                     else
                                     {
-                                        DeleteAlumnosParciales(conexion, claveUnica, 10, !bAlumnoPagoPendienteFlag);
+                                        DeleteAlumnosParciales(conexion, claveUnica, 10, bAlumnoPagoPendiente);
                                     }
                                 }
                             }
@@ -455,11 +446,11 @@ namespace BuscaGrupos
                                     val != "PROMEDIO INCOMPLETO" &&
                                     val != "NO CALCULABLE")
                                 {
-                                    UpsertAlumnosParciales(conexion, claveUnica, val, 16, !bAlumnoPagoPendienteFlag, dtFechaAplicacion.Value, 0);
+                                    UpsertAlumnosParciales(conexion, claveUnica, val, 16, bAlumnoPagoPendiente, dtFechaAplicacion.Value, 0);
                                 }
                                 else
                                 {
-                                    DeleteAlumnosParciales(conexion, claveUnica, 16, !bAlumnoPagoPendienteFlag);
+                                    DeleteAlumnosParciales(conexion, claveUnica, 16, bAlumnoPagoPendiente);
                                 }
                             }
 
@@ -471,11 +462,11 @@ namespace BuscaGrupos
                                     val != "PROMEDIO INCOMPLETO" &&
                                     val != "NO CALCULABLE")
                                 {
-                                    UpsertAlumnosParciales(conexion, claveUnica, val, 14, !bAlumnoPagoPendienteFlag, dtFechaAplicacion.Value, 0);
+                                    UpsertAlumnosParciales(conexion, claveUnica, val, 14, bAlumnoPagoPendiente, dtFechaAplicacion.Value, 0);
                                 }
                                 else
                                 {
-                                    DeleteAlumnosParciales(conexion, claveUnica, 14, !bAlumnoPagoPendienteFlag);
+                                    DeleteAlumnosParciales(conexion, claveUnica, 14, bAlumnoPagoPendiente);
                                 }
                             }
 
@@ -490,11 +481,11 @@ namespace BuscaGrupos
                                         val != "NO CALCULABLE")
                                     {
 
-                                        UpsertAlumnosParciales(conexion, claveUnica, val, 15, !bAlumnoPagoPendienteFlag, dtFechaAplicacion.Value, 0);
+                                        UpsertAlumnosParciales(conexion, claveUnica, val, 15, bAlumnoPagoPendiente, dtFechaAplicacion.Value, 0);
                                     }
                                     else
                                     {
-                                        DeleteAlumnosParciales(conexion, claveUnica, 15, !bAlumnoPagoPendienteFlag);
+                                        DeleteAlumnosParciales(conexion, claveUnica, 15, bAlumnoPagoPendiente);
                                     }
                                 }
                             }
@@ -509,19 +500,17 @@ namespace BuscaGrupos
                             }
                         }
 
-                        // cambioAPermitido records that an existing record was updated or deleted,
-                        // while modifico records a new insert. Either one counts as a save for the
-                        // final message.
-                        cambioAPermitido = true;
-                        yaRegul = true;
+                        // actualizoAlguno records that an existing record was updated or deleted,
+                        // while insertoAlguno records a new insert. Either one counts as a save for
+                        // the final message.
+                        actualizoAlguno = true;
+                        yaRegistrado = true;
                     }
                     else
                     {
                         // Si faltan calificaciones requeridas no se inserta; saltamos.
                         if (requeridasVaciasEO)
                         {
-                            // esCorrecto is set here but is not read anywhere in this method.
-                            esCorrecto = false;
                             continue;
                         }
 
@@ -551,7 +540,7 @@ namespace BuscaGrupos
                         using (SqlCommand cmd = new SqlCommand(insertKardex, conexion))
                         {
                             cmd.Parameters.AddWithValue("@clave_unica", claveUnica);
-                            cmd.Parameters.AddWithValue("@clave_materia", ClaveMateria_);
+                            cmd.Parameters.AddWithValue("@clave_materia", claveMateriaKardex);
                             cmd.Parameters.AddWithValue("@clave_grupo", claveGrupo);
                             cmd.Parameters.AddWithValue("@plan_estudios", datosAlumno.CvePlanEstudios);
                             cmd.Parameters.AddWithValue("@cve_carrera", datosAlumno.CveCarrera);
@@ -586,11 +575,11 @@ namespace BuscaGrupos
                                 if (!string.IsNullOrEmpty(val))
                                 {
                                     int idModalidadCurrent = IdModalidadDesdePromedio(fila, claveTipoExamen: 1);
-                                    UpsertAlumnosParciales(conexion, claveUnica, val, 1, !bAlumnoPagoPendienteFlag, dtFechaAplicacion.Value, idModalidadCurrent);
+                                    UpsertAlumnosParciales(conexion, claveUnica, val, 1, bAlumnoPagoPendiente, dtFechaAplicacion.Value, idModalidadCurrent);
                                 }
                                 else
                                 {
-                                    DeleteAlumnosParciales(conexion, claveUnica, 1, !bAlumnoPagoPendienteFlag);
+                                    DeleteAlumnosParciales(conexion, claveUnica, 1, bAlumnoPagoPendiente);
                                 }
                             }
                         }
@@ -604,11 +593,11 @@ namespace BuscaGrupos
                                 val != "NO CALCULABLE")
                             {
                                 int idModalidadActual = CalcularIdModalidadSd(fila, claveTipoExamen: 9);
-                                UpsertAlumnosParciales(conexion, claveUnica, val, 9, !bAlumnoPagoPendienteFlag, dtFechaAplicacion.Value, idModalidadActual);
+                                UpsertAlumnosParciales(conexion, claveUnica, val, 9, bAlumnoPagoPendiente, dtFechaAplicacion.Value, idModalidadActual);
                             }
                             else
                             {
-                                DeleteAlumnosParciales(conexion, claveUnica, 9, !bAlumnoPagoPendienteFlag);
+                                DeleteAlumnosParciales(conexion, claveUnica, 9, bAlumnoPagoPendiente);
                             }
                         }
 
@@ -623,11 +612,11 @@ namespace BuscaGrupos
                                 if (!string.IsNullOrEmpty(val))
                                 {
                                     int idModalidadCurrent = IdModalidadDesdePromedio(fila, claveTipoExamen: 10);
-                                    UpsertAlumnosParciales(conexion, claveUnica, val, 10, !bAlumnoPagoPendienteFlag, dtFechaAplicacion.Value, idModalidadCurrent);
+                                    UpsertAlumnosParciales(conexion, claveUnica, val, 10, bAlumnoPagoPendiente, dtFechaAplicacion.Value, idModalidadCurrent);
                                 }
                                 else
                                 {
-                                    DeleteAlumnosParciales(conexion, claveUnica, 10, !bAlumnoPagoPendienteFlag);
+                                    DeleteAlumnosParciales(conexion, claveUnica, 10, bAlumnoPagoPendiente);
                                 }
                             }
                         }
@@ -640,11 +629,11 @@ namespace BuscaGrupos
                                     val != "PROMEDIO INCOMPLETO" &&
                                     val != "NO CALCULABLE")
                             {
-                                UpsertAlumnosParciales(conexion, claveUnica, val, 16, !bAlumnoPagoPendienteFlag, dtFechaAplicacion.Value, 0);
+                                UpsertAlumnosParciales(conexion, claveUnica, val, 16, bAlumnoPagoPendiente, dtFechaAplicacion.Value, 0);
                             }
                             else
                             {
-                                DeleteAlumnosParciales(conexion, claveUnica, 16, !bAlumnoPagoPendienteFlag);
+                                DeleteAlumnosParciales(conexion, claveUnica, 16, bAlumnoPagoPendiente);
                             }
                         }
 
@@ -656,11 +645,11 @@ namespace BuscaGrupos
                                     val != "PROMEDIO INCOMPLETO" &&
                                     val != "NO CALCULABLE")
                             {
-                                UpsertAlumnosParciales(conexion, claveUnica, val, 14, !bAlumnoPagoPendienteFlag, dtFechaAplicacion.Value, 0);
+                                UpsertAlumnosParciales(conexion, claveUnica, val, 14, bAlumnoPagoPendiente, dtFechaAplicacion.Value, 0);
                             }
                             else
                             {
-                                DeleteAlumnosParciales(conexion, claveUnica, 14, !bAlumnoPagoPendienteFlag);
+                                DeleteAlumnosParciales(conexion, claveUnica, 14, bAlumnoPagoPendiente);
                             }
                         }
 
@@ -675,11 +664,11 @@ namespace BuscaGrupos
                                     val != "NO CALCULABLE")
                                 {
 
-                                    UpsertAlumnosParciales(conexion, claveUnica, val, 15, !bAlumnoPagoPendienteFlag, dtFechaAplicacion.Value, 0);
+                                    UpsertAlumnosParciales(conexion, claveUnica, val, 15, bAlumnoPagoPendiente, dtFechaAplicacion.Value, 0);
                                 }
                                 else
                                 {
-                                    DeleteAlumnosParciales(conexion, claveUnica, 15, !bAlumnoPagoPendienteFlag);
+                                    DeleteAlumnosParciales(conexion, claveUnica, 15, bAlumnoPagoPendiente);
                                 }
                             }
 
@@ -695,26 +684,26 @@ namespace BuscaGrupos
                             PublicarLaboratorios(claveUnica, fechaAplicacionExamen, promLab, false);
                         }
 
-                        modifico = true;
-                        yaRegul = true;
+                        insertoAlguno = true;
+                        yaRegistrado = true;
                     }
                     // This runs for both updated and inserted students, but only when the subject
                     // was recorded as "A". It also runs after a delete, because estadoMateria
                     // comes from the type column as it was read before the grid was cleared.
-                    if (yaRegul && estadoMateria == "A")
-                        eliminaCalifPossiyaPaso(conexion, claveUnica, claveCicloEscolar, Periodo, ClaveMateria_, claveGrupo);
+                    if (yaRegistrado && estadoMateria == "A")
+                        eliminaCalifPosiblePaso(conexion, claveUnica, claveCicloEscolar, Periodo, claveMateriaKardex, claveGrupo);
 
                 }
 
                 // Exactly one of these two messages is shown per click, because the two conditions
                 // are complementary.
-                if (!modifico && !cambioAPermitido)
+                if (!insertoAlguno && !actualizoAlguno)
                 {
                     // Esto mostrará un mensaje informativo si las calificaciones no fueron actualizadas
                     MessageBox.Show("No se publicó ninguna calificación.", "Calificaciones", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 }
 
-                if (modifico || cambioAPermitido)
+                if (insertoAlguno || actualizoAlguno)
                 {
                     // Esto mostrará un mensaje informativo si las calificaciones se guardaron
                     MessageBox.Show("Las calificaciones se han guardado correctamente.", "Calificaciones", MessageBoxButtons.OK, MessageBoxIcon.Information);

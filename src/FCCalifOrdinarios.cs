@@ -168,12 +168,7 @@ namespace BuscaGrupos
 
         private void CargarPonderaciones()
         {
-            string StrCnn = cadenaConexion;
-            string _clave_materia = claveMateria.ToString();
-            string _clave_carrera = claveCarrera.ToString(); 
-            string _clave_plan = clavePlan.ToString(); 
-
-            using (SqlConnection conn = new SqlConnection(StrCnn))
+            using (SqlConnection conn = new SqlConnection(cadenaConexion))
             {
                 conn.Open();
 
@@ -185,7 +180,7 @@ namespace BuscaGrupos
                 SqlCommand command = new SqlCommand(query, conn);
                 command.Parameters.AddWithValue("@ClaveMateria", claveMateria);
                 command.Parameters.AddWithValue("@ClaveCarrera", claveCarrera);
-                command.Parameters.AddWithValue("@ClavePlanEstudios", _clave_plan);
+                command.Parameters.AddWithValue("@ClavePlanEstudios", clavePlan.ToString());
 
                 SqlDataAdapter adapter = new SqlDataAdapter(command);
                 DataTable dataTable = new DataTable();
@@ -218,8 +213,8 @@ namespace BuscaGrupos
                 }
 
                 // Carga columnas para el panel
-                DataTable c = CreaColumnaPonderacion();
-                GridViewPonderaciones.DataSource = c;
+                DataTable tablaPonderaciones = CreaColumnaPonderacion();
+                GridViewPonderaciones.DataSource = tablaPonderaciones;
                 // This bolds the last row, which is assumed to be the closing row of the table
                 // built just above. An empty table would make this index -1 and throw.
                 GridViewPonderaciones.Rows[GridViewPonderaciones.Rows.Count - 1].DefaultCellStyle.Font =
@@ -230,7 +225,7 @@ namespace BuscaGrupos
                 GridViewPonderaciones = Configura_Columna(GridViewPonderaciones, "ponderacion", "Ponderacion", true, true, true, DataGridViewContentAlignment.MiddleCenter, DataGridViewContentAlignment.MiddleCenter, Color.LightGray, 1);
 
                 // Carga Datos de las ponderaciones
-                cargaDatosPonderacion(c, dataTable);
+                cargaDatosPonderacion(tablaPonderaciones, dataTable);
                 GridViewPonderaciones.ClearSelection();
                 GridViewPonderaciones.AllowUserToAddRows = false;
             }
@@ -246,10 +241,6 @@ namespace BuscaGrupos
             decimal porcentajeProyectoFinal = decimal.TryParse(PorcentajeProyectoFinal, out var p4) ? p4 : 0;
             decimal porcentajeLaboratorio = decimal.TryParse(PorcentajeLaboratorio, out var p5) ? p5 : 0;
 
-            int examenesFinales = numeroExamenes;
-            // This copy hides the field with the same name. Later reads in this method use the
-            // copy.
-            bool aceptaLiterales = this.aceptaLiterales;
             decimal total = 0;
 
             GridViewPorcentajes.Rows.Clear();
@@ -279,11 +270,11 @@ namespace BuscaGrupos
             // Continúa el resto de filas normalmente
             GridViewPorcentajes.Rows.Add("Núm. Parciales", numParciales.ToString());
             // Only 1 and 3 have named labels; any other count is shown as the plain number.
-            string ordinario = Convert.ToString(examenesFinales) == "1" ?
+            string ordinario = numeroExamenes == 1 ?
                 "Ordinario" :
-                Convert.ToString(examenesFinales) == "3" ?
+                numeroExamenes == 3 ?
                 "Ordinario, Extraordinario, Título" :
-                Convert.ToString(examenesFinales);
+                numeroExamenes.ToString();
             GridViewPorcentajes.Rows.Add("Exámenes Finales", ordinario);
             GridViewPorcentajes.Rows.Add("Utiliza Promedio Parcial para Otorgar Derecho a Examen Ordinario", UsaPromParc ? "Sí" : "No");
             GridViewPorcentajes.Rows.Add("Acepta Literales", aceptaLiterales ? "Sí" : "No");
@@ -301,7 +292,7 @@ namespace BuscaGrupos
             // This pass compares what was loaded into the student grid against the values now
             // stored. Load calls it last, after the grid is filled and the other row colouring is
             // done, so its green colour goes on top.
-            DataTable c = new DataTable();
+            DataTable promediosGuardados = new DataTable();
             using (SqlConnection conn = new SqlConnection(cadenaConexion))
             {
                 conn.Open();
@@ -313,15 +304,15 @@ namespace BuscaGrupos
                 cmd.Parameters.AddWithValue("@ClaveGrupo", claveGrupo);
                 cmd.Parameters.AddWithValue("@ClavePeriodo", Periodo);
                 SqlDataAdapter da = new SqlDataAdapter(cmd);
-                da.Fill(c);
+                da.Fill(promediosGuardados);
                 conn.Close();
             }
 
-            if (c.Rows.Count > 0)
+            if (promediosGuardados.Rows.Count > 0)
             {
                 // This counts only real rows, so it stays in step with the grid index as long as
                 // the new-row placeholder comes last.
-                int arr = 0;
+                int indiceFila = 0;
                 bool avisoBol = false;
                 foreach (DataGridViewRow r in GridViewAlumnos.Rows)
                 {
@@ -330,25 +321,25 @@ namespace BuscaGrupos
                         // Both grid values are trimmed and put in upper case, but the stored key
                         // and grade are not. A value with different case or extra spaces in the
                         // database counts as changed or as not found.
-                        string aux = r.Cells["promedio_parciales"]?.Value?.ToString()?.Trim().ToUpper();
-                        string aux2 = r.Cells["clave_unica"]?.Value?.ToString()?.Trim().ToUpper();
-                        for (int i = 0; i <= c.Rows.Count - 1; i++)
+                        string promedioGrid = r.Cells["promedio_parciales"]?.Value?.ToString()?.Trim().ToUpper();
+                        string claveGrid = r.Cells["clave_unica"]?.Value?.ToString()?.Trim().ToUpper();
+                        for (int i = 0; i <= promediosGuardados.Rows.Count - 1; i++)
                         {
-                            string claveAlumno = c.Rows[i]["clave_unica"].ToString();
-                            if (aux2 == claveAlumno)
+                            string claveAlumno = promediosGuardados.Rows[i]["clave_unica"].ToString();
+                            if (claveGrid == claveAlumno)
                             {
-                                string nuevaCalif = c.Rows[i]["calificacion"].ToString();
+                                string nuevaCalif = promediosGuardados.Rows[i]["calificacion"].ToString();
                                 // The comparison is on text, so "8" and "8.0" count as different
                                 // and the row is marked.
-                                if (aux != nuevaCalif)
+                                if (promedioGrid != nuevaCalif)
                                 {
-                                    GridViewAlumnos.Rows[arr].DefaultCellStyle.BackColor = Color.LawnGreen;
+                                    GridViewAlumnos.Rows[indiceFila].DefaultCellStyle.BackColor = Color.LawnGreen;
                                     avisoBol = true;
                                     GridViewAlumnos.Refresh();  // Fuerza el repintado
                                 }
                             }
                         }
-                        arr++;
+                        indiceFila++;
                     }
                 }
                 // One message covers all the marked students and is shown only when at least one

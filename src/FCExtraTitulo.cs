@@ -710,7 +710,7 @@ namespace BuscaGrupos
                     // or deleted. It removes any title rows (type 3) for the same student, group,
                     // subject key, cycle and period from both tables, so no title entry remains
                     // once the extra is passed.
-                    if (boolActualizarEstaFila && estadoFinal == "A" && tipoExamen == 2) eliminaCalifPossiyaPaso(cn, claveUnica, claveCicloEscolar, Periodo, materiaUsada, claveGrupo);
+                    if (boolActualizarEstaFila && estadoFinal == "A" && tipoExamen == 2) eliminaCalifPosiblePaso(cn, claveUnica, claveCicloEscolar, Periodo, materiaUsada, claveGrupo);
 
                     // ---------------------------------------------------
                     //  (C) PUBLICAR LOS LABORATORIOS DE ESTA MATERIA
@@ -904,7 +904,7 @@ namespace BuscaGrupos
             }
         }
 
-        private void eliminaCalifPossiyaPaso(
+        private void eliminaCalifPosiblePaso(
                             SqlConnection conn,
                             string clave_unica,
                             string clave_ciclo_escolar,
