@@ -13,7 +13,7 @@ namespace BuscaGrupos
         /// group and cycle from both transcript tables. This runs in a single transaction, so
         /// either both deletes apply or neither does.
         /// </summary>
-        private void eliminaCalifPosiblePaso(
+        private void eliminaCalifSiYaPaso(
             SqlConnection conn,
             string clave_unica,
             string clave_ciclo_escolar,

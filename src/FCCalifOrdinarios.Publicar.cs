@@ -691,7 +691,7 @@ namespace BuscaGrupos
                     // was recorded as "A". It also runs after a delete, because estadoMateria
                     // comes from the type column as it was read before the grid was cleared.
                     if (yaRegistrado && estadoMateria == "A")
-                        eliminaCalifPosiblePaso(conexion, claveUnica, claveCicloEscolar, Periodo, claveMateriaKardex, claveGrupo);
+                        eliminaCalifSiYaPaso(conexion, claveUnica, claveCicloEscolar, Periodo, claveMateriaKardex, claveGrupo);
 
                 }
 

@@ -5,7 +5,6 @@ using System.Data;
 using System.Data.SqlClient;
 using System.Drawing;
 using System.Linq;
-using System.Security.Policy;
 using System.Windows.Forms;
 namespace BuscaGrupos
 {
@@ -211,8 +210,6 @@ namespace BuscaGrupos
             fechaInicial = DateTime.MinValue;
             fechaFinal = DateTime.MinValue;
 
-            string cadenaConexion = this.cadenaConexion;
-
             using (SqlConnection conn = new SqlConnection(cadenaConexion))
             {
                 conn.Open();
@@ -251,7 +248,7 @@ namespace BuscaGrupos
         {
             if (claveCicloEscolar == null || Periodo == null)
                 return;
-            int tipoExamenBase = tipoExamen == 2 ? 28 : 29; // 28 ->Extraordinario, 29 ->Titulo
+            int idTipoProceso = tipoExamen == 2 ? 28 : 29; // 28 ->Extraordinario, 29 ->Titulo
             using (SqlConnection cn = new SqlConnection(cadenaConexion))
             {
                 cn.Open();
@@ -266,7 +263,7 @@ namespace BuscaGrupos
 
                 using (SqlCommand cmd = new SqlCommand(sql, cn))
                 {
-                    cmd.Parameters.AddWithValue("@Tipo", tipoExamenBase);
+                    cmd.Parameters.AddWithValue("@Tipo", idTipoProceso);
                     cmd.Parameters.AddWithValue("@Periodo", Periodo);
                     cmd.Parameters.AddWithValue("@Ciclo", claveCicloEscolar);
 
@@ -277,16 +274,8 @@ namespace BuscaGrupos
                             DateTime inicio = dr.GetDateTime(0);
                             DateTime fin = dr.GetDateTime(1);
 
-                            if (tipoExamen == 2)
-                            {
-                                dtFechaInicioCalendarioP.Text = inicio.ToString();
-                                dtFechaFinCalendarioP.Text = fin.ToString();
-                            }
-                            else
-                            {
-                                dtFechaInicioCalendarioP.Text = inicio.ToString();
-                                dtFechaFinCalendarioP.Text = fin.ToString();
-                            }
+                            dtFechaInicioCalendarioP.Text = inicio.ToString();
+                            dtFechaFinCalendarioP.Text = fin.ToString();
                         }
                     }
                 }
@@ -295,15 +284,15 @@ namespace BuscaGrupos
 
         private void DefineTamañoVentana()
         {
-            int screenWidth = System.Windows.Forms.Screen.GetBounds(new Point(0, 0)).Width;
-            int screenHeight = System.Windows.Forms.Screen.GetBounds(new Point(0, 0)).Height;
+            int screenWidth = Screen.GetBounds(new Point(0, 0)).Width;
+            int screenHeight = Screen.GetBounds(new Point(0, 0)).Height;
             // Only screens shorter than 1024 px resize. Height becomes screen height minus 53 and
             // width 1.65 times that, so a 768 px screen gives 715 by 1180 (1179.75 rounded). The
             // form also becomes sizable, while taller screens keep the designer size.
             if (screenHeight < 1024)
             {
                 Height = screenHeight - 53;
-                Width = (int)System.Math.Round((decimal)Height * 1.65m);
+                Width = (int)Math.Round(Height * 1.65m);
                 FormBorderStyle = FormBorderStyle.Sizable;
             }
         }
@@ -329,7 +318,6 @@ namespace BuscaGrupos
 
         private void btnCapturar_Click(object sender, EventArgs e)
         {
-            DateTime hoy = DateTime.Today;
             // While the picker still has the single-space format set at load, its Text is blank
             // and TryParse fails. A date must therefore have been picked, or loaded from Kardex,
             // before anything is published.
@@ -351,7 +339,7 @@ namespace BuscaGrupos
             {
                 MessageBox.Show("No existen programación de fechas de aplicación de examen.", "", MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
                 return;
-            };
+            }
 
 
             // Only the date part is compared, so the time held by a picker never affects the range
@@ -457,14 +445,14 @@ namespace BuscaGrupos
                     // tipoExamen leaves estadoFinal empty.
                     if (tipoExamen == 2)
                     {
-                        if (regAdmFO.Trim() == "EE".Trim())
+                        if (regAdmFO.Trim() == "EE")
                             estadoFinal = "A";
                         else
                             estadoFinal = "R";
                     }
                     else if (tipoExamen == 3)
                     {
-                        if (regAdmFO.Trim() == "ET".Trim())
+                        if (regAdmFO.Trim() == "ET")
                             estadoFinal = "A";
                         else
                             estadoFinal = "R";
@@ -482,11 +470,8 @@ namespace BuscaGrupos
                     //     c) numero_oportunidad → del dataset AlumnosInscripciones
                     int numeroOportunidadFinal = datosInsc.NumeroOportunidad;
 
-                    //     d) clave_materia a usar en Kardex → la del grid
-                    string claveMateriaKardex = claveMateria;
-                    string reg_adm = row.Cells["reg_adm"].Value?.ToString()?.ToUpper() ?? "";
                     // Mapeo a id_modalidad_sd y clave_tipo_autorizacion (para nuevos campos)
-                    int idModaSd = DeterminarIdModalidadSd(reg_adm, 0);
+                    int idModaSd = DeterminarIdModalidadSd(regAdmFO, 0);
                     int claveTipoAutorizacion = DeterminarClaveTipoAutorizacion(idModaSd);
 
                     //     e) idTipoModalidad/activo/generacion → de datosInsc
@@ -500,7 +485,8 @@ namespace BuscaGrupos
                         WHERE clave_unica = @clave_unica  AND clave_grupo = @clave_grupo AND clave_materia = @clave_materia AND clave_ciclo_escolar = @ciclo AND periodo = @periodo AND clave_tipo_examen = @clave_tipo_examen
                         ) AS union_tablas";
 
-                    string materiaUsada = claveMateriaKardex;
+                    // clave_materia a usar en Kardex → la del grid
+                    string materiaUsada = claveMateria;
 
                     // Modalities 5 and 6 store the grade under the revalidation subject key. The
                     // existence check, the write and the title clean-up all use materiaUsada, so
@@ -537,7 +523,7 @@ namespace BuscaGrupos
                         int cuantosRegistros = (int)cmdExiste.ExecuteScalar();
                         // true means payment pending, and a new row goes to Kardex_PagosPendientes,
                         // otherwise to Kardex. This opens its own connection for every student.
-                        bool enKardex = VerificarPagoPendiente(claveUnica, claveCicloEscolar);
+                        bool esPagoPendiente = VerificarPagoPendiente(claveUnica, claveCicloEscolar);
 
                         if (cuantosRegistros > 0)
                         {
@@ -548,7 +534,7 @@ namespace BuscaGrupos
 
                             // A blank or whitespace-only grade on an existing record deletes it
                             // instead of updating it.
-                            if (!IsNullOrWhiteSpace(califFormateada))
+                            if (!string.IsNullOrWhiteSpace(califFormateada))
                             {
                                 // UPDATE completo
                                 string sqlUpdate = $@"
@@ -653,7 +639,7 @@ namespace BuscaGrupos
                             // constants as the update, with fecha_modificacion from the server
                             // clock.
                             string sqlInsert = $@"
-                                    INSERT INTO {(enKardex ? "Kardex_PagosPendientes" : "Kardex")} (
+                                    INSERT INTO {(esPagoPendiente ? "Kardex_PagosPendientes" : "Kardex")} (
                                         clave_unica, clave_materia, clave_grupo, cve_plan_estudios, cve_carrera,
                                         periodo, clave_ciclo_escolar, numero_acta, fecha_acta, estado_materia,
                                         numero_oportunidad, numero_asistencias, modifico, fecha_modificacion,
@@ -710,7 +696,7 @@ namespace BuscaGrupos
                     // or deleted. It removes any title rows (type 3) for the same student, group,
                     // subject key, cycle and period from both tables, so no title entry remains
                     // once the extra is passed.
-                    if (boolActualizarEstaFila && estadoFinal == "A" && tipoExamen == 2) eliminaCalifPosiblePaso(cn, claveUnica, claveCicloEscolar, Periodo, materiaUsada, claveGrupo);
+                    if (boolActualizarEstaFila && estadoFinal == "A" && tipoExamen == 2) eliminaCalifSiYaPaso(cn, claveUnica, claveCicloEscolar, Periodo, materiaUsada, claveGrupo);
 
                     // ---------------------------------------------------
                     //  (C) PUBLICAR LOS LABORATORIOS DE ESTA MATERIA
@@ -764,7 +750,7 @@ namespace BuscaGrupos
                     // claveMateria must be numeric text, or Convert.ToDecimal throws. A subject
                     // with no linked labs returns below before any student lookup.
                     cmd.Parameters.Add("@mat", SqlDbType.Decimal).Value = Convert.ToDecimal(claveMateria);
-                    cmd.Parameters.Add("@car", SqlDbType.VarChar, 3).Value = Convert.ToString(claveCarrera ?? "");
+                    cmd.Parameters.Add("@car", SqlDbType.VarChar, 3).Value = claveCarrera ?? "";
                     cmd.Parameters.Add("@plan", SqlDbType.Decimal).Value = Convert.ToDecimal(clavePlan);
 
                     using (var rd = cmd.ExecuteReader())
@@ -808,7 +794,7 @@ namespace BuscaGrupos
                     {
 
                         // Verificar si el alumno está en Kardex o Kardex_PagosPendientes
-                        string tablaDestinoLab = VerificarPagoPendiente(claveUnicaFila, Convert.ToString(claveCicloEscolar)) ? "Kardex_PagosPendientes" : "Kardex";
+                        string tablaDestinoLab = VerificarPagoPendiente(claveUnicaFila, claveCicloEscolar) ? "Kardex_PagosPendientes" : "Kardex";
 
                         // Buscar datos requeridos del alumno
                         DatosInscripcion datosInsc = ObtenerDatosAlumnoInscripcion(cn, claveUnicaFila);
@@ -904,7 +890,7 @@ namespace BuscaGrupos
             }
         }
 
-        private void eliminaCalifPosiblePaso(
+        private void eliminaCalifSiYaPaso(
                             SqlConnection conn,
                             string clave_unica,
                             string clave_ciclo_escolar,
@@ -1230,7 +1216,6 @@ namespace BuscaGrupos
         /// </summary>
         private void CargarDatosExtraTitulo()
         {
-            var tablaAlumnos = new DataTable();
             DataTable tablaFinal = CreaColumnasxCodigo();
 
             GridViewAlumnos.DataSource = tablaFinal;
@@ -1240,7 +1225,6 @@ namespace BuscaGrupos
             if (tipoExamen != 2 && tipoExamen != 3)
                 return;
 
-            int tipoCaptura = (tipoExamen == 2) ? 2 : 3;
             using (var cn = new SqlConnection(cadenaConexion))
             {
                 cn.Open();
@@ -1377,9 +1361,9 @@ namespace BuscaGrupos
                     selCmd.Parameters.AddWithValue("@Grupo", claveGrupo ?? "");
                     selCmd.Parameters.AddWithValue("@Materia", claveMateria ?? "");
                     selCmd.Parameters.AddWithValue("@TipoCaptura", tipoExamen);
-                    // Both parameters end up equal to tipoExamen (2 or 3). The filter depends on
-                    // the unlocked modality number matching the exam type number.
-                    selCmd.Parameters.AddWithValue("@IdModalidadSd", tipoCaptura);
+                    // Both parameters are tipoExamen (2 or 3). The filter depends on the unlocked
+                    // modality number matching the exam type number.
+                    selCmd.Parameters.AddWithValue("@IdModalidadSd", tipoExamen);
 
                     DataTable dt = new DataTable();
                     da.Fill(dt);
@@ -1543,21 +1527,19 @@ namespace BuscaGrupos
             for (int i = 0; i < tablaAlumnos.Rows.Count; i++)
             {
                 DataRow fila = tablaFinal.NewRow();
-                int numAlumno = i + 1;
-
-                fila["numero"] = numAlumno.ToString();
+                fila["numero"] = (i + 1).ToString();
                 fila["clave_unica"] = tablaAlumnos.Rows[i]["Clave"].ToString();
                 fila["nombre_alumno"] = tablaAlumnos.Rows[i]["Nombre"].ToString();
                 fila["extra_ordinario"] = tablaAlumnos.Rows[i]["ExamenFinal"].ToString();
                 fila["titulo"] = tablaAlumnos.Rows[i]["ExamenFinal"].ToString();
                 fila["recibo"] = tablaAlumnos.Rows[i]["NoRecibo"].ToString();
-                string calificaion = tablaAlumnos.Rows[i]["ExamenFinal"].ToString();
+                string calificacion = tablaAlumnos.Rows[i]["ExamenFinal"].ToString();
                 if (tipoExamen == 3)
                 {
                     // For a title, a numeric grade below 6 forces ER whatever Kardex held, so 05.5
                     // gives ER, while NP and SD keep RegAdmFinal. Parsing uses the current
                     // culture.
-                    if (!IsNullOrWhiteSpace(calificaion) && decimal.TryParse(calificaion, out decimal calificacionNum) && calificacionNum < 6.0m)
+                    if (!string.IsNullOrWhiteSpace(calificacion) && decimal.TryParse(calificacion, out decimal calificacionNum) && calificacionNum < 6.0m)
                     {
                         fila["reg_adm"] = "ER";
                     }
@@ -1645,7 +1627,7 @@ namespace BuscaGrupos
                 }
 
                 // resalta renglones alternos
-                if (((int)(i % 2) == 0))
+                if (i % 2 == 0)
                     GridViewAlumnos.Rows[i].DefaultCellStyle.BackColor = Color.LightCyan;
                 else
                     GridViewAlumnos.Rows[i].DefaultCellStyle.BackColor = Color.White;
@@ -1701,7 +1683,7 @@ namespace BuscaGrupos
                 string colName = GridViewAlumnos.Columns[e.ColumnIndex].Name;
                 var cellString = dataGridView.Rows[e.RowIndex].Cells[e.ColumnIndex].Value?.ToString();
 
-                if (cellString != null && cellString.ToString() != "" && cellString.ToString().Length > 0)
+                if (cellString != null && cellString != "")
                 {
 
                     if (colName == "extra_ordinario" || colName == "titulo")
@@ -1776,7 +1758,6 @@ namespace BuscaGrupos
         {
             var editingControl = e.Control as DataGridViewTextBoxEditingControl;
             var cellStyle = e.CellStyle;
-            var legajo = true;
             editingControl.ReadOnly = false;
             cellStyle.Font = new Font(cellStyle.Font.FontFamily, 11, FontStyle.Bold);
             cellStyle.BackColor = Color.Beige;
@@ -1791,7 +1772,7 @@ namespace BuscaGrupos
         /// </summary>
         public string Formatear_Calificacion_WEB(string calificacion)
         {
-            if (!IsNullOrWhiteSpace(calificacion))
+            if (!string.IsNullOrWhiteSpace(calificacion))
             {
                 calificacion = calificacion.ToUpper().Trim();
                 // NP and SD return before numeric validation, because EsValida_Formatear rejects
@@ -1864,7 +1845,7 @@ namespace BuscaGrupos
                         else if (puntoIndex == 3)
                         {
                             //XXX.9 - XXX.00
-                            calificacion = calificacion.Remove(calificacion.Length - 1, 1); ;
+                            calificacion = calificacion.Remove(calificacion.Length - 1, 1);
                             calificacion = calificacion.Remove(1, 1);
                             calificacion = calificacion + ".0";
 
@@ -1987,8 +1968,8 @@ namespace BuscaGrupos
         /// </summary>
         public void ActualizaCalifBloqueadas()
         {
-            var DSRO = ActualizaCalificacionesParcialesBloqueadas_BD(claveCicloEscolar, Periodo, claveGrupo, claveMateria, false, cadenaConexion);
-            var DSO = ActualizaCalificacionesOrdinarioBloqueadas_BD(claveCicloEscolar, Periodo, claveGrupo, claveMateria, true, rpe_profesor, cadenaConexion);
+            ActualizaCalificacionesParcialesBloqueadas_BD(claveCicloEscolar, Periodo, claveGrupo, claveMateria, false, cadenaConexion);
+            ActualizaCalificacionesOrdinarioBloqueadas_BD(claveCicloEscolar, Periodo, claveGrupo, claveMateria, true, rpe_profesor, cadenaConexion);
         }
         public DataSet ActualizaCalificacionesParcialesBloqueadas_BD(string ciclo,
                                                                 string periodo,
@@ -1999,7 +1980,7 @@ namespace BuscaGrupos
             SqlConnection conn = new SqlConnection(cadena);
 
             SqlDataAdapter da = new SqlDataAdapter("ActualizaCalificacionesBloqueadas", conn);
-            DataSet DSRO = null;
+            DataSet dsResultado = null;
 
 
             da.SelectCommand.CommandType = CommandType.StoredProcedure;
@@ -2018,13 +1999,13 @@ namespace BuscaGrupos
             {
                 conn.Open();
 
-                DSRO = new DataSet();
-                da.Fill(DSRO);
+                dsResultado = new DataSet();
+                da.Fill(dsResultado);
                 da.Dispose();
                 conn.Close();
-                if (DSRO != null && DSRO.Tables.Count > 0)
+                if (dsResultado != null && dsResultado.Tables.Count > 0)
                 {
-                    return DSRO;
+                    return dsResultado;
                 }
             }
             catch (Exception ex)
@@ -2049,7 +2030,7 @@ namespace BuscaGrupos
             SqlConnection conn = new SqlConnection(cadena);
 
             SqlDataAdapter da = new SqlDataAdapter("ActualizaCalificacionesOrdinarioBloqueadas", conn);
-            DataSet DSRO = null;
+            DataSet dsResultado = null;
 
 
             da.SelectCommand.CommandType = CommandType.StoredProcedure;
@@ -2069,13 +2050,13 @@ namespace BuscaGrupos
             {
                 conn.Open();
 
-                DSRO = new DataSet();
-                da.Fill(DSRO);
+                dsResultado = new DataSet();
+                da.Fill(dsResultado);
                 da.Dispose();
                 conn.Close();
-                if (DSRO != null && DSRO.Tables.Count > 0)
+                if (dsResultado != null && dsResultado.Tables.Count > 0)
                 {
-                    return DSRO;
+                    return dsResultado;
                 }
             }
             catch (Exception ex)
@@ -2090,13 +2071,6 @@ namespace BuscaGrupos
             return null;
         }
 
-        /// <summary>
-        /// Whitespace-only counts as empty, and null does not throw.
-        /// </summary>
-        bool IsNullOrWhiteSpace(string value)
-        {
-            return string.IsNullOrEmpty(value) || value.Trim().Length == 0;
-        }
         protected override void Dispose(bool disposing)
         {
             if (disposing && (components != null))

@@ -19,7 +19,7 @@ namespace BuscaGrupos
         {
             this.gBClases = new System.Windows.Forms.GroupBox();
             this.txtBClases = new System.Windows.Forms.TextBox();
-            this.BtnMParciales = new System.Windows.Forms.Button();
+            this.btnAceptar = new System.Windows.Forms.Button();
             this.gBClases.SuspendLayout();
             this.SuspendLayout();
             // 
@@ -48,20 +48,20 @@ namespace BuscaGrupos
             this.txtBClases.KeyPress += new System.Windows.Forms.KeyPressEventHandler(this.txtBClases_KeyPress);
             this.txtBClases.Leave += new System.EventHandler(this.txtBClases_Leave);
             // 
-            // BtnMParciales
+            // btnAceptar
             // 
-            this.BtnMParciales.Cursor = System.Windows.Forms.Cursors.Hand;
-            this.BtnMParciales.FlatAppearance.BorderColor = System.Drawing.Color.Black;
-            this.BtnMParciales.FlatAppearance.BorderSize = 2;
-            this.BtnMParciales.FlatStyle = System.Windows.Forms.FlatStyle.Flat;
-            this.BtnMParciales.Font = new System.Drawing.Font("Microsoft Sans Serif", 9F, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
-            this.BtnMParciales.Location = new System.Drawing.Point(112, 135);
-            this.BtnMParciales.Name = "BtnMParciales";
-            this.BtnMParciales.Size = new System.Drawing.Size(91, 43);
-            this.BtnMParciales.TabIndex = 13;
-            this.BtnMParciales.Text = "Aceptar";
-            this.BtnMParciales.UseVisualStyleBackColor = true;
-            this.BtnMParciales.Click += new System.EventHandler(this.BtnMParciales_Click);
+            this.btnAceptar.Cursor = System.Windows.Forms.Cursors.Hand;
+            this.btnAceptar.FlatAppearance.BorderColor = System.Drawing.Color.Black;
+            this.btnAceptar.FlatAppearance.BorderSize = 2;
+            this.btnAceptar.FlatStyle = System.Windows.Forms.FlatStyle.Flat;
+            this.btnAceptar.Font = new System.Drawing.Font("Microsoft Sans Serif", 9F, System.Drawing.FontStyle.Bold, System.Drawing.GraphicsUnit.Point, ((byte)(0)));
+            this.btnAceptar.Location = new System.Drawing.Point(112, 135);
+            this.btnAceptar.Name = "btnAceptar";
+            this.btnAceptar.Size = new System.Drawing.Size(91, 43);
+            this.btnAceptar.TabIndex = 13;
+            this.btnAceptar.Text = "Aceptar";
+            this.btnAceptar.UseVisualStyleBackColor = true;
+            this.btnAceptar.Click += new System.EventHandler(this.btnAceptar_Click);
             // 
             // FCNumeroClases
             // 
@@ -70,7 +70,7 @@ namespace BuscaGrupos
             this.BackColor = System.Drawing.Color.FromArgb(((int)(((byte)(192)))), ((int)(((byte)(205)))), ((int)(((byte)(229)))));
             this.ClientSize = new System.Drawing.Size(310, 203);
             this.ControlBox = false;
-            this.Controls.Add(this.BtnMParciales);
+            this.Controls.Add(this.btnAceptar);
             this.Controls.Add(this.gBClases);
             this.MaximizeBox = false;
             this.MinimizeBox = false;
@@ -85,6 +85,6 @@ namespace BuscaGrupos
         #endregion
         private System.Windows.Forms.GroupBox gBClases;
         private System.Windows.Forms.TextBox txtBClases;
-        private System.Windows.Forms.Button BtnMParciales;
+        private System.Windows.Forms.Button btnAceptar;
     }
 }

@@ -15,7 +15,7 @@ namespace BuscaGrupos
             InitializeComponent();
         }
 
-        private void BtnMParciales_Click(object sender, EventArgs e)
+        private void btnAceptar_Click(object sender, EventArgs e)
         {
             // Texto pegado que no es número: se avisa y el diálogo sigue abierto.
             if (!int.TryParse(txtBClases.Text, out int numero))
@@ -42,7 +42,7 @@ namespace BuscaGrupos
             if (e.KeyChar == (char)Keys.Return)
             {
                 // Si el texto está en blanco o solo contiene espacios, asignar "1"
-                if (string.IsNullOrEmpty(txtBClases.Text) || txtBClases.Text.Trim().Length == 0)
+                if (string.IsNullOrWhiteSpace(txtBClases.Text))
                 {
                     txtBClases.Text = "1";
                 }
@@ -74,7 +74,7 @@ namespace BuscaGrupos
         private void txtBClases_Leave(object sender, EventArgs e)
         {
             // Validar que el valor esté entre 1 y 25
-            if (IsNullOrWhiteSpace(txtBClases.Text))
+            if (string.IsNullOrWhiteSpace(txtBClases.Text))
             {
                 txtBClases.Text = "1";
             }
@@ -88,12 +88,6 @@ namespace BuscaGrupos
                     txtBClases.SelectAll();
                 }
             }
-        }
-
-        // Método personalizado para evaluar si está nulo o blanco
-        private bool IsNullOrWhiteSpace(string value)
-        {
-            return string.IsNullOrEmpty(value) || value.Trim().Length == 0;
         }
 
     }

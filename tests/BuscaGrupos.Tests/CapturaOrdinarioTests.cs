@@ -60,7 +60,7 @@ namespace BuscaGrupos.Tests
                 f.BeginInvoke((Action)(() =>
                 {
                     f.Controls.Find("txtBClases", true)[0].Text = "diez";
-                    f.Controls.Find("BtnMParciales", true).OfType<Button>().First().PerformClick();
+                    f.Controls.Find("btnAceptar", true).OfType<Button>().First().PerformClick();
                 }));
                 return true;
             };

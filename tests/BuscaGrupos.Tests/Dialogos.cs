@@ -42,7 +42,7 @@ namespace BuscaGrupos.Tests
                     {
                         // El número de clases del grupo: 10.
                         f.Controls.Find("txtBClases", true)[0].Text = "10";
-                        f.Controls.Find("BtnMParciales", true).OfType<Button>().First().PerformClick();
+                        f.Controls.Find("btnAceptar", true).OfType<Button>().First().PerformClick();
                     }
                 }
             };

@@ -54,7 +54,7 @@ namespace BuscaGrupos
             lblContexto.TextAlign = ContentAlignment.MiddleCenter;
             lblContexto.Location = new Point(10, 40);
             lblContexto.Size = new Size(400, 18);
-            lblContexto.Visible = !IsNullOrWhite(lblContexto.Text);
+            lblContexto.Visible = !string.IsNullOrWhiteSpace(lblContexto.Text);
             Controls.Add(lblContexto);
 
             // ---------- Caja de captura central ----------
@@ -101,11 +101,6 @@ namespace BuscaGrupos
                 txtActa.Focus();
                 txtActa.SelectionStart = txtActa.TextLength; // cursor al final
             };
-        }
-
-        private bool IsNullOrWhite(string s)
-        {
-            return (s == null || s.Trim().Length == 0);
         }
 
         private void Guardar()

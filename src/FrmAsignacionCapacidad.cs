@@ -108,9 +108,9 @@ namespace BuscaGrupos
             lblAulaInfo.Location = new Point(10, 48);
             lblAulaInfo.Size = new Size(ClientSize.Width - 20, 18);
 
-            if (!IsNullOrWhite(aulaDesc) && capacidadAula > 0)
+            if (!string.IsNullOrWhiteSpace(aulaDesc) && capacidadAula > 0)
                 lblAulaInfo.Text = string.Format("Aula: {0}   ·   Capacidad física: {1}", aulaDesc, capacidadAula);
-            else if (!IsNullOrWhite(aulaDesc))
+            else if (!string.IsNullOrWhiteSpace(aulaDesc))
                 lblAulaInfo.Text = "Aula: " + aulaDesc;
             else if (capacidadAula > 0)
                 lblAulaInfo.Text = string.Format("Capacidad física del aula: {0}", capacidadAula);
@@ -235,7 +235,7 @@ namespace BuscaGrupos
                 var tb = (TextBox)s;
 
                 // Si ya no está vacío, lo mostramos con el color de edición real (Negro)
-                if (!IsNullOrWhite(tb.Text))
+                if (!string.IsNullOrWhiteSpace(tb.Text))
                 {
                     tb.ForeColor = Color.Black;
                     tb.Tag = "normal";
@@ -622,11 +622,6 @@ WHERE clave_ciclo_escolar = @Ciclo
                 this.Close();
                 return;
             }
-        }
-
-        private bool IsNullOrWhite(string s)
-        {
-            return s == null || s.Trim().Length == 0;
         }
 
         protected override void Dispose(bool disposing)
