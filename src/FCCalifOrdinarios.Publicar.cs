@@ -11,8 +11,6 @@ namespace BuscaGrupos
 
         private void btnCapturar_Click(object sender, EventArgs e)
         {
-            DateTime hoy = DateTime.Today;
-
             // Validar formato de fecha de aplicación del examen.
             bool esFechaValida = DateTime.TryParse(dtFechaAplicacion.Text, out DateTime fechaAplicacionExamenTemp);
             if (!esFechaValida)
