@@ -37,7 +37,7 @@ namespace BuscaGrupos.ReportesBG
 
 
             // =========================================================
-            //  A) DETERMINAR TIPO DE REPORTE
+            //  DETERMINAR TIPO DE REPORTE
             // =========================================================
             public string DeterminarTipoDeReporte(int? numeroParcial, int? claveTipoExamen, bool esActa)
             {
@@ -63,7 +63,7 @@ namespace BuscaGrupos.ReportesBG
 
 
             // =========================================================
-            //  B) TABLA DE ENCABEZADO
+            //  TABLA DE ENCABEZADO
             // =========================================================
             public DataTable ConstruirTablaEncabezado()
             {
@@ -104,7 +104,7 @@ namespace BuscaGrupos.ReportesBG
 
 
             // =========================================================
-            //  C) TABLA DE DETALLE (ALUMNOS FILTRADOS Y RENUMERADOS)
+            //  TABLA DE DETALLE (ALUMNOS FILTRADOS Y RENUMERADOS)
             // =========================================================
             public DataTable ConstruirTablaDetalle()
             {
@@ -129,7 +129,7 @@ namespace BuscaGrupos.ReportesBG
 
 
             // =========================================================
-            //  D) FILTRAR ALUMNOS SEGÚN TIPO DE REPORTE + RENUMERACIÓN
+            //  FILTRAR ALUMNOS SEGÚN TIPO DE REPORTE + RENUMERACIÓN
             // =========================================================
             public DataRow[] FiltrarAlumnosPorTipoDeReporte(
                 DataTable dtDetalle,
@@ -249,7 +249,7 @@ namespace BuscaGrupos.ReportesBG
 
 
             // =========================================================
-            //  E) CONVERTIR CALIFICACIÓN A DESCRIPCIÓN EN LETRA
+            //  CONVERTIR CALIFICACIÓN A DESCRIPCIÓN EN LETRA
             // =========================================================
             public string ConvertirCalificacionANombre(object valor)
             {
@@ -294,7 +294,7 @@ namespace BuscaGrupos.ReportesBG
 
 
             // =========================================================
-            //  F) CALCULAR RÉGIMEN ADMINISTRATIVO FINAL
+            //  CALCULAR RÉGIMEN ADMINISTRATIVO FINAL
             // =========================================================
             public string CalcularRegimenAdministrativo(DataRow dr)
             {
@@ -345,7 +345,7 @@ namespace BuscaGrupos.ReportesBG
 
 
             // =========================================================
-            //  H) CÁLCULO DE PONDERACIONES PARCIALES (1/3, 1/2, 40%, etc.)
+            //  CÁLCULO DE PONDERACIONES PARCIALES (1/3, 1/2, 40%, etc.)
             // =========================================================
             public string CalcularPonderacionDeParcial(string claveMateria, string claveCarrera, string clavePlan, int? numeroParcial)
             {
@@ -390,7 +390,7 @@ namespace BuscaGrupos.ReportesBG
 
 
             // =========================================================
-            //  I) DETERMINAR COLUMNAS DE PONDERACIÓN EXISTENTES
+            //  DETERMINAR COLUMNAS DE PONDERACIÓN EXISTENTES
             // =========================================================
             public List<string> DeterminarColumnasDePonderacion(string pp, string tf, string pf, string lp, string tp, string eo)
             {
@@ -398,12 +398,12 @@ namespace BuscaGrupos.ReportesBG
 
                 // Order here fixes the left-to-right order of the special columns: PP, TF, PF, LP,
                 // TP, EO. Only the first five fit in the header.
-                if (!UtilidadesBG.IsNullOrWhite(pp)) cols.Add("PP");
-                if (!UtilidadesBG.IsNullOrWhite(tf)) cols.Add("TF");
-                if (!UtilidadesBG.IsNullOrWhite(pf)) cols.Add("PF");
-                if (!UtilidadesBG.IsNullOrWhite(lp)) cols.Add("LP");
-                if (!UtilidadesBG.IsNullOrWhite(tp)) cols.Add("TP");
-                if (!UtilidadesBG.IsNullOrWhite(eo)) cols.Add("EO");
+                if (!string.IsNullOrWhiteSpace(pp)) cols.Add("PP");
+                if (!string.IsNullOrWhiteSpace(tf)) cols.Add("TF");
+                if (!string.IsNullOrWhiteSpace(pf)) cols.Add("PF");
+                if (!string.IsNullOrWhiteSpace(lp)) cols.Add("LP");
+                if (!string.IsNullOrWhiteSpace(tp)) cols.Add("TP");
+                if (!string.IsNullOrWhiteSpace(eo)) cols.Add("EO");
 
                 return cols;
             }
@@ -411,7 +411,7 @@ namespace BuscaGrupos.ReportesBG
 
 
             // =========================================================
-            //  J) CONVERTIR FECHA DE ACTA → "día ... de ... de ..."
+            //  CONVERTIR FECHA DE ACTA → "día ... de ... de ..."
             // =========================================================
             public string FormatearFechaDeActa(DateTime fecha)
             {
@@ -435,7 +435,7 @@ namespace BuscaGrupos.ReportesBG
                 // cicloEscolar must contain a '-' with text on both sides, or the index 1 access
                 // throws; no null check is made.
                 string añoCiclo = cicloEscolar.Split('-')[0];
-                string añoSigiente = cicloEscolar.Split('-')[1];
+                string añoSiguiente = cicloEscolar.Split('-')[1];
 
                 // "UNIDAD" is never produced by DeterminarTipoDeReporte, so partial reports fall
                 // to the abbreviated branch below.
@@ -443,13 +443,13 @@ namespace BuscaGrupos.ReportesBG
                 {
                     return
                         periodo == "S1" ? $"AGOSTO / DICIEMBRE {añoCiclo}" :
-                        periodo == "S2" ? $"ENERO / JUNIO {añoSigiente}" :
-                        periodo == "VE" ? $"VERANO {añoSigiente}" :
+                        periodo == "S2" ? $"ENERO / JUNIO {añoSiguiente}" :
+                        periodo == "VE" ? $"VERANO {añoSiguiente}" :
                         periodo == "IV" ? $"INVIERNO {añoCiclo}" :
                         periodo == "AN" ? $"AGOSTO / JUNIO {añoCiclo}" :
                         periodo == "C1" ? $"SEPTIEMBRE / DICIEMBRE {añoCiclo}" :
-                        periodo == "C2" ? $"ENERO / ABRIL {añoSigiente}" :
-                        periodo == "C3" ? $"MAYO / AGOSTO {añoSigiente}" : "";
+                        periodo == "C2" ? $"ENERO / ABRIL {añoSiguiente}" :
+                        periodo == "C3" ? $"MAYO / AGOSTO {añoSiguiente}" : "";
                 }
                 else if (tipoReporte == "ACTA")
                 {
@@ -468,13 +468,13 @@ namespace BuscaGrupos.ReportesBG
                 {
                     return
                         periodo == "S1" ? $"AGO / DIC {añoCiclo}" :
-                        periodo == "S2" ? $"ENE / JUN {añoSigiente}" :
-                        periodo == "VE" ? $"VERANO {añoSigiente}" :
+                        periodo == "S2" ? $"ENE / JUN {añoSiguiente}" :
+                        periodo == "VE" ? $"VERANO {añoSiguiente}" :
                         periodo == "IV" ? $"INVIERNO {añoCiclo}" :
                         periodo == "AN" ? $"AGO / JUN {añoCiclo}" :
                         periodo == "C1" ? $"SEP / DIC {añoCiclo}" :
-                        periodo == "C2" ? $"ENE / ABR {añoSigiente}" :
-                        periodo == "C3" ? $"MAYO / AGO {añoSigiente}" : "";
+                        periodo == "C2" ? $"ENE / ABR {añoSiguiente}" :
+                        periodo == "C3" ? $"MAYO / AGO {añoSiguiente}" : "";
                 }
             }
 
@@ -691,12 +691,12 @@ namespace BuscaGrupos.ReportesBG
                             if (i < columnasExistentes.Count)
                             {
                                 // Nombre de la ponderación (PP, TF, TP, etc.)
-                                string lista = columnasExistentes[i];
+                                string codigo = columnasExistentes[i];
 
-                                drEnc[nombreCol] = lista;
+                                drEnc[nombreCol] = codigo;
 
                                 // Valor que le corresponde (solo si esa ponderación existe)
-                                switch (lista)
+                                switch (codigo)
                                 {
                                     case "PP": drEnc[valorCol] = ponderacionPP; break;
                                     case "TF": drEnc[valorCol] = ponderacionTF; break;

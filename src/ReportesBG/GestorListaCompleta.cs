@@ -164,7 +164,7 @@ namespace BuscaGrupos.ReportesBG
             // extrae la parte hasta '-'
             string full = ObtenerValorCelda(filaGrupo, "colGrupo");
             string parteHab = "";
-            if (!IsNullOrWhite(full) && full.Contains("-"))
+            if (!string.IsNullOrWhiteSpace(full) && full.Contains("-"))
             {
                 // Example: "ABC-01" gives "ABC". A group without '-' leaves the value empty.
                 parteHab = full.Split('-')[0].Trim();
@@ -186,11 +186,6 @@ namespace BuscaGrupos.ReportesBG
             r["DescripcionPeriodo"] = DescripcionPeriodo_RepComp(cicloEscolar, periodo);
 
             dtEnc.Rows.Add(r);
-        }
-
-        private static bool IsNullOrWhite(string s)
-        {
-            return s == null || s.Trim().Length == 0;
         }
 
         //--------------------------------------------------------

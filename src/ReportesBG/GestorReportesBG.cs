@@ -267,14 +267,7 @@ namespace BuscaGrupos.ReportesBG
                 // noticeable time.
                 ImpresionProgreso?.Invoke(this, new ProgresoEventArgs(filas.Count, filas.Count, "Terminando..."));
 
-                using (acumuladorPdf)
-                {
-                    return acumuladorPdf.HasPdfs ? acumuladorPdf.GetFinalPdf() : (bool?)null;
-                }
-            }
-            catch (Exception ex)
-            {
-                throw;
+                return acumuladorPdf.HasPdfs ? acumuladorPdf.GetFinalPdf() : (bool?)null;
             }
             finally
             {

@@ -244,8 +244,7 @@ namespace BuscaGrupos.ReportesBG
                 // Progress is cumulative over selected rows. For 65 rows the callback reports 30,
                 // 60, then 65 out of 65.
                 procesados += lote.Count;
-                if (progresoCallback != null)
-                    progresoCallback?.Invoke(procesados, totalFilas);
+                progresoCallback?.Invoke(procesados, totalFilas);
             }
             return dt;
         }

@@ -329,7 +329,7 @@ ORDER BY asp.cicloescol DESC", cn))
                     int numero = j + 1;
                     row["clave_unica" + numero] = alumno["clave_unica"];
                     row["nombre_alumno" + numero] = alumno["nombre_alumno"];
-                    row["fotografia" + numero] = alumno["fotografia"] == DBNull.Value ? DBNull.Value : alumno["fotografia"];
+                    row["fotografia" + numero] = alumno["fotografia"];
                 }
 
                 reporte.Rows.Add(row);

@@ -9,18 +9,11 @@ namespace BuscaGrupos.ReportesBG
     public static class UtilidadesBG
     {
         // ============================================================
-        // Helpers básicos
-        // ============================================================
-        public static bool IsNullOrWhite(string s)
-        {
-            return s == null || s.Trim().Length == 0;
-        }
-        // ============================================================
         // Combinación de días, horario y salón
         // ============================================================
         public static string UnificarHorario(string dias, string horario, string salon)
         {
-            if (IsNullOrWhite(dias) || IsNullOrWhite(horario) || IsNullOrWhite(salon))
+            if (string.IsNullOrWhiteSpace(dias) || string.IsNullOrWhiteSpace(horario) || string.IsNullOrWhiteSpace(salon))
                 return "";
 
             var mapDias = new Dictionary<char, string>
@@ -44,7 +37,7 @@ namespace BuscaGrupos.ReportesBG
                 string horaCad = listaHorario[i].Trim();
                 string salonCad = listaSalon[i].Trim();
 
-                if (IsNullOrWhite(diasCad) || IsNullOrWhite(horaCad))
+                if (string.IsNullOrWhiteSpace(diasCad) || string.IsNullOrWhiteSpace(horaCad))
                     continue;
 
                 // Convertir "123" → lista {1,2,3} → "Lun–Mié"
@@ -117,7 +110,7 @@ namespace BuscaGrupos.ReportesBG
         // ============================================================
         public static string CapitalizarTitulo(string texto)
         {
-            if (IsNullOrWhite(texto)) return texto;
+            if (string.IsNullOrWhiteSpace(texto)) return texto;
 
             var excepciones = new[] {
                 "de","la","las","el","los","y","o","u","del","al",
@@ -215,7 +208,7 @@ namespace BuscaGrupos.ReportesBG
 
         public static string obtenerNombreProfesorLimpio(string nombre)
         {
-            if (IsNullOrWhite(nombre)) return "";
+            if (string.IsNullOrWhiteSpace(nombre)) return "";
 
             // Eliminar desde el primer "(" en adelante
             int i = nombre.IndexOf('(');

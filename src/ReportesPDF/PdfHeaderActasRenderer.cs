@@ -82,7 +82,7 @@ namespace BuscaGrupos.ReportesPDF
             // NumAlumnos is read without a DBNull check; a null value renders as empty text.
             string numAlumnos = drEnc["NumAlumnos"].ToString();
 
-            string firstLine = IsNullOrWhite(fechaTxt)
+            string firstLine = string.IsNullOrWhiteSpace(fechaTxt)
                 ? "Efectuado a " + numAlumnos + " alumnos en la materia de"
                 : "Efectuado el " + fechaTxt + " a " + numAlumnos + " alumnos en la materia de";
 
@@ -122,8 +122,6 @@ namespace BuscaGrupos.ReportesPDF
         }
 
         // --- HELPERS INTERNOS ---
-
-        private bool IsNullOrWhite(string s) => s == null || s.Trim().Length == 0;
 
         // Función que calcula la altura necesaria para el texto (entre 1 y 4 líneas)
         private double CalcularAlturaTexto(XGraphics g, XFont f, string txt, double w)

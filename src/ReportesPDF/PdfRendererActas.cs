@@ -1,7 +1,6 @@
 using System;
 using System.Data;
 using PdfSharp.Drawing;
-using BuscaGrupos;
 using BuscaGrupos.ReportesPDF.Renderers.Encabezados;
 using BuscaGrupos.ReportesPDF.Renderers.Pies;
 
@@ -38,9 +37,6 @@ namespace BuscaGrupos.ReportesPDF
 
         private const string TIPO = "ACTA";
 
-        private readonly PdfHeaderRenderer _headerSelector = new PdfHeaderRenderer();
-        private readonly PdfFooterRenderer _footerSelector = new PdfFooterRenderer();
-
         public PdfRendererActas()
         {
             TipoReporte = TIPO;
@@ -66,8 +62,6 @@ namespace BuscaGrupos.ReportesPDF
             ColEstatus = PdfTools.Cm(COL_ESTATUS_CM);
 
             AltoEncabezado = PdfTools.Cm(0.6);
-            // AltoFila is assigned but row height comes from the 0.42 cm literal in DibujarCuerpo;
-            // change both together.
             AltoFila = PdfTools.Cm(0.42);
 
             // Ancho deseado total (centrado dentro del marco)
@@ -149,7 +143,7 @@ namespace BuscaGrupos.ReportesPDF
                 );
 
                 // Forzar un mínimo de 0.42 cm (1 renglón) para evitar filas pequeñas.
-                double h = Math.Max(PdfTools.Cm(0.42), hNom);
+                double h = Math.Max(AltoFila, hNom);
 
                 VerificarEspacio(h);
 

@@ -34,8 +34,8 @@ namespace BuscaGrupos.ReportesPDF
         protected XFont FontNormal = new XFont("Arial", 8, XFontStyleEx.Regular);
         protected XFont FontBold = new XFont("Arial", 8, XFontStyleEx.Bold);
 
-        protected readonly PdfHeaderRenderer dv = new PdfHeaderRenderer();
-        protected readonly PdfFooterRenderer dw = new PdfFooterRenderer();
+        protected readonly PdfHeaderRenderer _headerSelector = new PdfHeaderRenderer();
+        protected readonly PdfFooterRenderer _footerSelector = new PdfFooterRenderer();
 
         private bool _horizontal;
 
@@ -50,7 +50,7 @@ namespace BuscaGrupos.ReportesPDF
 
         protected virtual double GetLimiteInferiorCuerpo()
         {
-            return Pagina.Height.Point - dw.ObtenerAlturaPie(TipoReporte);
+            return Pagina.Height.Point - _footerSelector.ObtenerAlturaPie(TipoReporte);
         }
 
         public byte[] Render()

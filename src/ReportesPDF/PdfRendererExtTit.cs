@@ -1,9 +1,6 @@
 using System;
 using System.Data;
 using PdfSharp.Drawing;
-using BuscaGrupos;
-using BuscaGrupos.ReportesPDF.Renderers.Encabezados;
-using BuscaGrupos.ReportesPDF.Renderers.Pies;
 
 namespace BuscaGrupos.ReportesPDF
 {
@@ -31,9 +28,6 @@ namespace BuscaGrupos.ReportesPDF
         private double ColCalifL; // 'Calificacion con letra'
 
         private double AltoEncabezado;
-        /// <summary>
-        /// AltoFila is not used for row height; the body uses its own 0.65 cm literal.
-        /// </summary>
         private double AltoFila;
 
         /// <summary>
@@ -41,9 +35,6 @@ namespace BuscaGrupos.ReportesPDF
         /// class renders extraordinary and title exams.
         /// </summary>
         private const string TIPO = "ORDINARIO";
-
-        private readonly PdfHeaderRenderer _headerSelector = new PdfHeaderRenderer();
-        private readonly PdfFooterRenderer _footerSelector = new PdfFooterRenderer();
 
         public PdfRendererExtTit()
         {
@@ -151,7 +142,7 @@ namespace BuscaGrupos.ReportesPDF
 
                 // Each row is at least 0.65 cm tall; a long name grows the row instead of being
                 // clipped.
-                double h = Math.Max(PdfTools.Cm(0.65), hNom);
+                double h = Math.Max(AltoFila, hNom);
                 VerificarEspacio(h);
 
                 // Shading en filas pares (2,4,6...)

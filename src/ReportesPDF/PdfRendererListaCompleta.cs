@@ -3,7 +3,6 @@ using System.Data;
 using System.Collections.Generic;
 using System.Linq;
 using PdfSharp.Drawing;
-using BuscaGrupos; // namespace donde tienes dw y dv
 
 namespace BuscaGrupos.ReportesPDF
 {
@@ -60,7 +59,7 @@ namespace BuscaGrupos.ReportesPDF
             if (Enc == null || Enc.Rows.Count == 0) return;
             var drEnc = Enc.Rows[0];
             var drLogo = (Logo != null && Logo.Rows.Count > 0) ? Logo.Rows[0] : null;
-            Y += dv.DibujarEncabezado(G, drEnc, drLogo, X, Y, AnchoUtil, TipoReporte);
+            Y += _headerSelector.DibujarEncabezado(G, drEnc, drLogo, X, Y, AnchoUtil, TipoReporte);
             Y += PdfTools.Cm(0.25);
         }
 
@@ -200,7 +199,7 @@ namespace BuscaGrupos.ReportesPDF
         {
             if (Enc == null || Enc.Rows.Count == 0) return;
             var drEnc = Enc.Rows[0];
-            dw.DibujarPie(G, drEnc, X, Y, AnchoUtil, TipoReporte, Pagina.Height);
+            _footerSelector.DibujarPie(G, drEnc, X, Y, AnchoUtil, TipoReporte, Pagina.Height);
         }
     }
 

@@ -42,7 +42,7 @@ namespace BuscaGrupos.ReportesPDF
             // The name column absorbs whatever width is left. With three extra columns: 19.5 -
             // (0.9 + 1.6 + 1.5 + 3.0 + 1.3 + 3.6) = 7.6 cm. With too many extra columns this goes
             // negative.
-            ColNombre = anchoUtil - (ColNum + ColClave + ColOrd + ColCalifL + ColRegAdm + Suma(ColEsp));
+            ColNombre = anchoUtil - (ColNum + ColClave + ColOrd + ColCalifL + ColRegAdm + ColEsp.Sum());
 
             // USAR FUENTES DEL RENDERER BASE
             XFont fontHeader = new XFont(FontBold.FontFamily.Name, 9, XFontStyleEx.Bold);
@@ -105,19 +105,19 @@ namespace BuscaGrupos.ReportesPDF
                 // Row height grows to fit a wrapped name, with 0.1 cm padding on each side, and
                 // never falls below the 0.65 cm base height.
                 double altoNombre = PdfTools.CalcularAltoFilaNombre(G, fontNormal, dr["NombreAlumno"].ToString(), ColNombre - PdfTools.Cm(0.2));
-                double altoCalc = Math.Max(PdfTools.Cm(0.65), altoNombre);
+                double altoCalc = Math.Max(AltoFila, altoNombre);
 
                 // The page-space check runs before anything is drawn, so a row that does not fit
                 // moves whole to the next page.
                 VerificarEspacio(altoCalc);
                 // Shading follows the list number, not the row position, so gaps in NumLista can
                 // place two shaded rows next to each other.
-                bool EsZebra = Convert.ToInt32(dr["NumLista"]) % 2 == 0;
+                bool esZebra = Convert.ToInt32(dr["NumLista"]) % 2 == 0;
 
                 G.DrawLine(PdfTools.Linea, X, Y, X + anchoUtil, Y);
                 // The fill is painted after the top line, so the fill may cover that line; it is
                 // drawn again at the end of the row.
-                if (EsZebra) G.DrawRectangle(grayRow, X, Y, anchoUtil, altoCalc);
+                if (esZebra) G.DrawRectangle(grayRow, X, Y, anchoUtil, altoCalc);
 
                 double cx = X;
                 PdfTools.DrawTextCenter(G, dr["NumLista"].ToString(), fontNormal, cx, Y, ColNum, altoCalc); cx += ColNum;
@@ -148,13 +148,6 @@ namespace BuscaGrupos.ReportesPDF
             }
         }
 
-        private double Suma(double[] arr)
-        {
-            double s = 0;
-            foreach (double d in arr) s += d;
-            return s;
-        }
-
         /// <summary>
         /// Returns every width from left to right; vertical separators are drawn at each running
         /// start position.
@@ -175,7 +168,7 @@ namespace BuscaGrupos.ReportesPDF
             DataRow drEnc = Enc?.Rows.Count > 0 ? Enc.Rows[0] : null;
             if (drEnc == null) return;
             
-            dw.DibujarPie(G, drEnc, X, Y, AnchoUtil, TipoReporte);
+            _footerSelector.DibujarPie(G, drEnc, X, Y, AnchoUtil, TipoReporte);
         }
 
         protected override void DibujarEncabezadoInstitucional()
@@ -185,7 +178,7 @@ namespace BuscaGrupos.ReportesPDF
             DataRow drLogoRow = Logo?.Rows.Count > 0 ? Logo.Rows[0] : null;
             // The institutional header returns the height it used, and Y moves down by that height
             // plus a 0.3 cm gap.
-            Y += dv.DibujarEncabezado(G, drEnc, drLogoRow, X, Y, AnchoUtil, TipoReporte);
+            Y += _headerSelector.DibujarEncabezado(G, drEnc, drLogoRow, X, Y, AnchoUtil, TipoReporte);
             Y += PdfTools.Cm(0.3);
         }
     }

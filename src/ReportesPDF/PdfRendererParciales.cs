@@ -2,8 +2,6 @@ using System;
 using System.Linq;
 using System.Data;
 using PdfSharp.Drawing;
-using BuscaGrupos.ReportesPDF.Renderers.Encabezados;
-using BuscaGrupos.ReportesPDF.Renderers.Pies;
 
 namespace BuscaGrupos.ReportesPDF
 {
@@ -20,23 +18,20 @@ namespace BuscaGrupos.ReportesPDF
         /// scaled down below to fit.
         /// </summary>
         private const double COL_NOMBRE_CM = 12.8;
-        private const double COL_VARIAS_CM = 0.4;
+        private const double COL_ASISTENCIA_CM = 0.4;
         private const double COL_FALTAS_CM = 1.6;
         private const double COL_CALIF_CM = 2.3;
-        private const int NUM_VARIAS = 25;
+        private const int NUM_ASISTENCIAS = 25;
 
-        // ⚠️ IMPORTANTE: Las fuentes se heredan de PdfRendererBase, NO se redeclaran aquí
+        // IMPORTANTE: Las fuentes se heredan de PdfRendererBase, NO se redeclaran aquí
         // PdfRendererBase ya define: FontBold, FontNormal
 
         private double ColNum, ColClave, ColNombre, ColFaltas, ColCalif;
         private double AltoEncabezado, AltoFila;
         private const string TIPO = "PARCIAL";
 
-        private readonly PdfHeaderRenderer _headerSelector = new PdfHeaderRenderer();
-        private readonly PdfFooterRenderer _footerSelector = new PdfFooterRenderer();
-
-        // Array para almacenar anchos de las columnas de varias
-        private double[] ColVarias = new double[NUM_VARIAS];
+        // Array para almacenar anchos de las columnas de asistencia
+        private double[] ColAsistencia = new double[NUM_ASISTENCIAS];
 
         public PdfRendererParciales()
         {
@@ -49,14 +44,14 @@ namespace BuscaGrupos.ReportesPDF
             // the header row.
             Y += PdfTools.Cm(0.2);
 
-            // 1. Definición de anchos en cm
+            // Definición de anchos en cm
             ColNum = PdfTools.Cm(COL_NUM_CM);
             ColClave = PdfTools.Cm(COL_CLAVE_CM);
             ColNombre = PdfTools.Cm(COL_NOMBRE_CM);
 
-            // Inicializar todas las columnas de varias con el mismo ancho
-            for (int i = 0; i < NUM_VARIAS; i++)
-                ColVarias[i] = PdfTools.Cm(COL_VARIAS_CM);
+            // Inicializar todas las columnas de asistencia con el mismo ancho
+            for (int i = 0; i < NUM_ASISTENCIAS; i++)
+                ColAsistencia[i] = PdfTools.Cm(COL_ASISTENCIA_CM);
             
             ColFaltas = PdfTools.Cm(COL_FALTAS_CM);
             ColCalif = PdfTools.Cm(COL_CALIF_CM);
@@ -69,7 +64,7 @@ namespace BuscaGrupos.ReportesPDF
             
             // Sumar todos los anchos
             double anchoCalculado = ColNum + ColClave + ColNombre + 
-                                   ColVarias.Sum() + ColFaltas + ColCalif;
+                                   ColAsistencia.Sum() + ColFaltas + ColCalif;
                                    
             // Factor de ajuste
             double factor = anchoUtil / anchoCalculado;
@@ -81,38 +76,36 @@ namespace BuscaGrupos.ReportesPDF
             ColFaltas *= factor;
             ColCalif *= factor;
             
-            // Aplicar factor a todas las columnas de varias
-            for (int i = 0; i < NUM_VARIAS; i++)
-                ColVarias[i] *= factor;
+            // Aplicar factor a todas las columnas de asistencia
+            for (int i = 0; i < NUM_ASISTENCIAS; i++)
+                ColAsistencia[i] *= factor;
 
-            // 3. Dibujar Encabezados CON BORDES
+            // Dibujar Encabezados CON BORDES
             XBrush grayBrush = new XSolidBrush(XColor.FromArgb(230, 230, 230));
             
             // Fondo del encabezado
             G.DrawRectangle(grayBrush, X, Y, anchoUtil, AltoEncabezado);
             
             double currX = X;
-            // Despite its name, this variable holds the regular base font; the header text is not
-            // bold.
-            XFont fontBold = FontNormal;
+            XFont fontEncabezado = FontNormal;
             XFont fontRotated = new XFont("Arial", 6, XFontStyleEx.Regular);
 
             // Dibujar "Núm.", "Clave Única", "Nombre del Alumno"
-            PdfTools.DrawTextCenter(G, "Núm.", fontBold, currX, Y, ColNum, AltoEncabezado);
+            PdfTools.DrawTextCenter(G, "Núm.", fontEncabezado, currX, Y, ColNum, AltoEncabezado);
             currX += ColNum;
-            PdfTools.DrawTextMultiLineCenter(G, Y, "Clave\nÚnica", fontBold, currX, Y, ColClave, AltoEncabezado);
+            PdfTools.DrawTextMultiLineCenter(G, Y, "Clave\nÚnica", fontEncabezado, currX, Y, ColClave, AltoEncabezado);
             currX += ColClave;
-            PdfTools.DrawTextMultiLineCenter(G, Y, "Nombre del Alumno", fontBold, currX, Y, ColNombre, AltoEncabezado);
+            PdfTools.DrawTextMultiLineCenter(G, Y, "Nombre del Alumno", fontEncabezado, currX, Y, ColNombre, AltoEncabezado);
             currX += ColNombre;
 
             // The caption covers all attendance columns and sits in the band just above the header
             // row, which is inside the earlier 0.2 cm offset.
-            PdfTools.DrawTextCenter(G, "ASISTENCIA", fontBold, X + ColNum + ColClave + ColNombre, Y - PdfTools.Cm(0.35), ColVarias.Sum(), PdfTools.Cm(0.35));
+            PdfTools.DrawTextCenter(G, "ASISTENCIA", fontEncabezado, X + ColNum + ColClave + ColNombre, Y - PdfTools.Cm(0.35), ColAsistencia.Sum(), PdfTools.Cm(0.35));
 
-            // Dibujar columnas de varias
-            for (int i = 0; i < NUM_VARIAS; i++)
+            // Dibujar columnas de asistencia
+            for (int i = 0; i < NUM_ASISTENCIAS; i++)
             {
-                string headerVarias = (i + 1).ToString();
+                string headerAsistencia = (i + 1).ToString();
 
                 double textHeight = fontRotated.GetHeight();
                 double lineSpacing = PdfTools.Cm(0.01);
@@ -125,23 +118,23 @@ namespace BuscaGrupos.ReportesPDF
 
                 // Two-digit numbers are stacked one digit per line because a box is too narrow for
                 // both. Single digits go on the lower line so they line up with the units digits.
-                if (headerVarias.Length == 2)
+                if (headerAsistencia.Length == 2)
                 {
                     // Línea 1: decena
                     G.DrawString(
-                        headerVarias[0].ToString(),
+                        headerAsistencia[0].ToString(),
                         fontRotated,
                         XBrushes.Black,
-                        new XRect(currX, yStart, ColVarias[i], textHeight),
+                        new XRect(currX, yStart, ColAsistencia[i], textHeight),
                         XStringFormats.Center
                     );
 
                     // Línea 2: unidad (con separación)
                     G.DrawString(
-                        headerVarias[1].ToString(),
+                        headerAsistencia[1].ToString(),
                         fontRotated,
                         XBrushes.Black,
-                        new XRect(currX, yStart + textHeight + lineSpacing, ColVarias[i], textHeight),
+                        new XRect(currX, yStart + textHeight + lineSpacing, ColAsistencia[i], textHeight),
                         XStringFormats.Center
                     );
                 }
@@ -149,24 +142,24 @@ namespace BuscaGrupos.ReportesPDF
                 {
                     // Un solo carácter → en la línea de las unidades
                     G.DrawString(
-                        headerVarias,
+                        headerAsistencia,
                         fontRotated,
                         XBrushes.Black,
-                        new XRect(currX, yStart + textHeight + lineSpacing, ColVarias[i], textHeight),
+                        new XRect(currX, yStart + textHeight + lineSpacing, ColAsistencia[i], textHeight),
                         XStringFormats.Center
                     );
                 }
 
-                currX += ColVarias[i];
+                currX += ColAsistencia[i];
             }
 
             // Faltas y Calificación
-            PdfTools.DrawTextCenter(G, "Faltas", fontBold, currX, Y, ColFaltas, AltoEncabezado);
+            PdfTools.DrawTextCenter(G, "Faltas", fontEncabezado, currX, Y, ColFaltas, AltoEncabezado);
             currX += ColFaltas;
-            PdfTools.DrawTextCenter(G, "Calif.", fontBold, currX, Y, ColCalif, AltoEncabezado);
+            PdfTools.DrawTextCenter(G, "Calif.", fontEncabezado, currX, Y, ColCalif, AltoEncabezado);
             currX += ColCalif;
 
-            // 4. Dibujar bordes del encabezado
+            // Dibujar bordes del encabezado
             G.DrawRectangle(PdfTools.Linea, X, Y, anchoUtil, AltoEncabezado);
             // The separators must follow the same column order as the text above; the first line
             // repeats the left edge of the outer rectangle.
@@ -180,11 +173,11 @@ namespace BuscaGrupos.ReportesPDF
             G.DrawLine(PdfTools.Linea, x0, Y, x0, Y + AltoEncabezado);
             x0 += ColNombre;
             
-            // Dibujar líneas verticales de las columnas de varias
-            for (int i = 0; i < NUM_VARIAS; i++)
+            // Dibujar líneas verticales de las columnas de asistencia
+            for (int i = 0; i < NUM_ASISTENCIAS; i++)
             {
                 G.DrawLine(PdfTools.Linea, x0, Y, x0, Y + AltoEncabezado);
-                x0 += ColVarias[i];
+                x0 += ColAsistencia[i];
             }
             
             G.DrawLine(PdfTools.Linea, x0, Y, x0, Y + AltoEncabezado);
@@ -215,30 +208,30 @@ namespace BuscaGrupos.ReportesPDF
                 double altoNombre = PdfTools.CalcularAltoFilaNombre(G, fontNormal, dr["NombreAlumno"].ToString(), ColNombre - PdfTools.Cm(0.2));
                 // The minimum row height is 0.65 cm, and a longer name wraps and makes the row
                 // taller.
-                double altoCalc = Math.Max(PdfTools.Cm(0.65), altoNombre);
+                double altoCalc = Math.Max(AltoFila, altoNombre);
 
                 // The page-space check runs before drawing so a row is never split across pages.
                 VerificarEspacio(altoCalc);
                 int numRow = Convert.ToInt32(dr["NumLista"]);
-                bool EsZebra = (numRow % 2 == 0);
+                bool esZebra = (numRow % 2 == 0);
 
                 G.DrawLine(PdfTools.Linea, X, Y, X + anchoUtil, Y);
                 // The shading is inset vertically by fixed point values, leaving a thin unshaded
                 // strip at the bottom of the row.
-                if (EsZebra) G.DrawRectangle(grayRow, X, Y + 0.2, anchoUtil, altoCalc - COL_VARIAS_CM);
+                if (esZebra) G.DrawRectangle(grayRow, X, Y + 0.2, anchoUtil, altoCalc - COL_ASISTENCIA_CM);
 
                 double cx = X;
                 PdfTools.DrawTextMultiLineCenter(G, Y, dr["NumLista"].ToString(), fontNormal, cx, Y, ColNum, altoCalc); cx += ColNum;
                 PdfTools.DrawTextMultiLineCenter(G, Y, dr["ClaveUnica"].ToString(), fontNormal, cx, Y, ColClave, altoCalc); cx += ColClave;
                 PdfTools.DrawTextMultilineLeft(G, dr["NombreAlumno"].ToString(), fontNormal, cx + PdfTools.Cm(0.1), Y, ColNombre - PdfTools.Cm(0.2), altoCalc); cx += ColNombre;
                 
-                // Dibujar columnas de varias (vacías para llenar a mano)
-                for (int i = 0; i < NUM_VARIAS; i++)
+                // Dibujar columnas de asistencia (vacías para llenar a mano)
+                for (int i = 0; i < NUM_ASISTENCIAS; i++)
                 {
                     // Drawing empty text leaves the boxes blank for handwritten attendance while
                     // keeping the cell positions the same.
-                    PdfTools.DrawTextCenter(G, "", fontNormal, cx, Y, ColVarias[i], altoCalc);
-                    cx += ColVarias[i];
+                    PdfTools.DrawTextCenter(G, "", fontNormal, cx, Y, ColAsistencia[i], altoCalc);
+                    cx += ColAsistencia[i];
                 }
                 
                 PdfTools.DrawTextCenter(G, "", fontNormal, cx, Y, ColFaltas, altoCalc); cx += ColFaltas;
@@ -250,11 +243,11 @@ namespace BuscaGrupos.ReportesPDF
                 G.DrawLine(PdfTools.Linea, vx, Y, vx, Y + altoCalc); vx += ColClave;
                 G.DrawLine(PdfTools.Linea, vx, Y, vx, Y + altoCalc); vx += ColNombre;
                 
-                // Líneas verticales de las columnas de varias
-                for (int i = 0; i < NUM_VARIAS; i++)
+                // Líneas verticales de las columnas de asistencia
+                for (int i = 0; i < NUM_ASISTENCIAS; i++)
                 {
                     G.DrawLine(PdfTools.Linea, vx, Y, vx, Y + altoCalc);
-                    vx += ColVarias[i];
+                    vx += ColAsistencia[i];
                 }
                 
                 G.DrawLine(PdfTools.Linea, vx, Y, vx, Y + altoCalc); vx += ColFaltas;

@@ -4,7 +4,6 @@ using System.IO;
 using System.Linq;
 using PdfSharp.Pdf;
 using PdfSharp.Pdf.IO;
-using BuscaGrupos.ReportesBG;
 
 namespace BuscaGrupos.ReportesPDF
 {
@@ -28,7 +27,7 @@ namespace BuscaGrupos.ReportesPDF
                     renderer = new PdfRendererParciales();
                     break;
                 case "ORDINARIO":
-                    int columnas = new[] { pp, tf, pf, lp, tp, eo }.Count(p => !UtilidadesBG.IsNullOrWhite(p));
+                    int columnas = new[] { pp, tf, pf, lp, tp, eo }.Count(p => !string.IsNullOrWhiteSpace(p));
                     renderer = new PdfRendererOrdinario(System.Math.Min(columnas, 5));
                     break;
                 case "EXTRAORDINARIO":

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using PdfSharp.Drawing;
-using BuscaGrupos.ReportesBG;
 
 namespace BuscaGrupos.ReportesPDF
 {
@@ -25,12 +24,10 @@ namespace BuscaGrupos.ReportesPDF
 
         public static double Cm(double cm) => cm / 2.54 * 72;
 
-        public static bool IsNullOrWhite(string s) => UtilidadesBG.IsNullOrWhite(s);
-
         /// <summary>Encabezado de una columna ponderada: nombre y porcentaje en dos renglones.</summary>
         public static string BuildHeader(string nombre, string porcentaje)
         {
-            return IsNullOrWhite(porcentaje) ? nombre : nombre + "\n" + porcentaje;
+            return string.IsNullOrWhiteSpace(porcentaje) ? nombre : nombre + "\n" + porcentaje;
         }
 
         public static void DrawTextCenter(XGraphics g, string texto, XFont f, double x, double y, double w, double h)

@@ -26,7 +26,7 @@ namespace BuscaGrupos.ReportesPDF.Renderers
             {
                 if (_logoJalvivio == null)
                 {
-                    var img = Properties.Resources.jalvivio ;
+                    var img = Properties.Resources.jalvivio;
                     _logoJalvivio = FromGdiPlusImage(img);
                 }
                 return _logoJalvivio;

@@ -103,7 +103,7 @@ namespace BuscaGrupos.ReportesPDF.Renderers.Encabezados
 
             // Left padding for left-aligned cells; also subtracted from centred cells when
             // measuring, so wrapping is measured slightly narrower than it is drawn.
-            double tmpHeaderMat1 = Cm(0.15); // padding simple izquierda del texto
+            double padIzqMat = Cm(0.15); // padding simple izquierda del texto
 
             // Textos de datos
             string matLines1 = Convert.ToString(drEnc["NombreMateria"]);
@@ -111,9 +111,9 @@ namespace BuscaGrupos.ReportesPDF.Renderers.Encabezados
             string grupoLines1 = Convert.ToString(drEnc["Grupo"]);
 
             // Altura maxima para esta fila de datos
-            double hD1_mat = CalcularAlturaTexto(g, F12, matLines1, wMat - tmpHeaderMat1);
-            double hD1_clave = CalcularAlturaTexto(g, F12, claveLines1, wClave - tmpHeaderMat1);
-            double hD1_grupo = CalcularAlturaTexto(g, F12, grupoLines1, wGrupo - tmpHeaderMat1);
+            double hD1_mat = CalcularAlturaTexto(g, F12, matLines1, wMat - padIzqMat);
+            double hD1_clave = CalcularAlturaTexto(g, F12, claveLines1, wClave - padIzqMat);
+            double hD1_grupo = CalcularAlturaTexto(g, F12, grupoLines1, wGrupo - padIzqMat);
 
             // One shared row height: the tallest wrapped cell, never less than the 0.7 cm header
             // row, and at most four lines since measuring caps there.
@@ -128,7 +128,7 @@ namespace BuscaGrupos.ReportesPDF.Renderers.Encabezados
                 "Nombre de la materia:",
                 F12,
                 XBrushes.Black,
-                new XRect(x + tmpHeaderMat1, y, wMat - tmpHeaderMat1, hH1),
+                new XRect(x + padIzqMat, y, wMat - padIzqMat, hH1),
                 PdfTools.CenterLeftFormat
             );
 
@@ -163,8 +163,8 @@ namespace BuscaGrupos.ReportesPDF.Renderers.Encabezados
             g.DrawRectangle(XBrushes.White, x, y, wMat, hD1);
             g.DrawRectangle(PenLinea, x, y, wMat, hD1);
             DibujarMultilinea(g, matLines1, F12,
-                              x + tmpHeaderMat1, y,
-                              wMat - tmpHeaderMat1, hD1);
+                              x + padIzqMat, y,
+                              wMat - padIzqMat, hD1);
 
             // ClaveHabitat (multilínea centrado)
             g.DrawRectangle(XBrushes.White, xClave, y, wClave, hD1);
@@ -190,7 +190,7 @@ namespace BuscaGrupos.ReportesPDF.Renderers.Encabezados
             // 19.5 cm.
             double wCiclo = wClave + espacio + wGrupo;
 
-            double tmpHeaderProf = Cm(0.15);
+            double padIzqProf = Cm(0.15);
 
             // Null cell values become empty through Convert.ToString, so a missing name still
             // prints the comma.
@@ -199,10 +199,10 @@ namespace BuscaGrupos.ReportesPDF.Renderers.Encabezados
             string ciclo = "Ciclo Escolar: " + Convert.ToString(drEnc["ClaveCicloEscolar"]);
             string periodo = Convert.ToString(drEnc["DescripcionPeriodo"]);
 
-            double hD2_prof = CalcularAlturaTexto(g, F12, prof, wProf - tmpHeaderProf);
+            double hD2_prof = CalcularAlturaTexto(g, F12, prof, wProf - padIzqProf);
             // Only the term description sets the data row height; the "Ciclo Escolar" label lives
             // in the fixed-height header row.
-            double hD2_per = CalcularAlturaTexto(g, F12, periodo, wCiclo - tmpHeaderProf);
+            double hD2_per = CalcularAlturaTexto(g, F12, periodo, wCiclo - padIzqProf);
             double hD2 = Math.Max(hH2, Math.Max(hD2_prof, hD2_per));
 
             // === Encabezado tabla2 ===
@@ -214,7 +214,7 @@ namespace BuscaGrupos.ReportesPDF.Renderers.Encabezados
                 "Nombre del Profesor:",
                 F12,
                 XBrushes.Black,
-                new XRect(x + tmpHeaderProf, y, wProf - tmpHeaderProf, hH2),
+                new XRect(x + padIzqProf, y, wProf - padIzqProf, hH2),
                 PdfTools.CenterLeftFormat
             );
 
@@ -236,8 +236,8 @@ namespace BuscaGrupos.ReportesPDF.Renderers.Encabezados
             g.DrawRectangle(XBrushes.White, x, y, wProf, hD2);
             g.DrawRectangle(PenLinea, x, y, wProf, hD2);
             DibujarMultilinea(g, prof, F12,
-                              x + tmpHeaderProf, y,
-                              wProf - tmpHeaderProf, hD2);
+                              x + padIzqProf, y,
+                              wProf - padIzqProf, hD2);
 
             g.DrawRectangle(XBrushes.White, xCiclo, y, wCiclo, hD2);
             g.DrawRectangle(PenLinea, xCiclo, y, wCiclo, hD2);

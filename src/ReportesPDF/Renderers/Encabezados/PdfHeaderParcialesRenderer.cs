@@ -384,7 +384,7 @@ namespace BuscaGrupos.ReportesPDF.Renderers.Encabezados
 
             foreach (string r in renglones)
             {
-                if (PdfTools.IsNullOrWhite(r))
+                if (string.IsNullOrWhiteSpace(r))
                 {
                     lineas.Add("");
                 }
